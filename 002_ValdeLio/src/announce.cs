@@ -83,11 +83,11 @@ public static class TrayUpd {
         if (!DevFeed()) {
             // A service that isn't answering is a failed check.
             try { return ApiC.Get("/api/update-check", 15000); }
-            catch (Exception ex) { return J.N("ok", false, "current", ValdeLioInfo.Version, "error", "ValdeLio service not answering: " + ex.GetBaseException().Message); }
+            catch (Exception ex) { return J.N("ok", false, "current", Ver.Version, "error", "ValdeLio service not answering: " + ex.GetBaseException().Message); }
         }
         try {
             HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("NORLAFEN_UPDATE_FEED"));
-            rq.UserAgent = "ValdeLio/" + ValdeLioInfo.Version + " (Windows)";
+            rq.UserAgent = "ValdeLio/" + Ver.Version + " (Windows)";
             rq.Timeout = 8000;
             rq.ReadWriteTimeout = 8000;
             rq.Proxy = null;  // never stall on a PAC lookup
@@ -101,12 +101,12 @@ public static class TrayUpd {
             // error, never as "newer".
             string latest = J.S(f, "version", null) ?? "";
             return J.N("ok", latest != "",
-                "current", ValdeLioInfo.Version, "latest", latest,
-                "newer", latest != "" && CmpVer(latest, ValdeLioInfo.Version) > 0,
+                "current", Ver.Version, "latest", latest,
+                "newer", latest != "" && CmpVer(latest, Ver.Version) > 0,
                 "notes", J.S(f, "notes", null),
                 "error", latest == "" ? "no version in the feed" : null);
         } catch (Exception ex) {
-            return J.N("ok", false, "current", ValdeLioInfo.Version, "error", ex.GetBaseException().Message);
+            return J.N("ok", false, "current", Ver.Version, "error", ex.GetBaseException().Message);
         }
     }
 
@@ -157,7 +157,7 @@ public static class TrayUpd {
     /// available".
     /// </summary>
     public static string Words(string decision, Dictionary<string, object> v) {
-        if (decision == "uptodate") return "You're up to date (v" + ValdeLioInfo.Version + ").";
+        if (decision == "uptodate") return "You're up to date (v" + Ver.Version + ").";
         if (decision == "offline") return "Couldn't check — are you online?";
         return "Update available: ValdeLio " + J.S(v, "latest", null);
     }
