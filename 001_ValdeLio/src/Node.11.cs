@@ -50,6 +50,7 @@ namespace ValdeLio
         public bool AlertedDown;
         // A path is "expected" when configured explicitly or known alive before.
         public bool Expected { get { return !Standby && (Configured || EverOk); } }
+        public void SetIps(params string[] ips) { SetIps((IEnumerable<string>)ips); }
         public void SetIps(IEnumerable<string> ips)
         {
             // Blank addresses and duplicates are dropped; an empty result leaves the current list

@@ -271,7 +271,7 @@ namespace ValdeLio {
         }
 
         Dictionary<string, object> PLog(string act, string kind, Dictionary<string, object> r,
-                                        string reason, string who, bool ok, string msg,
+                                        string reason, string who, bool ok, string msg = null,
                                         Dictionary<string, object> undo = null) {
             Dictionary<string, object> e;
             lock (_pk) {

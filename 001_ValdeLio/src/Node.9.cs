@@ -23,7 +23,7 @@ public partial class Node
         string act = J.S(b, "act", null), machine = string.IsNullOrEmpty(J.S(b, "machine", null)) ? Cfg.Id : J.S(b, "machine", null), key = J.S(b, "key", null);
         string title = J.S(b, "title", null) ?? J.S(b, "exe", null) ?? key;
         Func<Dictionary<string, object>> item = () => new Dictionary<string, object> {{"key", key}, {"exe", J.S(b, "exe", null)}, {"title", J.S(b, "title", null)}, {"ts", Util.Iso(DateTime.Now)}, {"by", who}, {"machine", machine}};
-        Func<Dictionary<string, object>, Task<Dictionary<string, object>>> local = x => Task.Run(() => Police.HandleLocal(x));
+        Func<Dictionary<string, object>, Task<Dictionary<string, object>>> local = x => Task.Run(() => Police.HandleLocal(x, machine, who));
         Func<string, string, Task> note = async (list, logAction) =>
         {
             // a decision is the owner saying it to us - in the active engine. The cleaner

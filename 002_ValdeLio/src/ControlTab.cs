@@ -684,7 +684,7 @@ namespace ValdeLio {
         /// Below 1 GiB the value is shown in whole MB, otherwise in GB to one decimal. For example,
         /// 536870912 gives "512 MB" and 1610612736 gives "1.5 GB".
         /// </summary>
-        internal static string Gb(long b) => b < 1073741824L ? Math.Round(b / 1048576.0) + " MB" : Math.Round(b / 1073741824.0, 1) + " GB";
+        public static string Gb(long b) => b < 1073741824L ? Math.Round(b / 1048576.0) + " MB" : Math.Round(b / 1073741824.0, 1) + " GB";
 
         static readonly string[] ProcCols = { "Colour", "Program", "What it is", "RAM", "CPU", "Why this colour", "Problem" };
         static readonly string[] AliveCols = { "State", "Program", "What is happening", "RAM", "CPU", "Kept on", "Restarts" };
