@@ -69,7 +69,9 @@ namespace ValdeLio {
     // smaller line shown under a cell's text.
     public class NeonList : ListView {
         public Func<ListViewItem, int, Color?> CellColor;
-        public Func<ListViewItem, int, string> Small;
+        Func<ListViewItem, int, string> _small;
+        // rows get room for the second line
+        public Func<ListViewItem, int, string> Small { get { return _small; } set { _small = value; SmallImageList = new ImageList { ImageSize = new Size(1, Th.Px(30)) }; } }
         public NeonList() {
             View = View.Details; FullRowSelect = true; MultiSelect = false; HideSelection = false; OwnerDraw = true;
             Dock = DockStyle.Fill; BorderStyle = BorderStyle.None; BackColor = Th.Field; ForeColor = Th.Text; Font = Th.MonoSafe(8.5f);
