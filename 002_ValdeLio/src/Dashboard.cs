@@ -85,7 +85,14 @@ namespace ValdeLio {
             Add("control", "Control", new ControlTab());
             Add("phone", "Phone", new PhoneTab());
             Add("watch", "Watch", new WatchTab());
-            Add("roam", "Screens", new RoamCanvas { Dock = DockStyle.Fill });
+            var roam = new Panel { Dock = DockStyle.Fill, BackColor = Th.Bg };
+            var onOff = new NeonButton(Roam.Enabled ? "Roaming: on" : "Roaming: off", Th.Cyan) { Dock = DockStyle.Top };
+            onOff.Selected(Roam.Enabled);
+            onOff.Click += delegate { Roam.Enabled = !Roam.Enabled; onOff.Text = Roam.Enabled ? "Roaming: on" : "Roaming: off"; onOff.Selected(Roam.Enabled); };
+            var canvas = new RoamCanvas { Dock = DockStyle.Fill };
+            roam.Controls.Add(canvas); roam.Controls.Add(onOff);
+            _t.Tick += delegate { if (_tabs.SelectedTab != null && _tabs.SelectedTab.Name == "roam") canvas.Invalidate(); };
+            Add("roam", "Screens", roam);
             Add("log", "Log", _log);
             Controls.Add(_tabs); Controls.Add(_top);
             _tabs.SelectedIndexChanged += delegate { if (_tabs.SelectedTab.Name == "log") LoadLog(); };
