@@ -1,15 +1,16 @@
 #!/usr/bin/env python3
 # Stand-in for the mail server the alerts go to (a host, not part of this code): it takes mail
 # over SMTP with STARTTLS, as ValdeLio's Notifier sends it, and keeps each message as a file.
-# Usage: smtp.py PORT FOLDER   - the folder gets cert.pem (self-signed for 127.0.0.1; let Mono
-# trust it with `cert-sync --user FOLDER/cert.pem`) and one .eml file per message.
+# Usage: smtp.py PORT FOLDER   - the folder gets cert.pem (self-signed for localhost; Mono trusts
+# it after `cat /etc/ssl/certs/ca-certificates.crt FOLDER/cert.pem > roots.pem; cert-sync roots.pem`)
+# and one .eml file per message. The alert settings then name SmtpHost localhost and this port.
 import os, socketserver, ssl, subprocess, sys, time
 
 port, folder = int(sys.argv[1]), sys.argv[2]
 os.makedirs(folder, exist_ok=True)
 cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
 if not os.path.exists(cert):
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=127.0.0.1",
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=ValdeLio mail stand-in %d" % time.time(),
                     "-addext", "subjectAltName=IP:127.0.0.1,DNS:localhost", "-keyout", key, "-out", cert], check=True, capture_output=True)
 tls = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
 tls.load_cert_chain(cert, key)

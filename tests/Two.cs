@@ -9,9 +9,11 @@ using System.Threading;
 using ValdeLio;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // Two services on this machine, as a user runs them: the relay stand-in, then ValdeLioSvc.exe
 // installed into two data folders with their own ports and started under mono-service.
-public sealed class Two : IDisposable {
+public class Two : IDisposable {
     public static readonly string Root = FindRoot();
     readonly Process _relay;
     readonly Process[] _svc = new Process[3];
@@ -41,11 +43,12 @@ public sealed class Two : IDisposable {
         Until(() => Get(1, "/api/status") != null && Get(2, "/api/status") != null, 40, "both services answer");
     }
 
-    static Process Start(string exe, string args, string data) {
+    public static Process Start(string exe, string args, string data) {
         var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         if (data != null) psi.EnvironmentVariables["VALDELIO_DATA"] = data;
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["VALDELIO_NOHEAL"] = "1";
+        psi.EnvironmentVariables["VALDELIO_CLAUDE"] = Path.Combine(Root, "stubs", "claude");
         var p = Process.Start(psi);
         p.OutputDataReceived += (s, e) => { }; p.ErrorDataReceived += (s, e) => { };
         p.BeginOutputReadLine(); p.BeginErrorReadLine();
@@ -86,7 +89,7 @@ public sealed class Two : IDisposable {
     }
     public Dictionary<string, object> PeerOf(int n) { return J.A(Get(n, "/api/status"), "peers").OfType<Dictionary<string, object>>().FirstOrDefault(); }
 
-    public void Dispose() {
+    public virtual void Dispose() {
         Down(1); Down(2);
         try { _relay.Kill(); } catch { }
     }
