@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using ValdeLio;
 using Xunit;
 
@@ -126,5 +127,23 @@ public class PairedTests : IClassFixture<Paired> {
         var k = J.D(_t.Get(1, "/api/status"), "keeper");
         Assert.Equal("PC-2", J.S(J.A(k, "files").OfType<Dictionary<string, object>>().Single(), "peer"));
         Assert.True(J.L(k, "trayAgeSec") < 60);
+    }
+
+    [Fact]
+    public void RoamingKeysReachTheInputAgentOfTheLinkedPcAndAWrongKeyIsRefused() {
+        Environment.SetEnvironmentVariable("VALDELIO_DATA", _t.Data[2]);
+        InputAgent.Start();
+        Two.Until(() => { using (var c = new TcpClient()) { c.Connect("127.0.0.1", InSess.Port); return true; } }, 40, "PC-2's input agent");
+        Environment.SetEnvironmentVariable("VALDELIO_DATA", _t.Data[1]);
+        Two.Until(() => J.A(_t.Post(1, "/api/input-key", J.N("pc", "pc-2")), "ips").Length > 0, 60, "a direct path to PC-2");
+        var d = new Roam.Dev { Id = "pc-2", Name = "PC-2", Kind = "pc" };
+        var link = new PcLink(d);
+        link.Ensure();
+        Assert.True(d.Up, d.Info);
+        Assert.True(d.NW > 0);
+        link.Key(0x41, 0x1E, false, true);
+        Two.Until(() => (InputAgent.LastKey ?? "").StartsWith("65 down"), 10, "the key at the agent");
+        using (var c = new TcpClient("127.0.0.1", InSess.Port)) Assert.Throws<IOException>(() => InSess.Client(c, new byte[32]));
+        link.Drop();
     }
 }

@@ -229,7 +229,7 @@ namespace ValdeLio {
                 string sent = null;
                 for (;;) {
                     byte t = s.Recv(out var b);
-                    try { Play(t, b, s, ref sent); } catch (Exception e) when (!(e is IOException)) { if (t == 4) LastKey = "not played: " + e.Message; }
+                    try { Play(t, b, s, ref sent); } catch (Exception e) when (!(e is IOException)) { if (t == 4) LastKey += " (not played here: " + e.Message + ")"; }
                 }
             } catch (Exception e) { Log.W("input agent: " + (s == null ? "refused " : "closed ") + e.GetBaseException().Message); }
             finally { if (s != null) s.Dispose(); else c.Close(); }
