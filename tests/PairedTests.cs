@@ -20,13 +20,16 @@ public class Paired : Two {
         Stranger = Process.Start(exe, "600");
         _smtp = Start("python3", Path.Combine(Root, "stubs", "smtp.py") + " " + (ApiPort[1] + 20) + " " + Mail, null);
         Until(() => File.Exists(Path.Combine(Mail, "cert.pem")), 20, "the mail stand-in");
-        // Mono trusts the stand-in's certificate beside the system's own roots
-        File.WriteAllText(Path.Combine(Mail, "roots.pem"), File.ReadAllText("/etc/ssl/certs/ca-certificates.crt") + File.ReadAllText(Path.Combine(Mail, "cert.pem")));
-        Start("cert-sync", Path.Combine(Mail, "roots.pem"), null).WaitForExit();
+        Trust(Mail);
         var c = Config(1); var a = J.D(c, "Alerts");
         a["SmtpHost"] = "localhost"; a["SmtpPort"] = ApiPort[1] + 20; a["MailTo"] = "owner@home.example"; a["MailFrom"] = "valdelio@home.example";
         File.WriteAllText(Data[1] + "/node.json", J.Str(c));
         Restart(1);
+    }
+    // Mono trusts a stand-in's certificate beside the system's own roots
+    public static void Trust(string folder) {
+        File.WriteAllText(Path.Combine(folder, "roots.pem"), File.ReadAllText("/etc/ssl/certs/ca-certificates.crt") + File.ReadAllText(Path.Combine(folder, "cert.pem")));
+        Start("cert-sync", Path.Combine(folder, "roots.pem"), null).WaitForExit();
     }
     public override void Dispose() { try { Stranger.Kill(); } catch { } try { _smtp.Kill(); } catch { } base.Dispose(); }
 }
@@ -106,6 +109,23 @@ public class PairedTests : IClassFixture<Paired> {
         Assert.True(J.B(theirs, "ok"), J.S(theirs, "error"));
         Assert.Contains(J.A(theirs, "checks").OfType<Dictionary<string, object>>(), c => J.S(c, "id") == "relay");
         Assert.NotNull(J.S(_t.Post(1, "/api/repair", J.N("device", "pc-9")), "error"));
+    }
+
+    [Fact]
+    public void UpdateCheckReadsTheFeedAndTheUpdateGoesToTheLinkedPc() {
+        string site = Path.Combine(_t.Mail, "site");
+        Directory.CreateDirectory(Path.Combine(site, "downloads", "valdelio"));
+        File.WriteAllText(Path.Combine(site, "downloads", "valdelio", "latest.json"), J.Str(J.N("version", "9.9.9", "url", "https://downloads.vendor.example/downloads/valdelio/ValdeLio-Setup.exe", "size", 4)));
+        var feed = Two.Start("python3", Path.Combine(Two.Root, "stubs", "feed.py") + " 443 " + site, null);
+        try {
+            Two.Until(() => File.Exists(Path.Combine(site, "cert.pem")), 20, "the feed stand-in");
+            Paired.Trust(site);
+            var c = _t.Post(1, "/api/update-check", null);
+            Assert.True(J.B(c, "newer"), J.S(c, "error"));
+            Assert.Equal("9.9.9", J.S(c, "latest"));
+            // PC-2 gets the update script; running it is Windows' part
+            Two.Until(() => J.S(_t.Post(1, "/api/update", J.N("device", "pc-2")), "error") == "PowerShell is not on this computer", 60, "PC-2 running the update");
+        } finally { feed.Kill(); }
     }
 
     [Fact]

@@ -13,7 +13,6 @@ public class WithPhone : Two {
     readonly Process _end;
     public WithPhone() {
         int port = ApiPort[1] + 30;
-        Environment.SetEnvironmentVariable("VALDELIO_ADB", Path.Combine(Root, "stubs", "phone", "adb"));
         Environment.SetEnvironmentVariable("VALDELIO_PHONE", Phone);
         Environment.SetEnvironmentVariable("VALDELIO_PHONE_PORT", port.ToString());
         Environment.SetEnvironmentVariable("VALDELIO_DATA", Data[1]);

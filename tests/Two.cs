@@ -21,6 +21,9 @@ public class Two : IDisposable {
     public readonly int[] ApiPort = new int[3];
     readonly int _base;
 
+    // the tray's adb is the stand-in phone's, whichever test first wakes Adb
+    static Two() { Environment.SetEnvironmentVariable("VALDELIO_ADB", Path.Combine(Root, "stubs", "phone", "adb")); }
+
     static string FindRoot() {
         var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!File.Exists(Path.Combine(d.FullName, "stubs", "relay.py"))) d = d.Parent;

@@ -96,7 +96,7 @@ namespace ValdeLio {
                     if (!p.WaitForExit(timeoutSec * 1000)) { try { p.Kill(); } catch { } return J.N("ok", false, "error", "timed out after " + timeoutSec + " s"); }
                     return J.N("ok", p.ExitCode == 0 && e.Result.Trim().Length == 0, "output", o.Result, "error", e.Result.Trim().Length > 0 ? e.Result.Trim() : null);
                 }
-            } catch (Exception ex) { return J.N("ok", false, "error", "PowerShell could not run: " + ex.Message); }
+            } catch (System.ComponentModel.Win32Exception) { return J.N("ok", false, "error", "PowerShell is not on this computer"); }
         }
     }
 }
