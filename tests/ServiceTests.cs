@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -32,5 +34,23 @@ public class ServiceTests : IClassFixture<Two> {
             _t.Restart(n);
         }
         Two.Until(() => J.S(_t.PeerOf(1), "best") == "relay" && J.S(_t.PeerOf(2), "best") == "relay", 60, "the relay path");
+    }
+
+    [Fact]
+    public void TrayStartsReportsToItsServiceAndASecondStartShowsTheFirstOnesWindow() {
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ValdeLio.exe");
+        var tray = Two.Start("mono", exe, _t.Data[1]);
+        try {
+            Two.Until(() => J.D(J.D(_t.Get(1, "/api/status"), "keeper"), "claudeTray") != null, 60, "the tray's keeper report");
+            Assert.DoesNotContain("ValdeLio 1.25.2", Windows());
+            var second = Two.Start("mono", exe, _t.Data[1]);
+            Assert.True(second.WaitForExit(30000));
+            Two.Until(() => Windows().Contains("\"ValdeLio 1.25.2\""), 30, "the dashboard of the first tray");
+            Assert.False(tray.HasExited);
+        } finally { tray.Kill(); }
+    }
+    static string Windows() {
+        var p = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true });
+        string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o;
     }
 }

@@ -58,9 +58,11 @@ namespace ValdeLio {
         [STAThread]
         public static int Main(string[] args) {
             if (args.Length > 0 && (args[0] == "--vdd-install" || args[0] == "--vdd-uninstall")) return VddSetup.Run(args);
-            bool first;
-            using (var one = new Mutex(true, "ValdeLio.Tray." + Paths.Data.GetHashCode(), out first)) {
-                if (!first) { ApiC.Signal(); return 0; }
+            // one tray a user and data folder: the first holds a lock on this file while it runs
+            string lk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeLio", "tray-" + Crypto.Sha256Hex(Paths.Data).Substring(0, 12) + ".lock");
+            Directory.CreateDirectory(Path.GetDirectoryName(lk));
+            using (var one = new FileStream(lk, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) {
+                try { one.Lock(0, 1); } catch (IOException) { ApiC.Signal(); return 0; }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new TrayApp(args.Contains("--show")));
