@@ -93,16 +93,15 @@ namespace ValdeLio {
                 + (bad + warn > 0 ? ", " + (bad + warn) + " check(s) need a look" : "");
             return bad > 0 || down > 0 ? "red" : warn > 0 || weak > 0 ? "yellow" : "green";
         }
-        static Dictionary<string, object> PeerJ(Peer p) {
-            return J.N("id", p.Id, "name", p.Name, "kind", p.Kind, "state", p.State(), "best", p.Best, "ip", p.BestDirectIp(), "paths", p.PathLine(),
-                "up", p.Up, "expected", p.ExpectedCount, "version", p.Remote == null ? null : J.S(p.Remote, "version"),
-                "lastOk", p.LastOk == DateTime.MinValue ? null : Util.Iso(p.LastOk),
-                "pathList", Peer.Order.Select(k => (object)J.N("kind", k, "ok", p.Paths[k].Ok, "ip", p.Paths[k].Ip, "rtt", p.Paths[k].Rtt, "err", p.Paths[k].Err)).ToArray());
+        // one linked PC as the tray and the keeper read it: its paths, its last ping and its record
+        Dictionary<string, object> PeerJ(Peer p) {
+            return J.N("id", p.Id, "name", p.Name, "kind", p.Kind, "state", p.State(), "best", p.Best, "bestIp", p.BestDirectIp(), "pathLine", p.PathLine(),
+                "up", p.Up, "expected", p.ExpectedCount, "lastOk", p.LastOk == DateTime.MinValue ? null : Util.Iso(p.LastOk), "remote", p.Remote,
+                "device", Cfg.IsHub ? DevJ(Cfg.Dev(p.Id)) : null,
+                "paths", Peer.Order.ToDictionary(k => k, k => { var ps = p.Paths[k]; return (object)J.N("label", Peer.Label(k), "ok", ps.Ok, "expected", ps.Expected,
+                    "standby", ps.Standby, "ip", ps.Ip, "ips", ps.Ips.ToArray(), "rtt", ps.Rtt, "err", ps.Err); }));
         }
-        static Dictionary<string, object> PhoneJ(Peer p) {
-            return J.N("id", p.Id, "name", p.Name, "kind", p.Kind, "state", p.State(), "best", p.Best, "ip", p.BestDirectIp(), "paths", p.PathLine(),
-                "lastOk", p.LastOk == DateTime.MinValue ? null : Util.Iso(p.LastOk));
-        }
+        Dictionary<string, object> PhoneJ(Peer p) { return PeerJ(p); }
         static string Hint(string path, string name) {
             switch (path) {
                 case "cable": return "check the network cable between this PC and " + name;
