@@ -69,9 +69,10 @@ namespace ValdeLio {
                 pcs.Count == 0 ? "no other PCs linked" : string.Join("; ", pcs.Select(p => p.Name + ": " + (p.Best ?? "unreachable") + " [" + p.PathLine() + "]")));
             add("relay", "relay", _n.Relay == null || _n.Relay.Connected ? "ok" : "warn",
                 _n.Relay == null ? "not started" : _n.Relay.Connected ? "connected to " + _n.Cfg.RelayHost + ":" + _n.Cfg.RelayPort : "not connected (" + _n.Relay.LastError + ")");
-            foreach (var d in DriveInfo.GetDrives().Where(d => { try { return d.IsReady && d.DriveType == DriveType.Fixed && d.TotalSize > 0; } catch { return false; } })) {
-                double free = 100.0 * d.AvailableFreeSpace / d.TotalSize;
-                add("disk-" + d.Name.Trim('\\', '/', ':').ToLowerInvariant(), "disk " + d.Name, free < 3 ? "bad" : free < 10 ? "warn" : "ok", Math.Round(free) + "% free");
+            // the disks as this PC's last watch snapshot counted them
+            foreach (var d in J.A(_n.LocalSnapshot(), "disks").OfType<Dictionary<string, object>>()) {
+                double free = 100.0 * J.L(d, "free") / J.L(d, "total");
+                add("disk-" + J.S(d, "mount").Trim('\\', '/', ':').ToLowerInvariant(), "disk " + J.S(d, "mount"), free < 3 ? "bad" : free < 10 ? "warn" : "ok", Math.Round(free) + "% free");
             }
             string sleep = Node.Run("powercfg.exe", "/query SCHEME_CURRENT SUB_SLEEP STANDBYIDLE");
             add("sleep", "sleep settings", sleep.StartsWith("could not run") ? "ok" : sleep.Contains("0x00000000") ? "ok" : "warn",

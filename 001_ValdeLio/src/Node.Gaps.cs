@@ -68,7 +68,7 @@ namespace ValdeLio {
         public class CrewState { public string State, Detail, Name; public DateTime Since = DateTime.Now, LastOk = DateTime.MinValue; public int Bad; }
 
         static string Gb(long b) { return ControlTab.Gb(b); }
-        static long UnixMs(DateTime t) { return (long)(t.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
+        internal static long UnixMs(DateTime t) { return (long)(t.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
         static bool TailscaleInstalled { get { return File.Exists(@"C:\Program Files\Tailscale\tailscale.exe"); } }
 
         // Runs a program and returns what it printed (or why it could not run).
@@ -274,7 +274,6 @@ namespace ValdeLio {
                 case "stop-process": {
                     int pid = (int)J.L(b, "pid");
                     var r = rows.FirstOrDefault(x => (int)x["pid"] == pid) ?? J.N("pid", pid, "name", J.S(b, "name"), "startMs", J.L(b, "startMs"));
-                    if (J.L(b, "startMs") > 0) r["startMs"] = r.ContainsKey("startMs") ? r["startMs"] : J.L(b, "startMs");
                     if ((r.ContainsKey("prot") && (bool)r["prot"]) || SysProtected(r)) return J.N("error", (J.S(r, "title") ?? J.S(r, "name")) + " is protected - not stopped");
                     string res = StopOne(r);
                     bool ok = res.StartsWith("stopped");

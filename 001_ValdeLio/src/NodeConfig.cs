@@ -71,7 +71,7 @@ namespace ValdeLio {
                     if (ip.StartsWith("169.254.")) continue;
                     if (ip.StartsWith("100.") || d.Contains("tailscale")) a.Ts.Add(ip);
                     else if (d.Contains("bluetooth")) a.Bt.Add(ip);
-                    else if (ip == cfg.CableIp || (cfg.CableIp != null && Node.SameSubnet(ip, cfg.CableIp, cfg.CablePrefix))) a.Cable.Add(ip);
+                    else if (cfg.CableIp != null && Node.SameSubnet(ip, cfg.CableIp, cfg.CablePrefix)) a.Cable.Add(ip);
                     else a.Lan.Add(ip);
                 }
             }

@@ -54,7 +54,7 @@ namespace ValdeLio {
                                 Tuple<DateTime, TimeSpan> was;
                                 if (_cpu.TryGetValue(pid, out was) && now > was.Item1) cpu = 100.0 * (tot - was.Item2).TotalMilliseconds / (now - was.Item1).TotalMilliseconds / Environment.ProcessorCount;
                             } catch { }
-                            try { var st = p.StartTime; startMs = (long)(st.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; age = (long)(DateTime.Now - st).TotalSeconds; } catch { }
+                            try { var st = p.StartTime; startMs = Node.UnixMs(st); age = (long)(DateTime.Now - st).TotalSeconds; } catch { }
                             string named = Names.Title(exe);
                             Tuple<int, string> w; _wmi.TryGetValue(pid, out w);
                             if (named == null && string.IsNullOrEmpty(title)) Names.Unknown[exe.ToLowerInvariant()] = path ?? exe;

@@ -54,7 +54,7 @@ namespace ValdeLio {
             _c = accent ?? Th.Cyan;
             Text = text; AutoSize = true; FlatStyle = FlatStyle.Flat; Font = Th.Label(8.5f); Cursor = Cursors.Hand;
             Margin = new Padding(Th.Px(3)); Padding = new Padding(Th.Px(6), Th.Px(2), Th.Px(6), Th.Px(2));
-            FlatAppearance.BorderColor = _c; FlatAppearance.MouseOverBackColor = Th.Surface2;
+            FlatAppearance.BorderColor = _c;
             Selected(false);
         }
         public NeonButton Primary() { _primary = true; Selected(false); return this; }
