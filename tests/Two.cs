@@ -49,7 +49,6 @@ public class Two : IDisposable {
     public static Process Start(string exe, string args, string data) {
         var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         if (data != null) psi.EnvironmentVariables["VALDELIO_DATA"] = data;
-        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["VALDELIO_NOHEAL"] = "1";
         psi.EnvironmentVariables["VALDELIO_CLAUDE"] = Path.Combine(Root, "stubs", "claude");
         var p = Process.Start(psi);

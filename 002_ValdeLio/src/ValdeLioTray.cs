@@ -118,6 +118,9 @@ public class ExplainForm : Form
         Controls.Add(body); Controls.Add(bar); Controls.Add(head);
         Web.HookAll(this);
         HandleCreated += delegate { Th.DarkTitle(this); };
+        // The box gets its handle before the first text goes in: Mono's RichTextBox throws when a
+        // handle is created over many differently-fonted runs at once.
+        IntPtr boxHandle = _box.Handle;
         Render(J.D(p, "explain"), null);
         // Research is requested once the window is visible, unless the payload already carries a
         // finished report; deeper notices never trigger it because their report is already in.
