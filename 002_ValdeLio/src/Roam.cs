@@ -86,7 +86,8 @@ namespace ValdeLio {
                     }
                     foreach (var d in Devs.Where(x => x.T != null)) {
                         if (!_enabled) { if (d.Up) d.T.Down("roam is off"); continue; }
-                        if (!d.Up) d.T.Ensure(); else d.T.Tick();
+                        // a device still placed automatically is placed again once its screens are known
+                        if (!d.Up) { d.T.Ensure(); if (d.Up && d.Auto) lock (_lk) Place(d); } else d.T.Tick();
                     }
                 } catch (Exception e) { Adb.Log("roam: " + e.GetBaseException().Message); }
                 Thread.Sleep(2000);
@@ -96,7 +97,7 @@ namespace ValdeLio {
         static void Place(Dev d) {
             var p = J.D(J.D(_saved, "pos"), d.Id);
             if (p != null) { d.X = Convert.ToDouble(p["x"]); d.Y = Convert.ToDouble(p["y"]); d.Auto = false; return; }
-            var right = Devs.Select(x => x.LMons()).Where(m => m.Count > 0).Select(m => m.Max(r => r.X + r.W)).DefaultIfEmpty(0).Max();
+            var right = Devs.Where(x => x != d).Select(x => x.LMons()).Where(m => m.Count > 0).Select(m => m.Max(r => r.X + r.W)).DefaultIfEmpty(0).Max();
             d.X = right; d.Y = 0;
         }
 
