@@ -66,6 +66,17 @@ public class PairedTests : IClassFixture<Paired> {
         Assert.NotNull(J.S(_t.Post(1, "/api/procs/tag", J.N("key", "x", "cls", "purple")), "error"));
         Assert.True(J.B(_t.Post(1, "/api/autoclean", J.N("on", true)), "autoClean"));
         Assert.False(J.B(_t.Post(1, "/api/autoclean", J.N("on", false)), "autoClean"));
+        // a colour file that can't be read at the service's first look is not taken for an empty one
+        Assert.True(J.B(_t.Post(1, "/api/procs/tag", J.N("key", "%user%\\kept.exe", "cls", "essential")), "ok"));
+        string tags = _t.Data[1] + "/optimize-tags.json";
+        File.Move(tags, tags + ".held");
+        Two.Start("ln", "-s /proc/self/mem " + tags, null).WaitForExit();
+        _t.Restart(1);
+        _t.Post(1, "/api/procs/tag", J.N("key", "%user%\\other.exe", "cls", "optional"));
+        File.Delete(tags); File.Move(tags + ".held", tags);
+        Assert.True(J.B(_t.Post(1, "/api/procs/tag", J.N("key", "%user%\\third.exe", "cls", "optional")), "ok"));
+        Assert.Contains("kept.exe", File.ReadAllText(tags));
+        Two.Until(() => J.S(_t.PeerOf(1), "best") != null, 60, "PC-2 linked again");
     }
 
     [Fact]

@@ -40,6 +40,10 @@ public class PhoneTests : IClassFixture<WithPhone> {
         Assert.True(Adb.ShOn(d, "settings put system screen_brightness 42").Ok);
         Assert.Equal("bri=42", Adb.ShOn(d, "echo bri=$(settings get system screen_brightness)").Out.Trim());
         Assert.Equal(-3, Adb.ShOn(new ADev { Serial = "GONE" }, "true").Code);
+        // a program the phone's shell leaves running holds the output open, but not the caller
+        var sw = Stopwatch.StartNew();
+        Adb.ShOn(d, "sleep 30 &", 3000);
+        Assert.True(sw.Elapsed.TotalSeconds < 15);
     }
 
     [Fact]
@@ -59,6 +63,18 @@ public class PhoneTests : IClassFixture<WithPhone> {
         Assert.Contains(log, m => J.S(m, "t") == "scroll");
         l.Dispose();
         Assert.Throws<IOException>(() => l.Key(0, 29, 0));
+    }
+
+    [Fact]
+    public void RoamingMovesReachThePhoneAgainAfterItsLinkWasDown() {
+        var d = new Roam.Dev { Id = "STANDIN01", Name = "Phone", Kind = "phone" };
+        var link = new DroidLink(d);
+        link.Ensure();
+        Assert.True(d.Up, d.Info);
+        d.Up = false; link.Move(11, 12); Thread.Sleep(1000);
+        d.Up = true; link.Move(13, 14);
+        Two.Until(() => File.ReadAllLines(Path.Combine(_t.Phone, "control.log")).Select(J.Obj).Any(m => J.S(m, "t") == "touch" && J.L(m, "x") == 13), 10, "the move on the phone");
+        link.Drop();
     }
 
     [Fact]

@@ -23,11 +23,12 @@ public partial class Node {
             lock (_otLk) {
                 if (_optTags == null) {
                     try {
-                        // A read or parse failure is swallowed and leaves _optTags null. The next
-                        // line then replaces it with an empty set. That empty set is cached, so
-                        // the file is not read again until the process restarts.
+                        // A file that can't be read right now gives an empty set that is not
+                        // cached, so the next look reads it again and a tap does not write over
+                        // it. A parse failure leaves _optTags null; the next line then replaces it
+                        // with an empty set, which is cached.
                         if (File.Exists(OptTagsFile)) _optTags = J.Obj(File.ReadAllText(OptTagsFile));
-                    } catch { }
+                    } catch (IOException) { return J.N(); } catch (UnauthorizedAccessException) { return J.N(); } catch { }
                     if (_optTags == null) _optTags = J.N();
                 }
                 return _optTags;
@@ -308,6 +309,7 @@ public partial class Node {
         string cls = J.S(b, "cls"), title = J.S(b, "title") ?? J.S(b, "exe") ?? key;   // auto | essential | important | optional
         lock (_otLk) {
             var tags = OptTags;
+            if (_optTags == null) return J.N("error", "the saved colours can't be read right now - try again");
             // Removing the tag, or setting it to "auto", hands the program back to the rules. Any
             // class not in OptClasses is rejected before the file is touched.
             if (string.IsNullOrEmpty(cls) || cls == "auto") tags.Remove(key);

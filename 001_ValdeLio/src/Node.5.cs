@@ -108,7 +108,13 @@ public partial class Node {
         Dictionary<string,object> snap2; _snaps.TryGetValue(mid, out snap2);
         var job = new OptJob { Id = Guid.NewGuid().ToString("N").Substring(0,10), Machine = mid, Name = MachineName(mid), Who = who,
             Level = deep ? "deep" : "normal", Total = pick.Count, PlanMem = planMem, Before = snap2 != null && J.D(snap2, "ram") != null ? J.L(J.D(snap2, "ram"), "used", 0) : 0 };
-        _optJobs[job.Id] = job;
+        // Checked again with the job stored under one lock, so two requests that both passed the
+        // check above while the report was fetched do not start two jobs.
+        lock (_optJobs) {
+            running = _optJobs.Values.FirstOrDefault(j => j.Machine == mid && j.State == "running");
+            if (running != null) return J.N("ok", true, "id", running.Id, "msg", "Optimize is already running on " + running.Name);
+            _optJobs[job.Id] = job;
+        }
         // Runs older than 6 hours are pruned here, so status ids expire after that.
         foreach (var old in _optJobs.Values.Where(j => (DateTime.Now - j.At).TotalHours > 6).ToList()) { OptJob _oj; _optJobs.TryRemove(old.Id, out _oj); }
         Log.W("OPTIMIZE " + job.Name + " (" + job.Level + ") by " + who + ": " + pick.Count + " programs, " + Gb(planMem));
@@ -289,6 +295,8 @@ public partial class Node {
             // rather than re-keying it in place.
             if (dev != null) dev.Revoked = true;
             var id = J.S(b, "id", null); var key = J.S(b, "key", null); var tok = J.S(b, "relayToken", null);
+            // A key that is not base64 counts as no key, so a random one is made.
+            try { Convert.FromBase64String(key ?? ""); } catch (FormatException) { key = null; }
             dev = new DeviceRec { Id = id != null && Cfg.Dev(id) == null ? id : NewDeviceId(nm), Name = nm, Kind = J.S(b, "kind", "pc"),
                 Key = key != null && Convert.FromBase64String(key).Length == 32 ? key : Convert.ToBase64String(Crypto.Rand(32)),
                 RelayToken = tok ?? Crypto.Token(32), Added = Util.Iso(DateTime.Now) };

@@ -325,7 +325,7 @@ namespace ValdeLio
                        "checksBad", bad, "checksWarn", warn,
                        "badList", Heal.Checks.Where(c => J.S(c, "state", null) != "ok").Select(c => J.S(c, "name", null) + ": " + J.S(c, "detail", null)).ToArray(),
                        "hw", Heal.Hw, "keeper", KeeperJ(), "relayUp", Relay != null && Relay.Connected, "hotspotActive", _hotspotActive,
-                       "host", Environment.MachineName, "uptimeMin", Environment.TickCount / 60000);
+                       "host", Environment.MachineName, "uptimeMin", (uint)Environment.TickCount / 60000);
         // This lets the receiver see how reachable it is from this node's side.
         if (to != null) body["paths"] = Peer.Order.ToDictionary(k => k, k => (object)to.Paths[k].Ok);   // which paths to the receiver are up, as seen from here
         if (Cfg.IsHub && Cfg.Hotspot != null && Heal.HotspotCapable)

@@ -239,7 +239,10 @@ namespace ValdeLio {
                     // entry was loaded, even though each mark is its own line.
                     foreach (string l in File.Exists(PLogFile)
                         ? File.ReadLines(PLogFile).Where(s => s.Contains("\"undoneId\"")) : Enumerable.Empty<string>()) {
-                        Dictionary<string, object> u = J.Obj(l);
+                        // A corrupt mark line is skipped, as in the loop above, so the marks after
+                        // it are still applied.
+                        Dictionary<string, object> u;
+                        try { u = J.Obj(l); } catch { continue; }
                         Dictionary<string, object> tgt = _pLog.FirstOrDefault(
                             x => J.S(x, "id", null) == J.S(u, "undoneId", null));
                         if (tgt != null) tgt["undone"] = J.S(u, "how", null) ?? "yes";

@@ -52,10 +52,11 @@ namespace ValdeLio
                     Dictionary<string, object> pr;
                     // A child inherits protection only if its parent started no later than one
                     // second after it, so a re-used parent pid does not pass protection to a
-                    // stranger. Each pass adds one tree level; at most 8 passes, and the loop ends
-                    // early once a pass adds nothing.
+                    // stranger; an unknown (0) start time on either side passes. Each pass adds
+                    // one tree level; at most 8 passes, and the loop ends early once a pass adds
+                    // nothing.
                     if (byPid.TryGetValue(pp2, out pr) && 
-                        (Sm(pr) == 0 || Sm(pr) <= Sm(r) + 1000)) { prot.Add(p2); grew++; }
+                        (Sm(pr) == 0 || Sm(r) == 0 || Sm(pr) <= Sm(r) + 1000)) { prot.Add(p2); grew++; }
                 }
             }
             // System protection is added after the downward spread, so system processes are never
@@ -71,10 +72,11 @@ namespace ValdeLio
                 Dictionary<string, object> parent = null;
                 // The parent counts as alive only if it started no more than one second after the
                 // child; a pid whose owner started later has been re-used by an unrelated process.
-                // A start time of 0 means unknown and is given the benefit of the doubt.
+                // A start time of 0, the parent's or the child's, means unknown and is given the
+                // benefit of the doubt.
                 bool parentAlive = ppid == 0 ||
                     (byPid.TryGetValue(ppid, out parent) &&
-                        (Sm(parent) == 0 || !(Sm(parent) > start + 1000)));
+                        (Sm(parent) == 0 || start == 0 || !(Sm(parent) > start + 1000)));
 
                 PInfo info;
                 // A pid alone is not an identity: the stored start time must match too, so a

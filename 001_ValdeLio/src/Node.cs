@@ -11,6 +11,7 @@ using Microsoft.Win32;
 namespace ValdeLio {
     public partial class Node {
         private volatile bool _fixingClock;
+        private readonly object _clockLk = new object();
         private const int AliveMaxPerHour = 6;
         private Dictionary<string, Dictionary<string, object>> _aliveLaunch;
         private bool _aliveDirty;
@@ -114,9 +115,10 @@ namespace ValdeLio {
         }
 
         private void FixClock(Tuple<long, DateTime> hubTime, string why) {
-            // This flag is cleared in finally, so a failed fix never blocks later attempts.
-            // ClockSkew checks it so only one fix runs at a time.
-            _fixingClock = true;
+            // This flag is cleared in finally, so a failed fix never blocks later attempts. It is
+            // tested and set under a lock here, so only one fix runs at a time even when several
+            // were started before the first one began.
+            lock (_clockLk) { if (_fixingClock) return; _fixingClock = true; }
             // This is stamped before the work starts, so the 3-minute and 60-minute gaps in
             // ClockSkew count from the start of the attempt, failed ones included.
             _lastClockFix = DateTime.Now;

@@ -157,7 +157,8 @@ namespace ValdeLio {
           LogAction(Cfg.Id, J.N("action", "pc-update", "name", "ValdeLio on PCs -> " + latest), who, J.N("ok", true, "msg", string.Join("; ", res)));
           // The hub updates itself last, since its restart would end this task. The 5 s wait lets
           // the log line above be written first.
-          if (J.B(pc, "newer")) { await Task.Delay(5000).ConfigureAwait(false); try { await Update("self").ConfigureAwait(false); } catch { } }   // last: the hub restarts itself too
+          // A failure of its own update is logged as an action of its own.
+          if (J.B(pc, "newer")) { await Task.Delay(5000).ConfigureAwait(false); try { await Update("self").ConfigureAwait(false); } catch (Exception e) { LogAction(Cfg.Id, J.N("action", "pc-update", "name", "ValdeLio on " + Cfg.Name + " -> " + latest), who, J.N("error", e.GetBaseException().Message)); } }   // last: the hub restarts itself too
         });
         return J.N("ok", true, "msg", "started: " + string.Join(", ", parts));
       }

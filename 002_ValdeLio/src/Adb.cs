@@ -122,8 +122,10 @@ namespace ValdeLio
                     // used.
                     p.WaitForExit();
                     // do NOT do an unbounded synchronous read here: a leftover adb child
-                    // process can hold the stdout pipe open and block forever
-                    return new R { Code = p.ExitCode, Out = so.Result + se.Result };
+                    // process can hold the stdout pipe open and block forever, so the reads get
+                    // the same time limit and what has not ended by then is left out
+                    Task.WaitAll(new Task[] { so, se }, timeoutMs);
+                    return new R { Code = p.ExitCode, Out = (so.IsCompleted ? so.Result : "") + (se.IsCompleted ? se.Result : "") };
                 }
             }
             catch (Exception e) { return new R { Code = -1, Out = e.Message }; }

@@ -293,7 +293,7 @@ namespace ValdeLio
             {
                 // BatchMode stops any password prompt, so this only succeeds when key login works;
                 // accept-new takes a new host key but still rejects a changed one.
-                var psi = new ProcessStartInfo(SshExe(), "-o BatchMode=yes -o ConnectTimeout=6 -o IdentitiesOnly=yes -o StrictHostKeyChecking=accept-new -i \"" + key + "\" " + Environment.UserName + "@" + a.Ip + " exit");
+                var psi = new ProcessStartInfo(SshExe(), "-o BatchMode=yes -o ConnectTimeout=6 -o IdentitiesOnly=yes -o StrictHostKeyChecking=accept-new -i \"" + key + "\" " + "\"" + Environment.UserName + "@" + a.Ip + "\" exit");
                 psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardError = true; psi.RedirectStandardOutput = true;
                 using (var pr = Process.Start(psi))
                 {
@@ -458,7 +458,7 @@ namespace ValdeLio
             {
                 // Reading just the first entry is enough to make Windows open the session and
                 // check the login, without listing a large share.
-                try { Directory.EnumerateFileSystemEntries(unc).GetEnumerator().MoveNext(); return "ok"; }
+                try { using (var e = Directory.EnumerateFileSystemEntries(unc).GetEnumerator()) e.MoveNext(); return "ok"; }
                 catch (UnauthorizedAccessException) { return "login"; }
                 catch (IOException ex) { string k = ClassifyWin32(ex.HResult & 0xFFFF); return k == "other" ? "other:" + ex.Message : k; }
                 catch (Exception ex) { return "other:" + ex.Message; }
@@ -489,12 +489,14 @@ namespace ValdeLio
         {
             try
             {
-                var pr = Process.Start(new ProcessStartInfo("net.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
-                // Input is closed so net.exe cannot wait for a prompt, and both outputs are read
-                // before waiting so a full pipe cannot block it.
-                pr.StandardInput.Close(); pr.StandardOutput.ReadToEnd(); pr.StandardError.ReadToEnd();
-                if (!pr.WaitForExit(15000)) { try { pr.Kill(); } catch { } return -1; }
-                return pr.ExitCode;
+                using (var pr = Process.Start(new ProcessStartInfo("net.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true }))
+                {
+                    // Input is closed so net.exe cannot wait for a prompt, and both outputs are read
+                    // while waiting so a full pipe cannot block it and the 15 s limit holds.
+                    pr.StandardInput.Close(); pr.StandardOutput.ReadToEndAsync(); pr.StandardError.ReadToEndAsync();
+                    if (!pr.WaitForExit(15000)) { try { pr.Kill(); } catch { } return -1; }
+                    return pr.ExitCode;
+                }
             }
             catch { return -1; }
         }
@@ -553,7 +555,7 @@ namespace ValdeLio
             // login.
             ClearConnections(kp, true);
             var reach = FirstReachable(kp);
-            if (reach == null) { KLog(kp.Name + ": sign-in saved, PC not reachable to test"); return Tuple.Create(true, "Saved. " + kp.Name + " can't be reached right now - it will be used as soon as it is back."); }
+            if (reach == null) { KLog(kp.Name + ": sign-in saved, PC not reachable to test"); kp.NextProbe = DateTime.MinValue; return Tuple.Create(true, "Saved. " + kp.Name + " can't be reached right now - it will be used as soon as it is back."); }
             string r = ProbeShare(@"\\" + reach.Ip + @"\" + kp.Share);
             KLog(kp.Name + ": sign-in test via " + reach.Ip + " said " + r);
             if (r == "login")

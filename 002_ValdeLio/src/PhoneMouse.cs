@@ -148,6 +148,7 @@ public static class PhoneMouse {
             // With no live link the queued action is discarded, not retried; if the pointer is on
             // the phone it is sent back to the main computer.
             if (s == null || !s.Up) {
+                Interlocked.Exchange(ref _moveQueued, 0);   // a discarded move must not block the next
                 if (_on) OnHookThread(() => LeaveAny());
                 continue;
             }
@@ -167,12 +168,12 @@ public static class PhoneMouse {
     /// Actions beyond 2000 waiting are dropped silently, so a stalled link cannot grow the queue
     /// without bound; a dropped button-up can leave the phone thinking a button is held.
     /// </summary>
-    static void Post(Action<PhoneLink> a) { if (_q.Count < 2000) _q.Add(a); }
+    static void Post(Action<PhoneLink> a) { if (_q.Count < 2000) _q.Add(a); else Interlocked.Exchange(ref _moveQueued, 0); }
 
     static int _moveQueued;
     static void PostMove() {
-        // Only one move is queued at a time: the flag stays 1 until the sender runs the posted
-        // action, so a burst of cursor motion collapses into one Touch carrying the latest
+        // Only one move is queued at a time: the flag stays 1 until the sender runs or discards
+        // the posted action, or Post drops it, so a burst of cursor motion collapses into one Touch carrying the latest
         // _px/_py, read when it is sent, not when it is posted.
         if (Interlocked.Exchange(ref _moveQueued, 1) == 1) return;
         Post(l => {
@@ -189,6 +190,7 @@ public static class PhoneMouse {
         Post(k => { k.Key(0, 224, 0); k.Key(1, 224, 0); k.Cursor(2, x, y); k.Touch(7, x, y, _pw, _ph, 0f, 0, 0); });
     }
     static void ReleaseAndHide() {
+        _meta = 0;   // key ups are not tracked off the phone, so no modifier is kept for the next visit
         if (_buttons != 0) { int b = _buttons; int x0 = (int)_px, y0 = (int)_py; _buttons = 0;
             Post(k => k.Touch(1, x0, y0, _pw, _ph, 0f, b, 0)); }
         Post(k => k.Cursor(3, 0, 0));
@@ -345,7 +347,7 @@ public static class PhoneMouse {
         MonitorText = ok
             ? (found.right - found.left) + "x" + (found.bottom - found.top) + " at " + found.left + "," + found.top
             : "not found";
-        if (!_on && Edge == "display") SetReady();
+        if (!_on && Edge == "display" && !Off && _link != null && _link.Up) SetReady();
     }
 
     /// <summary>Move ordinary app windows that landed on the phone monitor back to the main one.</summary>
@@ -705,8 +707,9 @@ public static class PhoneMouse {
             // Injected keys, including those this process may synthesise, are passed on untouched.
             if ((k.flags & 0x10) != 0) return NativeMethods.CallNextHookEx(IntPtr.Zero, code, w, l); // injected input
             // Ctrl+Alt+M = onto / off the phone, on key DOWN only.
-            if (down && k.vkCode == 0x4D && !Off && (NativeMethods.GetAsyncKeyState(0x11) & 0x8000) != 0
-                && ((NativeMethods.GetAsyncKeyState(0x12) & 0x8000) != 0 || (k.flags & 0x20) != 0)) {
+            // While on the phone Ctrl and Alt downs were swallowed, so _meta tells they are held.
+            if (down && k.vkCode == 0x4D && !Off && ((NativeMethods.GetAsyncKeyState(0x11) & 0x8000) != 0 || (_meta & 0x1000) != 0)
+                && ((NativeMethods.GetAsyncKeyState(0x12) & 0x8000) != 0 || (k.flags & 0x20) != 0 || (_meta & 0x02) != 0)) {
                 Jump(); return (IntPtr)1;
             }
             if (!_on) return NativeMethods.CallNextHookEx(IntPtr.Zero, code, w, l);

@@ -104,6 +104,8 @@ namespace ValdeLio
         {
             if (t == "adb log")
             {
+                // Marked loaded, so Tick only adds what is new and leaves the scroll position alone.
+                _loaded.Add(t);
                 _logBox.Text = Adb.LogText();
                 _logBox.SelectionStart = _logBox.TextLength;
                 _logBox.ScrollToCaret();

@@ -13,6 +13,7 @@ namespace ValdeLio
         /// </summary>
         static readonly HashSet<string> _shown = new HashSet<string>();
         static Timer _t; static volatile bool _busy; static int _open;
+        static readonly bool[] _slotUsed = new bool[3];   // which of the three window slots are taken
 
         public static void Start()
         {
@@ -41,16 +42,16 @@ namespace ValdeLio
                     {
                         if (_open >= 3) break;
                         var id = J.S(f, "id", null); if (id == null || !_shown.Add(id)) continue;
-                        // _open - 1 gives the new window a slot index of 0 to 2.
-                        _open++; var w = new ExplainForm(f, true, _open - 1);
-                        w.FormClosed += (_, __) => _open--; w.Show();
+                        // The new window takes the first free slot index of 0 to 2.
+                        _open++; int slot = System.Array.IndexOf(_slotUsed, false); _slotUsed[slot] = true; var w = new ExplainForm(f, true, slot);
+                        w.FormClosed += (_, __) => { _open--; _slotUsed[slot] = false; }; w.Show();
                     }
                     foreach (var f in J.A(r, "researched").OfType<Dictionary<string, object>>())
                     {
                         if (_open >= 3) break;
                         var id = J.S(f, "id", null); if (id == null || !_shown.Add(id)) continue;
-                        _open++; var w = new ExplainForm(f, true, _open - 1);
-                        w.FormClosed += (_, __) => _open--; w.Show();
+                        _open++; int slot = System.Array.IndexOf(_slotUsed, false); _slotUsed[slot] = true; var w = new ExplainForm(f, true, slot);
+                        w.FormClosed += (_, __) => { _open--; _slotUsed[slot] = false; }; w.Show();
                     }
                 }, TaskScheduler.FromCurrentSynchronizationContext());
         }

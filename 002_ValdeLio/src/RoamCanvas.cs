@@ -69,12 +69,12 @@ namespace ValdeLio
                     var label = (di + 1) + "  " + d.Name;
                     var sub = d.Kind == "self" ? "this PC" + (isCur ? "  - mouse here" : "")
                             : (d.Up ? d.NW + "x" + d.NH : "not linked") + (isCur ? "  - mouse here" : "");
-                    g.DrawString(label, f, new SolidBrush(c), o.X + 6, o.Y + 6);
-                    g.DrawString(sub, fs, new SolidBrush(Th.Text), o.X + 6, o.Y + 8 + f.Height);
+                    using (var lb = new SolidBrush(c)) g.DrawString(label, f, lb, o.X + 6, o.Y + 6);
+                    using (var sb = new SolidBrush(Th.Text)) g.DrawString(sub, fs, sb, o.X + 6, o.Y + 8 + f.Height);
                 }
             }
             if (ds.Length <= 1)
-                using (var fg = Th.MonoSafe(9f)) g.DrawString("Looking for TVPC and the Android devices...", fg, new SolidBrush(Th.Muted), 12, 12);
+                using (var fg = Th.MonoSafe(9f)) using (var mb = new SolidBrush(Th.Muted)) g.DrawString("Looking for TVPC and the Android devices...", fg, mb, 12, 12);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -43,7 +43,7 @@ public abstract class Tgt {
     void Sender() {
         foreach (var a in _q.GetConsumingEnumerable()) {
             // Actions queued while the target is down are thrown away, not kept for later.
-            if (!D.Up) continue;
+            if (!D.Up) { Interlocked.Exchange(ref _mq, 0); continue; }   // a skipped move must not block the next
             // Any send failure marks the target down. Later queued actions are then skipped by the
             // Up check.
             try { a(); } catch (Exception e) { Down(e.GetBaseException().Message); }
@@ -53,12 +53,13 @@ public abstract class Tgt {
     protected void Post(Action a) {
         // Past 3000 pending actions new events are dropped silently, which keeps a stalled link
         // from growing the queue without limit.
-        if (_q.Count < 3000) _q.Add(a);
+        if (_q.Count < 3000) _q.Add(a); else Interlocked.Exchange(ref _mq, 0);
     }
 
     /// <summary>
     /// Moves are coalesced. Only one move waits in the queue at a time, and it reads _mx/_my when
-    /// it runs. The flag is cleared before reading, so a newer position queues a fresh move.
+    /// it runs. The flag is cleared before reading, so a newer position queues a fresh move; it is
+    /// cleared too when a move is skipped or dropped.
     /// </summary>
     public void Move(int x, int y) {
         _mx = x; _my = y;

@@ -321,7 +321,7 @@ namespace ValdeLio
                 // Exit code 0 means mapped; any old login request for the letter is dropped.
                 if (r.Item1 == 0) { string junk; _needLogin.TryRemove(letter, out junk); continue; }
                 if (r.Item2 != null && (r.Item2.Contains("1326") || r.Item2.Contains(" 86")
-                    || r.Item2.Contains("password") || r.Item2.Contains("1219") || r.Item2.Contains("5 ")))
+                    || r.Item2.Contains("password") || r.Item2.Contains("1219") || r.Item2.Contains(" 5 ")))
                     _needLogin[letter] = unc + "|" + J.S(mp, "user");
             }
         }
@@ -353,17 +353,19 @@ namespace ValdeLio
         {
             try
             {
-                var p = Process.Start(new ProcessStartInfo(exe, a) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
-                // Without a parent console these tools can block forever (net use
-                // prompts on the dead handle), so stdin is closed right away.
-                p.StandardInput.Close();
-                // Both pipes are read to the end before waiting, so a child that fills its output
-                // buffer cannot block.
-                string outp = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                p.WaitForExit(20000);
-                // If the child has not exited after 20 s, reading ExitCode throws, and the catch
-                // below reports -1.
-                return Tuple.Create(p.ExitCode, outp);
+                using (var p = Process.Start(new ProcessStartInfo(exe, a) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true }))
+                {
+                    // Without a parent console these tools can block forever (net use
+                    // prompts on the dead handle), so stdin is closed right away.
+                    p.StandardInput.Close();
+                    // Both pipes are read while waiting, so a child that fills its output buffer
+                    // cannot block and the 20 s limit holds.
+                    var so = p.StandardOutput.ReadToEndAsync(); var se = p.StandardError.ReadToEndAsync();
+                    p.WaitForExit(20000);
+                    // If the child has not exited after 20 s, reading ExitCode throws, and the catch
+                    // below reports -1.
+                    return Tuple.Create(p.ExitCode, so.Result + se.Result);
+                }
             }
             catch (Exception e) { return Tuple.Create(-1, e.Message); }
         }
@@ -538,7 +540,15 @@ namespace ValdeLio
                 {
                     if (LinkMsg.Show("Approve '" + J.S(mine, "name") + "'?\n\nOnly if that device shows code " + J.S(mine, "code"),
                         "ValdeLio pairing", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-                        ApiC.Post("/api/pair/approve", J.N("iid", J.S(mine, "iid")), 180000);
+                        // Off the UI thread, as the away switch above; a failure shows as a notice.
+                        Task.Run(() =>
+                        {
+                            try { return ApiC.Post("/api/pair/approve", J.N("iid", J.S(mine, "iid")), 180000); }
+                            catch (Exception ex) { return J.N("error", ex.Message); }
+                        }).ContinueWith(t =>
+                        {
+                            if (J.S(t.Result, "error") != null) _ni.ShowBalloonTip(8000, "ValdeLio pairing", Trunc(J.S(t.Result, "error"), 250), ToolTipIcon.Warning);
+                        }, TaskScheduler.FromCurrentSynchronizationContext());
                 });
             }
             var pair = Status?["pairing"] as Dictionary<string, object>;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -19,7 +20,7 @@ namespace ValdeLio {
 public static class UsbAdbHelper {
     static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeLio");
     public static volatile string Status = "off";
-    static string _lastState = "";
+    static readonly Dictionary<string, string> _lastState = new Dictionary<string, string>();   // per serial
 
     public static void Start() {
         new Thread(Run) { IsBackground = true, Name = "valdelio-usb-adb" }.Start();
@@ -63,10 +64,10 @@ public static class UsbAdbHelper {
                 msg = s + ": waiting for 'Allow USB debugging' on the device (tick Always allow)";
             } else msg = s + ": " + state;
             // Logs only on change so the 45 s loop doesn't flood the log; "re-opened" is already
-            // logged above. _lastState is shared across serials, so with several serials it
-            // changes every pass.
-            if (msg != _lastState && !msg.Contains("re-opened")) Adb.Log("usb adb helper: " + msg);
-            _lastState = msg; Status = msg;
+            // logged above. _lastState is kept per serial, so several serials don't flood it either.
+            string last; _lastState.TryGetValue(s, out last);
+            if (msg != last && !msg.Contains("re-opened")) Adb.Log("usb adb helper: " + msg);
+            _lastState[s] = msg; Status = msg;
         }
     }
 

@@ -12,7 +12,7 @@ namespace ValdeLio {
         /// <summary>
         /// No zone suffix, so the result is only unambiguous if callers pass UTC.
         /// </summary>
-        public static string Iso(DateTime t) { return t.ToString("yyyy-MM-ddTHH:mm:ss"); }
+        public static string Iso(DateTime t) { return t.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture); }
         /// <summary>
         /// Writes to a sibling .tmp then swaps it in, so a crash leaves either the old or the new
         /// file, never a half-written one.

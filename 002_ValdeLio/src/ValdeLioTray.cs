@@ -84,7 +84,7 @@ public class ExplainForm : Form
                 {
                     // Clearing _shown forces the next reply to redraw even if it matches what is
                     // already on screen.
-                    Post(J.N("act", "explain", "again", true), delegate(Dictionary<string, object> r) { _shown = null; Render(J.D(r, "explain"), J.S(r, "claudeProblem")); });
+                    Post(J.N("act", "explain", "again", true), delegate(Dictionary<string, object> r) { _shown = null; Render(J.D(r, "explain"), J.S(r, "claudeProblem") ?? J.S(r, "error")); });
                     return;
                 }
                 // Always stop is the only action that asks first; anything but Yes leaves the form
@@ -124,7 +124,7 @@ public class ExplainForm : Form
         Render(J.D(p, "explain"), null);
         // Research is requested once the window is visible, unless the payload already carries a
         // finished report; deeper notices never trigger it because their report is already in.
-        Shown += delegate { if (!deepNote && (J.D(_p, "explain") == null || J.S(J.D(_p, "explain"), "status") != "done")) Post(J.N("act", "explain"), delegate(Dictionary<string, object> r) { Render(J.D(r, "explain"), J.S(r, "claudeProblem")); }); };
+        Shown += delegate { if (!deepNote && (J.D(_p, "explain") == null || J.S(J.D(_p, "explain"), "status") != "done")) Post(J.N("act", "explain"), delegate(Dictionary<string, object> r) { Render(J.D(r, "explain"), J.S(r, "claudeProblem") ?? J.S(r, "error")); }); };
         _t.Tick += delegate { Poll(); };
         _t.Start();
         FormClosed += delegate { _t.Dispose(); };
@@ -133,7 +133,7 @@ public class ExplainForm : Form
     void Poll()
     {
         if (_busy || _shown == "done") return;
-        Post(J.N("act", "explain-get"), delegate(Dictionary<string, object> r) { Render(J.D(r, "explain"), J.S(r, "claudeProblem")); });
+        Post(J.N("act", "explain-get"), delegate(Dictionary<string, object> r) { Render(J.D(r, "explain"), J.S(r, "claudeProblem") ?? J.S(r, "error")); });
     }
 
     void Post(Dictionary<string, object> b, Action<Dictionary<string, object>> then)

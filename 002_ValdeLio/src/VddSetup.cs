@@ -45,17 +45,18 @@ public static class VddSetup {
                 // cannot be passed as, so it is copied to locals.
                 Guid cls = DisplayClass;                       // ref, not readonly fields
                 IntPtr set = SetupDiCreateDeviceInfoList(ref cls, IntPtr.Zero);
-                var d = new SP_DEVINFO_DATA { cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA)) };
-                Guid spec = DisplayClass;
-                if (!SetupDiCreateDeviceInfo(set, "Display", ref spec, null, IntPtr.Zero, 1, ref d)) throw new Exception("SetupDiCreateDeviceInfo " + Marshal.GetLastWin32Error());
-                // Hardware ID is a REG_MULTI_SZ: UTF-16 text ending in two nulls. Property 1 is
-                // SPDRP_HARDWAREID.
-                byte[] hw = Encoding.Unicode.GetBytes(HwId + "\0\0");
-                if (!SetupDiSetDeviceRegistryProperty(set, ref d, 1, hw, hw.Length)) throw new Exception("SetHardwareId " + Marshal.GetLastWin32Error());
-                // 25 is DIF_REGISTERDEVICE; until it runs the device exists only in this info set.
-                // On a throw the set is not destroyed.
-                if (!SetupDiCallClassInstaller(25, set, ref d)) throw new Exception("DIF_REGISTERDEVICE " + Marshal.GetLastWin32Error());
-                SetupDiDestroyDeviceInfoList(set);
+                try {
+                    var d = new SP_DEVINFO_DATA { cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA)) };
+                    Guid spec = DisplayClass;
+                    if (!SetupDiCreateDeviceInfo(set, "Display", ref spec, null, IntPtr.Zero, 1, ref d)) throw new Exception("SetupDiCreateDeviceInfo " + Marshal.GetLastWin32Error());
+                    // Hardware ID is a REG_MULTI_SZ: UTF-16 text ending in two nulls. Property 1 is
+                    // SPDRP_HARDWAREID.
+                    byte[] hw = Encoding.Unicode.GetBytes(HwId + "\0\0");
+                    if (!SetupDiSetDeviceRegistryProperty(set, ref d, 1, hw, hw.Length)) throw new Exception("SetHardwareId " + Marshal.GetLastWin32Error());
+                    // 25 is DIF_REGISTERDEVICE; until it runs the device exists only in this info set.
+                    // The set is destroyed in finally, on a throw too.
+                    if (!SetupDiCallClassInstaller(25, set, ref d)) throw new Exception("DIF_REGISTERDEVICE " + Marshal.GetLastWin32Error());
+                } finally { SetupDiDestroyDeviceInfoList(set); }
                 L("root device " + HwId + " created");
             }
             bool reboot;
@@ -116,7 +117,7 @@ public static class VddSetup {
     [StructLayout(LayoutKind.Sequential)] struct SP_DEVINFO_DATA { public int cbSize; public Guid ClassGuid; public int DevInst; public IntPtr Reserved; }
     [DllImport("setupapi.dll", SetLastError = true)] static extern IntPtr SetupDiCreateDeviceInfoList(ref Guid g, IntPtr hwnd);
     [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiCreateDeviceInfo(IntPtr set, string name, ref Guid g, string desc, IntPtr hwnd, int flags, ref SP_DEVINFO_DATA d);
-    [DllImport("setupapi.dll", SetLastError = true)] static extern bool SetupDiSetDeviceRegistryProperty(IntPtr set, ref SP_DEVINFO_DATA d, int prop, byte[] buf, int size);
+    [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiSetDeviceRegistryProperty(IntPtr set, ref SP_DEVINFO_DATA d, int prop, byte[] buf, int size);
     [DllImport("setupapi.dll", SetLastError = true)] static extern bool SetupDiCallClassInstaller(int fn, IntPtr set, ref SP_DEVINFO_DATA d);
     [DllImport("setupapi.dll", SetLastError = true)] static extern bool SetupDiDestroyDeviceInfoList(IntPtr set);
     [DllImport("newdev.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool UpdateDriverForPlugAndPlayDevices(IntPtr hwnd, string hwid, string inf, int flags, out bool reboot);

@@ -56,6 +56,7 @@ namespace ValdeLio
             // Refreshes every 10 seconds, but only while the panel is shown.
             _t.Tick += delegate { if (Visible) Load(); };
             _t.Start();
+            Disposed += delegate { _t.Dispose(); };
             VisibleChanged += delegate { if (Visible) Load(); };
         }
 
@@ -131,7 +132,7 @@ namespace ValdeLio
             // "title" is preferred over "name"; cpu and ageSec may be absent and show as 0% or
             // blank.
             if (mch != null) foreach (var p in J.A(mch, "procs").OfType<Dictionary<string, object>>())
-                _p.Items.Add(new ListViewItem(new[] { J.S(p, "title") ?? J.S(p, "name"), Gb(J.L(p, "ws")), Math.Round(Convert.ToDouble(p["cpu"] ?? 0)).ToString() + "%", J.L(p, "vram") > 0 ? Gb(J.L(p, "vram")) : "", p["ageSec"] == null ? "" : Dur(J.L(p, "ageSec")), J.L(p, "pid").ToString(), J.S(p, "cmd") ?? "" }) { Tag = p });
+                _p.Items.Add(new ListViewItem(new[] { J.S(p, "title") ?? J.S(p, "name"), Gb(J.L(p, "ws")), Math.Round(Convert.ToDouble((p.TryGetValue("cpu", out var cpu) ? cpu : null) ?? 0)).ToString() + "%", J.L(p, "vram") > 0 ? Gb(J.L(p, "vram")) : "", !p.ContainsKey("ageSec") || p["ageSec"] == null ? "" : Dur(J.L(p, "ageSec")), J.L(p, "pid").ToString(), J.S(p, "cmd") ?? "" }) { Tag = p });
             _p.EndUpdate();
         }
 

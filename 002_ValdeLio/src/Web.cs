@@ -25,7 +25,7 @@ namespace ValdeLio
         {
             // The URL is passed as one quoted argument; any quote inside is percent-encoded so it
             // cannot end the argument early.
-            Process.Start(new ProcessStartInfo(chrome, "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false });
+            using (Process.Start(new ProcessStartInfo(chrome, "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false })) { }
             return true;
         };
 
