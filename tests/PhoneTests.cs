@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using ValdeLio;
 using Xunit;
 
@@ -83,5 +84,16 @@ public class PhoneTests : IClassFixture<WithPhone> {
         var m = J.A(_t.Get(1, "/api/watch"), "machines").OfType<Dictionary<string, object>>().Single(x => J.S(x, "id") == "adb-STANDIN01");
         Assert.Equal("android", J.S(m, "os"));
         Assert.Contains(J.A(m, "procs").OfType<Dictionary<string, object>>(), p => J.S(p, "name") == "com.example.notes");
+        // the tray's Watch tab lists a machine's programs that came without cpu and age
+        Assert.True(J.B(_t.Post(1, "/api/watch/push", J.N("v", 1, "id", "feeder-1", "name", "Feeder", "procs", new object[] { J.N("pid", 7, "name", "feeder", "ws", 1000) })), "ok"));
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        using (var f = new Form()) {
+            var w = new WatchTab(); f.Controls.Add(w); f.Show();
+            var lists = w.Controls.OfType<SplitContainer>().SelectMany(x => x.Panel1.Controls.OfType<ListView>().Concat(x.Panel2.Controls.OfType<SplitContainer>().SelectMany(y => y.Panel1.Controls.OfType<ListView>()))).ToList();
+            Two.Until(() => { Application.DoEvents(); return lists[0].Items.Cast<ListViewItem>().Any(i => (string)i.Tag == "feeder-1"); }, 20, "the board in the Watch tab");
+            lists[0].Items.Cast<ListViewItem>().Single(i => (string)i.Tag == "feeder-1").Selected = true;
+            Application.DoEvents();
+            Assert.Equal("feeder", lists[1].Items[0].Text);
+        }
     }
 }
