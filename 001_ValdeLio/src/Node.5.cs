@@ -295,8 +295,6 @@ public partial class Node {
             // rather than re-keying it in place.
             if (dev != null) dev.Revoked = true;
             var id = J.S(b, "id", null); var key = J.S(b, "key", null); var tok = J.S(b, "relayToken", null);
-            // A key that is not base64 counts as no key, so a random one is made.
-            try { Convert.FromBase64String(key ?? ""); } catch (FormatException) { key = null; }
             dev = new DeviceRec { Id = id != null && Cfg.Dev(id) == null ? id : NewDeviceId(nm), Name = nm, Kind = J.S(b, "kind", "pc"),
                 Key = key != null && Convert.FromBase64String(key).Length == 32 ? key : Convert.ToBase64String(Crypto.Rand(32)),
                 RelayToken = tok ?? Crypto.Token(32), Added = Util.Iso(DateTime.Now) };

@@ -206,7 +206,7 @@ public partial class Node {
     }
    }
   } catch (WebException webEx) when (webEx.Response is HttpWebResponse) {
-   using (webEx.Response) return Tuple.Create(false, "HTTP " + (int)((HttpWebResponse)webEx.Response).StatusCode);
+   return Tuple.Create(false, "HTTP " + (int)((HttpWebResponse)webEx.Response).StatusCode);
   } catch (Exception ex) { return Tuple.Create(false, ex.GetBaseException().Message); }
  }
  // The vault status row: service state, its binary's version, the process's

@@ -293,7 +293,7 @@ namespace ValdeLio
             {
                 // BatchMode stops any password prompt, so this only succeeds when key login works;
                 // accept-new takes a new host key but still rejects a changed one.
-                var psi = new ProcessStartInfo(SshExe(), "-o BatchMode=yes -o ConnectTimeout=6 -o IdentitiesOnly=yes -o StrictHostKeyChecking=accept-new -i \"" + key + "\" " + "\"" + Environment.UserName + "@" + a.Ip + "\" exit");
+                var psi = new ProcessStartInfo(SshExe(), "-o BatchMode=yes -o ConnectTimeout=6 -o IdentitiesOnly=yes -o StrictHostKeyChecking=accept-new -i \"" + key + "\" " + Environment.UserName + "@" + a.Ip + " exit");
                 psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardError = true; psi.RedirectStandardOutput = true;
                 using (var pr = Process.Start(psi))
                 {
