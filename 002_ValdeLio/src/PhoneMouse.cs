@@ -173,7 +173,8 @@ public static class PhoneMouse {
     static int _moveQueued;
     static void PostMove() {
         // Only one move is queued at a time: the flag stays 1 until the sender runs or discards
-        // the posted action, or Post drops it, so a burst of cursor motion collapses into one Touch carrying the latest
+        // the posted action, or Post drops it, so a burst of cursor motion collapses into one
+        // Touch carrying the latest
         // _px/_py, read when it is sent, not when it is posted.
         if (Interlocked.Exchange(ref _moveQueued, 1) == 1) return;
         Post(l => {

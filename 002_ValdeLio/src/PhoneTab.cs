@@ -104,7 +104,7 @@ namespace ValdeLio
         {
             if (t == "adb log")
             {
-                // Marked loaded, so Tick only adds what is new and leaves the scroll position alone.
+                // Marked loaded, so Tick redraws the log only when it has grown and leaves it alone otherwise.
                 _loaded.Add(t);
                 _logBox.Text = Adb.LogText();
                 _logBox.SelectionStart = _logBox.TextLength;
