@@ -174,8 +174,7 @@ public static class PhoneMouse {
     static void PostMove() {
         // Only one move is queued at a time: the flag stays 1 until the sender runs or discards
         // the posted action, or Post drops it, so a burst of cursor motion collapses into one
-        // Touch carrying the latest
-        // _px/_py, read when it is sent, not when it is posted.
+        // Touch carrying the latest _px/_py, read when it is sent, not when it is posted.
         if (Interlocked.Exchange(ref _moveQueued, 1) == 1) return;
         Post(l => {
             // Clear the flag before reading the position, so a move that arrives while this one is
