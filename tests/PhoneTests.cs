@@ -43,8 +43,8 @@ public class PhoneTests : IClassFixture<WithPhone> {
         Assert.Equal(-3, Adb.ShOn(new ADev { Serial = "GONE" }, "true").Code);
         // a program the phone's shell leaves running holds the output open, but not the caller
         var sw = Stopwatch.StartNew();
-        Adb.ShOn(d, "sleep 30 &", 3000);
-        Assert.True(sw.Elapsed.TotalSeconds < 15);
+        Adb.ShOn(d, "sleep 4 &", 1000);
+        Assert.True(sw.Elapsed.TotalSeconds < 3.5);
     }
 
     [Fact]
