@@ -35,15 +35,15 @@ namespace ValdeLio
         // Tries every way of reaching one device (cable, LAN, Tailscale, relay, hotspot, Bluetooth) and reports each.
         public async Task<Dictionary<string, object>> LinkTest(string id)
         {
-            if (!Cfg.IsHub) return J.N(new object[] { "ok", false, "error", "LINK TEST runs from the hub (the main computer)" });
+            if (!Cfg.IsHub) return J.N("ok", false, "error", "LINK TEST runs from the hub (the main computer)");
             Peer p;
-            if (string.IsNullOrEmpty(id) || !Peers.TryGetValue(id, out p)) return J.N(new object[] { "ok", false, "error", "no such device" });
+            if (string.IsNullOrEmpty(id) || !Peers.TryGetValue(id, out p)) return J.N("ok", false, "error", "no such device");
             // Only one link test may run at a time. The flag is claimed under the lock and cleared
             // in the outer finally, so an early return after this point or an exception still
             // releases it.
             lock (_ltLock)
             {
-                if (_ltRunning) return J.N(new object[] { "ok", false, "error", "a link test is already running" });
+                if (_ltRunning) return J.N("ok", false, "error", "a link test is already running");
                 _ltRunning = true;
             }
             var rows = new List<Dictionary<string, object>>();
@@ -51,7 +51,7 @@ namespace ValdeLio
             // Every row has the same shape: path, state ("ok"/"weak"/"no"), detail and ms. ms is
             // -1 when nothing was measured.
             Action<string, string, string, double> add = (path, state, detail, ms) =>
-                rows.Add(J.N(new object[] { "path", path, "state", state, "detail", detail, "ms", ms }));
+                rows.Add(J.N("path", path, "state", state, "detail", detail, "ms", ms));
             try
             {
                 Log.W("LINK TEST " + p.Name + ": start");
@@ -119,9 +119,9 @@ namespace ValdeLio
                     {
                         try
                         {
-                            Dictionary<string, object> joined = await Send(p, "run", J.N(new object[] { "script",
+                            Dictionary<string, object> joined = await Send(p, "run", J.N("script",
                                 "& 'C:\\Program Files\\ValdeLio\\heal.ps1' -Mode fix -Only wifi-hotspot | Out-Null; (Get-NetIPAddress -AddressFamily IPv4 | Where-Object IPAddress -like '192.168.137.*').IPAddress",
-                                "timeoutSec", 60 }), 75000).ConfigureAwait(false);
+                                "timeoutSec", 60), 75000).ConfigureAwait(false);
                             // Only the first output line that starts with the hotspot subnet
                             // prefix counts as the joined address. Output with no such line means
                             // the join failed.
@@ -158,9 +158,9 @@ namespace ValdeLio
                             // down.
                             try
                             {
-                                await Send(p, "run", J.N(new object[] { "script",
+                                await Send(p, "run", J.N("script",
                                     "& 'C:\\Program Files\\ValdeLio\\heal.ps1' -Mode fix -Only wifi-home | Out-Null; 'home'",
-                                    "timeoutSec", 60 }), 75000).ConfigureAwait(false);
+                                    "timeoutSec", 60), 75000).ConfigureAwait(false);
                             }
                             catch { }
                             await Heal.Run("fix", "hotspot-off", "link test done").ConfigureAwait(false);
@@ -180,9 +180,9 @@ namespace ValdeLio
                     await Heal.Run("fix", "bt", "link test").ConfigureAwait(false);
                     try
                     {
-                        await Send(p, "run", J.N(new object[] { "script",
+                        await Send(p, "run", J.N("script",
                             "& 'C:\\Program Files\\ValdeLio\\heal.ps1' -Mode fix -Only bt | Out-Null; 'ok'",
-                            "timeoutSec", 60 }), 75000).ConfigureAwait(false);
+                            "timeoutSec", 60), 75000).ConfigureAwait(false);
                     }
                     catch { }
                     Dictionary<string, object> paired = await Heal.Run("fix", "bt-pair", "link test " + (J.S(p.Remote, "host", null) ?? p.Name)).ConfigureAwait(false);
@@ -212,15 +212,15 @@ namespace ValdeLio
                 Alert(good >= 3 ? "info" : "warn", "Link test " + p.Name + ": " + good + " of " + rows.Count + " ways work",
                     string.Join("  ", rows.Select(r => J.S(r, "path", null) + " " + (J.S(r, "state", null) == "ok" ? "✓" : J.S(r, "state", null) == "weak" ? "~" : "✗"))),
                     p.Id, false, false);
-                return J.N(new object[] { "ok", true, "device", p.Name, "rows", rows.ToArray(), "good", good, "weak", weak,
-                    "total", rows.Count, "seconds", Math.Round((DateTime.Now - started).TotalSeconds) });
+                return J.N("ok", true, "device", p.Name, "rows", rows.ToArray(), "good", good, "weak", weak,
+                    "total", rows.Count, "seconds", Math.Round((DateTime.Now - started).TotalSeconds));
             }
             catch (Exception e)
             {
                 Log.W("LINK TEST " + p.Name + " failed: " + e.Message);
                 // On failure, the rows gathered so far are still returned, so a partial result is
                 // visible.
-                return J.N(new object[] { "ok", false, "error", e.Message, "rows", rows.ToArray() });
+                return J.N("ok", false, "error", e.Message, "rows", rows.ToArray());
             }
             finally
             {

@@ -31,12 +31,12 @@ public partial class Node
             if (J.S(Policy, "engine", null) != "cleaner")
             {
                 // A failing cleaner call does not stop the owner's action.
-                try { await Cleaner.Call("note-seen", J.N(new object[] { "key", key })).ConfigureAwait(false); } catch { }
+                try { await Cleaner.Call("note-seen", J.N("key", key)).ConfigureAwait(false); } catch { }
             }
         };
         // every action on a program needs a program id
         if (key == null && (act == "allow" || act == "allow-once" || act == "allow-once-research" || act == "always-stop" || act == "keep" || act == "once" || act == "many" || act == "unrule" || act == "keep-running" || act == "keep-running-off" || act == "keep-running-retry"))
-            return J.N(new object[] { "error", "no program given" });
+            return J.N("error", "no program given");
         Dictionary<string, object> h;
         switch (act)
         {
@@ -47,19 +47,19 @@ public partial class Node
                 // Setting away mode to the state it already has changes nothing and raises no
                 // alert.
                 if (on == PoliceAway)
-                    return J.N(new object[] { "ok", true, "away", on, "msg", on ? "Away mode is already on." : "Away mode is already off." });
+                    return J.N("ok", true, "away", on, "msg", on ? "Away mode is already on." : "Away mode is already off.");
                 PolicyEdit(d => { d["away"] = on; if (on) d["awaySince"] = Util.Iso(DateTime.Now); else d.Remove("awaySince"); });
                 if (on)
                 {
                     Alert("info", "POLICE: AWAY mode on", "Set by " + who + ". New programs run without asking (they're asked about next time they start); programs on the never-run list are still stopped on every PC.", Cfg.Id, false, false);
-                    h = J.N(new object[] { "ok", true, "away", true, "msg", "Away mode is on. Nothing pops up; new programs just run. Programs you told it to ALWAYS STOP are still stopped." });
+                    h = J.N("ok", true, "away", true, "msg", "Away mode is on. Nothing pops up; new programs just run. Programs you told it to ALWAYS STOP are still stopped.");
                     break;
                 }
                 // This uses the awaySince value read above, before PolicyEdit removed it. Reading
                 // it after the edit would give a null "since" for the summary.
                 string summary = AwaySummary(since);
                 Alert("info", "POLICE: back from AWAY", summary, Cfg.Id, false, false);
-                h = J.N(new object[] { "ok", true, "away", false, "msg", "Welcome back. " + summary });
+                h = J.N("ok", true, "away", false, "msg", "Welcome back. " + summary);
                 break;
             }
             case "mode":
@@ -68,26 +68,26 @@ public partial class Node
                 string md = J.S(b, "mode", null) == "enforce" ? "enforce" : "report";
                 PolicyEdit(d => d["mode"] = md);
                 await note("mode", "POLICE set to " + (md == "enforce" ? "ENFORCE" : "REPORT-ONLY")).ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", "POLICE on " + MachineName(machine) + " is now " + (md == "enforce" ? "ENFORCE - automatic stops are on" : "REPORT-ONLY - it only shows what it would stop") });
+                h = J.N("ok", true, "msg", "POLICE on " + MachineName(machine) + " is now " + (md == "enforce" ? "ENFORCE - automatic stops are on" : "REPORT-ONLY - it only shows what it would stop"));
                 break;
             }
             case "allow":
                 PolicyEdit(d => Police.MoveKey(d, key, null, "once", "many"));
-                await local(J.N(new object[] { "act", "clear-pending", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "note", "allowed", "reason", "owner pressed ALLOW" })).ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " is ALWAYS ALLOWED - POLICE will not ask about it again (on any PC)" });
+                await local(J.N("act", "clear-pending", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "note", "allowed", "reason", "owner pressed ALLOW")).ConfigureAwait(false);
+                h = J.N("ok", true, "msg", title + " is ALWAYS ALLOWED - POLICE will not ask about it again (on any PC)");
                 break;
             case "allow-once":
             {
-                h = await local(J.N(new object[] { "act", "allow-once", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null) })).ConfigureAwait(false);
+                h = await local(J.N("act", "allow-once", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null))).ConfigureAwait(false);
                 if (J.B(h, "ok", false)) h["msg"] = title + " may run this time - POLICE asks again the next time it starts";
                 break;
             }
             case "allow-once-research":
             {
-                h = await local(J.N(new object[] { "act", "allow-once", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null) })).ConfigureAwait(false);
+                h = await local(J.N("act", "allow-once", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null))).ConfigureAwait(false);
                 if (J.B(h, "ok", false))
                 {
-                    ExplainQueue(J.N(new object[] { "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "path", J.S(b, "path", null), "company", J.S(b, "company", null), "parent", J.S(b, "parent", null), "signer", J.S(b, "signer", null), "machine", machine, "pid", J.L(b, "pid", 0L), "startMs", J.L(b, "startMs", 0L), "deep", true }), MachineName(machine), true);
+                    ExplainQueue(J.N("key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "path", J.S(b, "path", null), "company", J.S(b, "company", null), "parent", J.S(b, "parent", null), "signer", J.S(b, "signer", null), "machine", machine, "pid", J.L(b, "pid", 0L), "startMs", J.L(b, "startMs", 0L), "deep", true), MachineName(machine), true);
                     h["msg"] = title + " may run this time, and ValdeLio is looking into it more deeply on the web" + (ClaudeProblem != null ? " (as soon as it can: " + ClaudeProblem + ")" : "") + ". You'll get a notice with the new verdict when the report is in (usually a few minutes).";
                     h["explain"] = ExplainGet(key, J.S(b, "exe", null));
                 }
@@ -96,30 +96,30 @@ public partial class Node
             case "always-stop":
                 PolicyEdit(d => Police.MoveKey(d, key, "never", "once", "many"));
                 {
-                    h = await local(J.N(new object[] { "act", "stop", "pid", J.L(b, "pid", 0L), "startMs", J.L(b, "startMs", 0L), "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "answer", true, "disableStartup", true, "kind", "never", "reason", "owner pressed ALWAYS STOP" })).ConfigureAwait(false);
+                    h = await local(J.N("act", "stop", "pid", J.L(b, "pid", 0L), "startMs", J.L(b, "startMs", 0L), "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "answer", true, "disableStartup", true, "kind", "never", "reason", "owner pressed ALWAYS STOP")).ConfigureAwait(false);
                     if (J.B(h, "ok", false)) h["msg"] = J.S(h, "msg", null) + " - and it is on the never-run list now";
                     break;
                 }
             case "stop":
-                h = await local(J.N(new object[] { "act", "stop", "pid", J.L(b, "pid", 0L), "startMs", J.L(b, "startMs", 0L), "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "answer", J.B(b, "answer", false), "kind", J.S(b, "kind", null), "reason", "owner pressed STOP" })).ConfigureAwait(false);
+                h = await local(J.N("act", "stop", "pid", J.L(b, "pid", 0L), "startMs", J.L(b, "startMs", 0L), "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "answer", J.B(b, "answer", false), "kind", J.S(b, "kind", null), "reason", "owner pressed STOP")).ConfigureAwait(false);
                 break;
             case "stop-extra":
-                h = await local(J.N(new object[] { "act", "stop-extra", "fid", J.S(b, "fid", null), "key", key, "crew", J.B(b, "crew", false) })).ConfigureAwait(false);
+                h = await local(J.N("act", "stop-extra", "fid", J.S(b, "fid", null), "key", key, "crew", J.B(b, "crew", false))).ConfigureAwait(false);
                 break;
             case "keep":
                 PolicyEdit(d => Police.MoveKey(d, key, "allowed", "once", "many"));
-                await local(J.N(new object[] { "act", "clear-pending", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "note", "keep", "reason", "owner pressed KEEP (never touched)" })).ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " is marked KEEP - POLICE will never touch it" });
+                await local(J.N("act", "clear-pending", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "note", "keep", "reason", "owner pressed KEEP (never touched)")).ConfigureAwait(false);
+                h = J.N("ok", true, "msg", title + " is marked KEEP - POLICE will never touch it");
                 break;
             case "once":
                 PolicyEdit(d => Police.MoveKey(d, key, "once", "never", "allowed", "many"));
                 await note("only one", "owner pressed ONLY ONE").ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " should run once - extra copies are stopped (in ENFORCE)" });
+                h = J.N("ok", true, "msg", title + " should run once - extra copies are stopped (in ENFORCE)");
                 break;
             case "many":
                 PolicyEdit(d => Police.MoveKey(d, key, "many", "once", "never", "allowed"));
                 await note("many ok", "owner pressed MANY OK").ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " may run more than once" });
+                h = J.N("ok", true, "msg", title + " may run more than once");
                 break;
             case "keep-running":
             {
@@ -129,8 +129,8 @@ public partial class Node
                 var it = item();
                 it["machine"] = where;
                 PolicyEdit(d => KeepRunningSet(d, key, it));
-                await local(J.N(new object[] { "act", "clear-pending", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "note", "keep running", "reason", "owner put it on the keep-running list (" + (where == "*" ? "every PC" : MachineName(machine)) + ")" })).ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " is on the keep-running list for " + (where == "*" ? "every PC" : MachineName(machine)) + ". If it stops, ValdeLio starts it again after 30 seconds (up to 3 tries, then it tells you). Police, Optimize and auto-clean never stop it." });
+                await local(J.N("act", "clear-pending", "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "note", "keep running", "reason", "owner put it on the keep-running list (" + (where == "*" ? "every PC" : MachineName(machine)) + ")")).ConfigureAwait(false);
+                h = J.N("ok", true, "msg", title + " is on the keep-running list for " + (where == "*" ? "every PC" : MachineName(machine)) + ". If it stops, ValdeLio starts it again after 30 seconds (up to 3 tries, then it tells you). Police, Optimize and auto-clean never stop it.");
                 // A null machine asks about every peer.
                 string old = PeerVersionOld(where == "*" ? null : machine);
                 if (old != null) h["msg"] = J.S(h, "msg", null) + "\n\n" + old;
@@ -141,27 +141,27 @@ public partial class Node
                 bool all = J.B(b, "all", false);
                 PolicyEdit(d => KeepRunningOff(d, key, all));
                 await note("keep running off", "taken off the keep-running list").ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " is off the keep-running list" + (all ? "" : " for " + MachineName(machine)) + " - ValdeLio won't restart it any more (it is still never stopped by Police or Optimize; use Change colour to change that)." });
+                h = J.N("ok", true, "msg", title + " is off the keep-running list" + (all ? "" : " for " + MachineName(machine)) + " - ValdeLio won't restart it any more (it is still never stopped by Police or Optimize; use Change colour to change that).");
                 break;
             }
             case "keep-running-retry":
             {
-                h = await local(J.N(new object[] { "act", "alive-retry", "key", key })).ConfigureAwait(false);
+                h = await local(J.N("act", "alive-retry", "key", key)).ConfigureAwait(false);
                 if (J.B(h, "ok", false)) h["msg"] = "ValdeLio tries to start " + title + " again within 15 seconds.";
                 break;
             }
             case "unrule":
             {
                 string list = J.S(b, "list", null);
-                if (!PoliceLists.Contains(list)) return J.N(new object[] { "error", "unknown list " + list });
+                if (!PoliceLists.Contains(list)) return J.N("error", "unknown list " + list);
                 PolicyEdit(d => Police.RemoveKeyEverywhere(d, key));
                 await note("rule removed", "removed from the " + list + " list").ConfigureAwait(false);
-                h = J.N(new object[] { "ok", true, "msg", title + " removed from the " + list + " list" });
+                h = J.N("ok", true, "msg", title + " removed from the " + list + " list");
                 break;
             }
             case "ack-startup":
             case "disable-startup":
-                h = await local(J.N(new object[] { "act", act, "id", J.S(b, "id", null) })).ConfigureAwait(false);
+                h = await local(J.N("act", act, "id", J.S(b, "id", null))).ConfigureAwait(false);
                 break;
             case "undo":
             {
@@ -172,10 +172,10 @@ public partial class Node
                 if (J.S(b, "how", null) != "restart" && e != null && J.S(e, "key", null) != null && J.S(e, "kind", null) != "startup")
                 {
                     string k = J.S(e, "key", null);
-                    var it = J.N(new object[] { "key", k, "exe", J.S(e, "exe", null), "title", J.S(e, "title", null), "ts", Util.Iso(DateTime.Now), "by", who + " (undo)", "machine", machine });
+                    var it = J.N("key", k, "exe", J.S(e, "exe", null), "title", J.S(e, "title", null), "ts", Util.Iso(DateTime.Now), "by", who + " (undo)", "machine", machine);
                     PolicyEdit(d => Police.RemoveKeyEverywhere(d, k, "never"));
                 }
-                h = await local(J.N(new object[] { "act", "undo", "logId", J.S(b, "logId", null), "how", J.S(b, "how", null) })).ConfigureAwait(false);
+                h = await local(J.N("act", "undo", "logId", J.S(b, "logId", null), "how", J.S(b, "how", null))).ConfigureAwait(false);
                 break;
             }
             // the owner: explain (think harder) / name (their name for a program)
@@ -183,27 +183,27 @@ public partial class Node
                 // "again" forgets the earlier explanation, so the research starts from scratch.
                 if (J.B(b, "again", false)) ExplainForget(key, J.S(b, "exe", null));   // ask once more, from scratch
                 {
-                    var explItem = J.N(new object[] { "key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "path", J.S(b, "path", null), "company", J.S(b, "company", null), "parent", J.S(b, "parent", null), "signer", J.S(b, "signer", null), "machine", machine });
+                    var explItem = J.N("key", key, "exe", J.S(b, "exe", null), "title", J.S(b, "title", null), "path", J.S(b, "path", null), "company", J.S(b, "company", null), "parent", J.S(b, "parent", null), "signer", J.S(b, "signer", null), "machine", machine);
                     ExplainQueue(explItem, MachineName(machine), true);
-                    return J.N(new object[] { "ok", true, "msg", "researching " + title, "explain", ExplainGet(key, J.S(b, "exe", null)), "claudeProblem", ClaudeProblem });
+                    return J.N("ok", true, "msg", "researching " + title, "explain", ExplainGet(key, J.S(b, "exe", null)), "claudeProblem", ClaudeProblem);
                 }
             case "explain-get":
-                return J.N(new object[] { "ok", true, "explain", ExplainGet(key, J.S(b, "exe", null)), "claudeProblem", ClaudeProblem });
+                return J.N("ok", true, "explain", ExplainGet(key, J.S(b, "exe", null)), "claudeProblem", ClaudeProblem);
             case "research-seen":
                 // the owner saw the new verdict - forget it
                 DeepAnswered(key, J.S(b, "exe", null));
-                return J.N(new object[] { "ok", true, "msg", "ok" });
+                return J.N("ok", true, "msg", "ok");
             case "name":
             {
                 string exe = J.S(b, "exe", null), nm = (J.S(b, "title", null) ?? "").Trim();
                 // A name must be at least two characters after trimming.
-                if (string.IsNullOrEmpty(exe) || nm.Length < 2) return J.N(new object[] { "error", "give the exe and a name" });
+                if (string.IsNullOrEmpty(exe) || nm.Length < 2) return J.N("error", "give the exe and a name");
                 Names.Set(exe, nm);
-                h = J.N(new object[] { "ok", true, "msg", exe + " is now called " + nm + " everywhere" });
+                h = J.N("ok", true, "msg", exe + " is now called " + nm + " everywhere");
                 break;
             }
             default:
-                return J.N(new object[] { "error", "unknown police action " + act });
+                return J.N("error", "unknown police action " + act);
         }
         // The pending research verdict is dropped only for decisive answers that succeeded.
         if (J.B(h, "ok", false) && (act == "allow" || act == "always-stop" || act == "stop" || act == "keep"))
@@ -236,7 +236,7 @@ public partial class Node
         // The id has the form kind|where|name, with where and name lowercased, for example
         // "run|hklm\software\...\run|updater". It is the key the baseline and _pWould use, so
         // changing this format makes every existing entry look new.
-        return J.N(new object[] { "id", kind + "|" + where.ToLowerInvariant() + "|" + name.ToLowerInvariant(), "kind", kind, "kindName", kind == "run" ? "Run key" : (kind == "folder" ? "Startup folder" : "scheduled task"), "where", where, "name", name, "cmd", cmd, "exe", exe == null ? null : Path.GetFileName(exe), "exePath", exe, "state", state });
+        return J.N("id", kind + "|" + where.ToLowerInvariant() + "|" + name.ToLowerInvariant(), "kind", kind, "kindName", kind == "run" ? "Run key" : (kind == "folder" ? "Startup folder" : "scheduled task"), "where", where, "name", name, "cmd", cmd, "exe", exe == null ? null : Path.GetFileName(exe), "exePath", exe, "state", state);
     }
     static string ExeOf(string cmd)
     {
@@ -362,13 +362,13 @@ public partial class Node
             foreach (var e in now.Where(e => !_pStartup.ContainsKey(J.S(e, "id", null)) && !_pWould.Contains("startup|" + J.S(e, "id", null))))
             {
                 _pWould.Add("startup|" + J.S(e, "id", null));
-                PLog("new startup entry", "startup", J.N(new object[] { "title", J.S(e, "name", null), "exe", J.S(e, "exe", null), "key", J.S(e, "id", null) }), J.S(e, "kindName", null) + ": " + J.S(e, "cmd", null), "police", true, "asking the owner");
+                PLog("new startup entry", "startup", J.N("title", J.S(e, "name", null), "exe", J.S(e, "exe", null), "key", J.S(e, "id", null)), J.S(e, "kindName", null) + ": " + J.S(e, "cmd", null), "police", true, "asking the owner");
             }
         }
         foreach (var rule in PList("never"))
             foreach (var e in now.Where(e => StartupMatches(e, J.S(rule, "key", null), J.S(rule, "exe", null))))
             {
-                var it = J.N(new object[] { "title", J.S(rule, "title", null), "exe", J.S(rule, "exe", null), "key", J.S(rule, "key", null) });
+                var it = J.N("title", J.S(rule, "title", null), "exe", J.S(rule, "exe", null), "key", J.S(rule, "key", null));
                 // The enforce flag is part of the dedup key. An entry already reported under
                 // REPORT-ONLY is seen again after switching to ENFORCE, and only then gets
                 // disabled.
@@ -376,7 +376,7 @@ public partial class Node
                 if (!_pWould.Add(seen)) continue;
                 if (!enforce) { PLog("would disable", "never", it, "startup entry of a never-run program: " + J.S(e, "kindName", null) + " " + J.S(e, "name", null), "police (REPORT-ONLY)", true, "not changed - REPORT-ONLY mode"); continue; }
                 var r = DisableEntry(e);
-                PLog("disabled startup", "never", it, "startup entry of a never-run program: " + J.S(e, "kindName", null) + " " + J.S(e, "name", null), "police (ENFORCE)", J.B(r, "ok", false), J.S(r, "msg", null) ?? J.S(r, "error", null), J.N(new object[] { "startup", J.S(e, "id", null) }));
+                PLog("disabled startup", "never", it, "startup entry of a never-run program: " + J.S(e, "kindName", null) + " " + J.S(e, "name", null), "police (ENFORCE)", J.B(r, "ok", false), J.S(r, "msg", null) ?? J.S(r, "error", null), J.N("startup", J.S(e, "id", null)));
             }
     }
 
@@ -386,7 +386,7 @@ public partial class Node
         if (path == null) return false;
         // The key is rebuilt from the entry's path and bare file name in the same form PKey gives
         // running programs, so a rule's key can be compared directly.
-        string k = PKey(J.N(new object[] { "path", path, "name", Path.GetFileNameWithoutExtension(path) }));
+        string k = PKey(J.N("path", path, "name", Path.GetFileNameWithoutExtension(path)));
         if (key != null && string.Equals(k, key, StringComparison.OrdinalIgnoreCase)) return true;
         // This is the fallback match, on the exe name appearing anywhere in the command line. It
         // skips names that match Names.Runtime and paths under WinDir, so a rule on a name shared
@@ -405,7 +405,7 @@ public partial class Node
         {
             var res = DisableEntry(e);
             if (J.B(res, "ok", false)) done.Add(J.S(e, "kindName", null) + " " + J.S(e, "name", null));
-            PLog("disabled startup", "startup", r, J.S(e, "kindName", null) + " " + J.S(e, "name", null) + ": " + J.S(e, "cmd", null), who, J.B(res, "ok", false), J.S(res, "msg", null) ?? J.S(res, "error", null), J.N(new object[] { "startup", J.S(e, "id", null) }));
+            PLog("disabled startup", "startup", r, J.S(e, "kindName", null) + " " + J.S(e, "name", null) + ": " + J.S(e, "cmd", null), who, J.B(res, "ok", false), J.S(res, "msg", null) ?? J.S(res, "error", null), J.N("startup", J.S(e, "id", null)));
         }
         // Only entries that were actually disabled are named. An empty string means nothing
         // matched or every attempt failed; the failures are still logged.

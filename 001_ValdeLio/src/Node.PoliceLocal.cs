@@ -31,7 +31,7 @@ namespace ValdeLio
                         using (RegistryKey hive = OpenHive(J.S(e, "where"), out string subk))
                         using (RegistryKey k = hive != null ? hive.OpenSubKey(subk, true) : null)
                         {
-                            if (k == null) return J.N(new object[] { "error", "key not found" });
+                            if (k == null) return J.N("error", "key not found");
                             // "(default)" is how the unnamed default value is listed, and the
                             // registry API addresses it by the empty name.
                             string nm = J.S(e, "name") == "(default)" ? "" : J.S(e, "name");
@@ -39,7 +39,7 @@ namespace ValdeLio
                             // "%ProgramFiles%\x.exe"), so the value written back on enable is
                             // exactly what was there.
                             object v = k.GetValue(nm, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
-                            if (v == null) return J.N(new object[] { "ok", true, "msg", "already gone" });
+                            if (v == null) return J.N("ok", true, "msg", "already gone");
                             undo["value"] = Convert.ToString(v);
                             undo["vkind"] = k.GetValueKind(nm).ToString();  // so it re-enables as the SAME kind (a REG_EXPAND_SZ path must stay expandable)
                             k.DeleteValue(nm, false);
@@ -48,7 +48,7 @@ namespace ValdeLio
 
                     case "folder":                                 // Startup-folder file -> move it away
                         string src = Path.Combine(J.S(e, "where"), J.S(e, "name"));
-                        if (!File.Exists(src)) return J.N(new object[] { "ok", true, "msg", "already gone" });
+                        if (!File.Exists(src)) return J.N("ok", true, "msg", "already gone");
                         // The holder folder is named from the first 16 hex characters of the entry
                         // id's SHA-256, so the same entry always lands in the same folder, and two
                         // entries with the same file name from different startup folders don't
@@ -65,27 +65,27 @@ namespace ValdeLio
 
                     case "task":                                   // scheduled task -> /DISABLE it
                         string r = Run("schtasks.exe", "/Change /TN \"" + (J.S(e, "name") ?? "").Replace("\"", "") + "\" /DISABLE");
-                        if (r.IndexOf("SUCCESS", StringComparison.OrdinalIgnoreCase) < 0) return J.N(new object[] { "error", r.Trim() });
+                        if (r.IndexOf("SUCCESS", StringComparison.OrdinalIgnoreCase) < 0) return J.N("error", r.Trim());
                         break;
 
-                    default: return J.N(new object[] { "error", "unknown entry kind" });
+                    default: return J.N("error", "unknown entry kind");
                 }
 
                 // The undo record is saved, and the entry is marked as known so it is not reported
                 // as new again. Both happen only after the kind-specific step succeeded, because
                 // every failure path above returns first.
                 lock (_pk) { _pDisabled[id] = undo; _pStartup[id] = e; _pDirty = true; PSave(true); }
-                return J.N(new object[] { "ok", true,
-                    "msg", "disabled " + J.S(e, "kindName") + " " + J.S(e, "name") + " (undo: ENABLE in the POLICE log)" });
+                return J.N("ok", true,
+                    "msg", "disabled " + J.S(e, "kindName") + " " + J.S(e, "name") + " (undo: ENABLE in the POLICE log)");
             }
-            catch (Exception e2) { return J.N(new object[] { "error", e2.GetBaseException().Message }); }
+            catch (Exception e2) { return J.N("error", e2.GetBaseException().Message); }
         }
 
         // put an entry back the way it was
         private Dictionary<string, object> EnableEntry(string id)
         {
             Dictionary<string, object> u; lock (_pk) { _pDisabled.TryGetValue(id ?? "", out u); }
-            if (u == null) return J.N(new object[] { "error", "ValdeLio did not disable that entry (or it was already re-enabled)" });
+            if (u == null) return J.N("error", "ValdeLio did not disable that entry (or it was already re-enabled)");
             try
             {
                 string kind = J.S(u, "kind");
@@ -111,15 +111,15 @@ namespace ValdeLio
                         break;
                     case "task":
                         string r = Run("schtasks.exe", "/Change /TN \"" + (J.S(u, "name") ?? "").Replace("\"", "") + "\" /ENABLE");
-                        if (r.IndexOf("SUCCESS", StringComparison.OrdinalIgnoreCase) < 0) return J.N(new object[] { "error", r.Trim() });
+                        if (r.IndexOf("SUCCESS", StringComparison.OrdinalIgnoreCase) < 0) return J.N("error", r.Trim());
                         break;
                 }
                 // The undo record is dropped only after the restore went through; a failed
                 // schtasks call returns above and keeps it, so ENABLE can be tried again.
                 lock (_pk) { _pDisabled.Remove(id); _pDirty = true; PSave(true); }
-                return J.N(new object[] { "ok", true, "msg", "re-enabled " + J.S(u, "kindName") + " " + J.S(u, "name") });
+                return J.N("ok", true, "msg", "re-enabled " + J.S(u, "kindName") + " " + J.S(u, "name"));
             }
-            catch (Exception e) { return J.N(new object[] { "error", e.GetBaseException().Message }); }
+            catch (Exception e) { return J.N("error", e.GetBaseException().Message); }
         }
 
         // ---- launch as the signed-in USER (SYSTEM is session 0 - invisible) ----
@@ -202,18 +202,18 @@ namespace ValdeLio
                     if (tgt == null)
                     {
                         string dis = J.B(b, "disableStartup", false)
-                            ? DisableStartupFor(J.N(new object[] { "key", J.S(b, "key"), "exe", J.S(b, "exe"), "title", J.S(b, "title") }), who) : "";
-                        return J.N(new object[] { "ok", true, "msg", (J.S(b, "title") ?? "it") + " is not running" + (dis.Length > 0 ? "; startup disabled: " + dis : "") });
+                            ? DisableStartupFor(J.N("key", J.S(b, "key"), "exe", J.S(b, "exe"), "title", J.S(b, "title")), who) : "";
+                        return J.N("ok", true, "msg", (J.S(b, "title") ?? "it") + " is not running" + (dis.Length > 0 ? "; startup disabled: " + dis : ""));
                     }
                     // A PID can be reused after the original process exits. If the start time the
                     // owner saw differs from the current one by more than 5 s, the PID is treated
                     // as a different process. Example: 1000 against 9000 ms is refused; 1000
                     // against 4000 ms goes ahead.
                     if (J.L(b, "startMs", 0) > 0 && Sm(tgt) > 0 && Math.Abs(Sm(tgt) - J.L(b, "startMs", 0)) > 5000)
-                        return J.N(new object[] { "error", "pid " + J.L(b, "pid", 0) + " is a different process now - refresh and try again" });
+                        return J.N("error", "pid " + J.L(b, "pid", 0) + " is a different process now - refresh and try again");
                     // protected processes are never stopped
                     if (tgt.ContainsKey("prot") && (bool)tgt["prot"])
-                        return J.N(new object[] { "error", J.S(tgt, "title") + " is protected (Windows / ValdeLio / Claude / Dog Pack / Qin / MWB / RustDesk / sshd / KEEP) - not stopped" });
+                        return J.N("error", J.S(tgt, "title") + " is protected (Windows / ValdeLio / Claude / Dog Pack / Qin / MWB / RustDesk / sshd / KEEP) - not stopped");
                     // Restart info is captured before stopping, while the process and its command
                     // line can still be read.
                     var rinfo = RestartInfo(tgt);
@@ -224,14 +224,14 @@ namespace ValdeLio
                         if (d.Length > 0) r += "; startup disabled: " + d;
                     }
                     PLog("stopped", J.S(b, "kind") ?? "owner", tgt, J.S(b, "reason") ?? "owner pressed STOP", who, true, r, rinfo);
-                    return J.N(new object[] { "ok", true, "msg", J.S(tgt, "title") + ": " + r });
+                    return J.N("ok", true, "msg", J.S(tgt, "title") + ": " + r);
                 }
 
                 case "stop-extra":                           // resolve the extras from the current findings
                 {
                     Dictionary<string, object> f = _pFind.FirstOrDefault(x => J.S(x, "fid") == J.S(b, "fid"))
                         ?? _pFind.FirstOrDefault(x => (J.S(x, "kind") ?? "").StartsWith("double") && J.S(x, "key") == J.S(b, "key"));
-                    if (f == null) return J.N(new object[] { "ok", true, "msg", "no extra copies any more - nothing to do" });
+                    if (f == null) return J.N("ok", true, "msg", "no extra copies any more - nothing to do");
                     int keep = (int)J.L(f, "keepPid", 0);
                     var res = new List<string>();
                     // Every copy except keepPid is stopped; PIDs that no longer show in the
@@ -247,15 +247,15 @@ namespace ValdeLio
                         res.Add(r);
                         PLog("stopped", "double", tgt, "extra copy (kept pid " + keep + ")", who, true, r, rinfo);
                     }
-                    return J.N(new object[] { "ok", true, "msg", "kept pid " + keep + "; " + string.Join("; ", res) });
+                    return J.N("ok", true, "msg", "kept pid " + keep + "; " + string.Join("; ", res));
                 }
 
                 case "clear-pending":                        // the owner answered - drop the pending question
                     lock (_pk) { _pPending.Remove(J.S(b, "key") ?? ""); _pDirty = true; PSave(true); }
                     PLog(J.S(b, "note") ?? "allowed", "stranger",
-                        J.N(new object[] { "title", J.S(b, "title"), "exe", J.S(b, "exe"), "key", J.S(b, "key") }),
+                        J.N("title", J.S(b, "title"), "exe", J.S(b, "exe"), "key", J.S(b, "key")),
                         J.S(b, "reason") ?? "owner answered", who, true, null, null);
-                    return J.N(new object[] { "ok", true, "msg", "ok" });
+                    return J.N("ok", true, "msg", "ok");
 
                 case "allow-once":                           // ALLOW ONCE - run it, ask again next launch
                 {
@@ -269,38 +269,38 @@ namespace ValdeLio
                         _pDirty = true; PSave(true);
                     }
                     PLog("allowed once", "stranger",
-                        J.N(new object[] { "title", J.S(b, "title"), "exe", J.S(b, "exe"), "key", J.S(b, "key") }),
+                        J.N("title", J.S(b, "title"), "exe", J.S(b, "exe"), "key", J.S(b, "key")),
                         "owner pressed ALLOW ONCE - asks again next time it starts", who, true, null, null);
-                    return J.N(new object[] { "ok", true, "msg", "ok" });
+                    return J.N("ok", true, "msg", "ok");
                 }
 
                 case "ack-startup":                          // mark a startup entry as allowed
                 {
                     var e = _pStartupNow.FirstOrDefault(x => J.S(x, "id") == J.S(b, "id"));
-                    if (e == null) return J.N(new object[] { "error", "that startup entry is gone" });
+                    if (e == null) return J.N("error", "that startup entry is gone");
                     // Allowing stores the entry as currently listed, so it is no longer reported
                     // as new.
                     lock (_pk) { _pStartup[J.S(e, "id")] = e; _pDirty = true; PSave(true); }
-                    PLog("allowed startup", "startup", J.N(new object[] { "title", J.S(e, "name"), "exe", J.S(e, "exe"), "key", J.S(e, "id") }),
+                    PLog("allowed startup", "startup", J.N("title", J.S(e, "name"), "exe", J.S(e, "exe"), "key", J.S(e, "id")),
                         J.S(e, "kindName") + ": " + J.S(e, "cmd"), who, true, null, null);
-                    return J.N(new object[] { "ok", true, "msg", J.S(e, "name") + " is allowed to start with Windows" });
+                    return J.N("ok", true, "msg", J.S(e, "name") + " is allowed to start with Windows");
                 }
 
                 case "disable-startup":                      // switch a startup entry OFF (reversible)
                 {
                     var e = _pStartupNow.FirstOrDefault(x => J.S(x, "id") == J.S(b, "id"));
-                    if (e == null) return J.N(new object[] { "error", "that startup entry is gone" });
+                    if (e == null) return J.N("error", "that startup entry is gone");
                     var r = DisableEntry(e);
-                    PLog("disabled startup", "startup", J.N(new object[] { "title", J.S(e, "name"), "exe", J.S(e, "exe"), "key", J.S(e, "id") }),
+                    PLog("disabled startup", "startup", J.N("title", J.S(e, "name"), "exe", J.S(e, "exe"), "key", J.S(e, "id")),
                         J.S(e, "kindName") + ": " + J.S(e, "cmd"), who, J.B(r, "ok", false), J.S(r, "msg") ?? J.S(r, "error"),
-                        J.N(new object[] { "startup", J.S(e, "id") }));
+                        J.N("startup", J.S(e, "id")));
                     return r;
                 }
 
                 case "undo":
                 {
                     Dictionary<string, object> ent; lock (_pk) ent = _pLog.FirstOrDefault(x => J.S(x, "id") == J.S(b, "logId"));
-                    if (ent == null) return J.N(new object[] { "error", "log entry not found" });
+                    if (ent == null) return J.N("error", "log entry not found");
                     var u = J.D(ent, "undo");
                     string how = J.S(b, "how");
                     var res = new List<string>();
@@ -313,16 +313,16 @@ namespace ValdeLio
                     if (how == "restart")
                     {
                         var ri = u != null ? J.D(u, "restart") : null;
-                        if (ri == null) return J.N(new object[] { "error", "nothing to restart for this entry" });
+                        if (ri == null) return J.N("error", "nothing to restart for this entry");
                         int np = LaunchAs((int)J.L(ri, "sess", 0), J.S(ri, "path"), J.S(ri, "cmd"), false);
                         res.Add("restarted " + J.S(ent, "title") + " (new pid " + np + ")");
                     }
                     // With no "how" given, the undo is recorded as "allow".
                     PMarkUndone(J.S(ent, "id"), how ?? "allow");
-                    PLog("undo", J.S(ent, "kind"), J.N(new object[] { "title", J.S(ent, "title"), "exe", J.S(ent, "exe"), "key", J.S(ent, "key") }),
+                    PLog("undo", J.S(ent, "kind"), J.N("title", J.S(ent, "title"), "exe", J.S(ent, "exe"), "key", J.S(ent, "key")),
                         "undo of " + J.S(ent, "act") + " at " + (J.S(ent, "ts") ?? "").Replace("T", " ") + " (" + (how ?? "allow") + ")", who, true,
                         string.Join("; ", res), null);
-                    return J.N(new object[] { "ok", true, "msg", res.Count == 0 ? "done" : string.Join("; ", res) });
+                    return J.N("ok", true, "msg", res.Count == 0 ? "done" : string.Join("; ", res));
                 }
 
                 case "alive-retry":                          // start the alive check again NOW
@@ -330,15 +330,15 @@ namespace ValdeLio
 
                 case "note":
                     PLog(J.S(b, "note") ?? "rule", J.S(b, "kind") ?? "rule",
-                        J.N(new object[] { "title", J.S(b, "title"), "exe", J.S(b, "exe"), "key", J.S(b, "key") }),
+                        J.N("title", J.S(b, "title"), "exe", J.S(b, "exe"), "key", J.S(b, "key")),
                         J.S(b, "reason"), who, true, null, null);
-                    return J.N(new object[] { "ok", true });
+                    return J.N("ok", true);
 
                 default:
-                    return J.N(new object[] { "error", "unknown police action " + J.S(b, "act") });
+                    return J.N("error", "unknown police action " + J.S(b, "act"));
             }
             }
-            catch (Exception e) { return J.N(new object[] { "error", e.GetBaseException().Message }); }
+            catch (Exception e) { return J.N("error", e.GetBaseException().Message); }
         }
 
         public Dictionary<string, object> PoliceReport(bool full)
@@ -352,20 +352,20 @@ namespace ValdeLio
                 log = _pLog.Skip(Math.Max(0, _pLog.Count - (full ? 300 : 60))).Reverse().Cast<object>().ToArray();
                 pend = _pPending.Values.Cast<object>().ToArray();
             }
-            var d = J.N(new object[] { "id", Cfg.Id, "name", Cfg.Name, "ts", Util.Iso(DateTime.Now), "version", "1.25.2",
+            var d = J.N("id", Cfg.Id, "name", Cfg.Name, "ts", Util.Iso(DateTime.Now), "version", "1.25.2",
                 "mode", PoliceMode(Cfg.Id), "findings", _pFind.Cast<object>().ToArray(), "pending", pend, "log", log,
                 "unknown", Names.Unknown.ToDictionary(kv => kv.Key, kv => (object)kv.Value), "nproc", _pRows.Count, "seen", (_pSeen != null ? _pSeen.Count : 0),
                 "disabled", _pDisabled != null ? _pDisabled.Values.Cast<object>().ToArray() : new object[0],
-                "alive", AliveReport() });
+                "alive", AliveReport());
             if (full)
             {
                 // every process it can see - this is what powers the editable table
-                d["procs"] = _pRows.Select(r => J.N(new object[] {
+                d["procs"] = _pRows.Select(r => J.N(
                     "pid", r["pid"], "ppid", r["ppid"], "title", J.S(r,"title"), "exe", J.S(r,"exe"), "company", J.S(r,"company"),
                     "path", J.S(r,"path"), "cpu", r["cpu"], "mem", r["mem"], "ageSec", r["ageSec"], "startMs", r["startMs"],
                     "parent", J.S(r,"parent"), "parentGone", r.ContainsKey("parentGone") && (bool)r["parentGone"],
                     "goneMin", r.ContainsKey("goneMin") ? r["goneMin"] : null,
-                    "prot", r.ContainsKey("prot") && (bool)r["prot"], "key", J.S(r,"key"), "sess", r["sess"], "named", r["named"], "cmd", J.S(r,"cmd") })).ToArray();
+                    "prot", r.ContainsKey("prot") && (bool)r["prot"], "key", J.S(r,"key"), "sess", r["sess"], "named", r["named"], "cmd", J.S(r,"cmd"))).ToArray();
                 // startup entries, and whether each one is already handled. Disabled entries are
                 // ALSO listed (marked enabled:false) so even a half-broken one can be RE-ENABLED from
                 // this same list - otherwise turning one off would remove its only way back.
@@ -384,17 +384,17 @@ namespace ValdeLio
             if (Cfg.IsHub)
             {
                 if (string.IsNullOrEmpty(device))
-                    return J.N(new object[] { "ok", true, "devices", Pcs.Select(x => J.N(new object[] { "id", x.Id, "name", x.Name, "ip", x.BestDirectIp(), "online", x.Best != null })).ToArray() });
+                    return J.N("ok", true, "devices", Pcs.Select(x => J.N("id", x.Id, "name", x.Name, "ip", x.BestDirectIp(), "online", x.Best != null)).ToArray());
                 // Phones are peers too, but they have no input channel.
-                if (!Peers.TryGetValue(device, out peer) || peer.Kind == "phone") return J.N(new object[] { "error", "no such PC " + device });
+                if (!Peers.TryGetValue(device, out peer) || peer.Kind == "phone") return J.N("error", "no such PC " + device);
             }
             else
             {
                 // A non-hub node drives the only peer it is paired with.
                 peer = Peers.Values.FirstOrDefault();
-                if (peer == null) return J.N(new object[] { "error", "not paired" });
+                if (peer == null) return J.N("error", "not paired");
             }
-            if (peer.Key == null) return J.N(new object[] { "error", "no pairing key" });
+            if (peer.Key == null) return J.N("error", "no pairing key");
             byte[] k;
             // The key is derived from the pairing key with a fixed label, so both sides of a pair
             // compute the same key without sending it.
@@ -406,7 +406,7 @@ namespace ValdeLio
                 string ip = peer.Paths[p].Ip;
                 if (ip != null && !ips.Contains(ip)) ips.Add(ip);
             }
-            return J.N(new object[] { "ok", true, "key", Convert.ToBase64String(k), "peer", peer.Id, "name", peer.Name, "ips", ips.Cast<object>().ToArray(), "port", InputPort });
+            return J.N("ok", true, "key", Convert.ToBase64String(k), "peer", peer.Id, "name", peer.Name, "ips", ips.Cast<object>().ToArray(), "port", InputPort);
         }
 
         // Windows Firewall inbound rule for the input channel - a headless service needs it pre-made.
