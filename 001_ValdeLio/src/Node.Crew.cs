@@ -109,7 +109,7 @@ public partial class Node {
    return Tuple.Create(hub.Item1 ? "green" : "yellow", "service running" + (hub.Item1 ? ", hub answers" : ", hub :20140 not answering"));
   });
   // ValdeLio itself: this hub and every peer.
-  row("valdelio-mcg", "ValdeLio", Cfg.Name, delegate () { return Tuple.Create("green", "hub v1.25.2"); });
+  row("valdelio-mcg", "ValdeLio", Cfg.Name, delegate () { return Tuple.Create("green", "hub v" + Ver.Version); });
   // The peers are copied to a list first, so changes to the peer list while probing cannot break
   // the loop.
   foreach (Peer p in Pcs.ToList()) {
@@ -195,7 +195,7 @@ public partial class Node {
    ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
    HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
    r.Timeout = ms; r.ReadWriteTimeout = ms; r.Proxy = null;
-   r.UserAgent = "ValdeLio-Watch/1.25.2";
+   r.UserAgent = "ValdeLio-Watch/" + Ver.Version;
    using (HttpWebResponse res = (HttpWebResponse)r.GetResponse()) {
     using (StreamReader rd = new StreamReader(res.GetResponseStream())) {
      char[] buf = new char[2048];

@@ -279,7 +279,7 @@ public partial class Node {
   public void Start() {
     Cfg = NodeConfig.Load();
     if (Cfg == null) throw new Exception("no config at " + Paths.Config + " - run ValdeLioSvc.exe install");
-    Log.W("=== ValdeLio 1.25.2 starting: id=" + Cfg.Id + " name=" + Cfg.Name + " role=" + Cfg.Role);
+    Log.W("=== ValdeLio " + Ver.Version + " starting: id=" + Cfg.Id + " name=" + Cfg.Name + " role=" + Cfg.Role);
     Heal = new Healer(this);
     // A hub with no valid system code gets a new one, which is saved before peers and listeners
     // start.

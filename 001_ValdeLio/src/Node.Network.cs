@@ -493,7 +493,7 @@ namespace ValdeLio
         {
             string sum;
             string state = Overall(out sum);
-            Dictionary<string, object> o = J.N("node", J.N("id", Cfg.Id, "name", Cfg.Name, "role", Cfg.Role, "version", "1.25.2", "systemCode", ShowCode(Cfg.SystemCode), "host", Environment.MachineName, "started", Util.Iso(Started),
+            Dictionary<string, object> o = J.N("node", J.N("id", Cfg.Id, "name", Cfg.Name, "role", Cfg.Role, "version", Ver.Version, "systemCode", ShowCode(Cfg.SystemCode), "host", Environment.MachineName, "started", Util.Iso(Started),
                         "hubId", Cfg.HubId, "hubName", Cfg.HubName, "installId", Cfg.InstallId),
                 "state", state, "summary", sum, "addrs", Addrs.ToJ(), "checks", Heal.Checks.ToArray(), "keeper", KeeperJ(), "policeAway", PoliceAway,
                 "healLast", Heal.LastRun == DateTime.MinValue ? null : Util.Iso(Heal.LastRun),

@@ -352,7 +352,7 @@ namespace ValdeLio
                 log = _pLog.Skip(Math.Max(0, _pLog.Count - (full ? 300 : 60))).Reverse().Cast<object>().ToArray();
                 pend = _pPending.Values.Cast<object>().ToArray();
             }
-            var d = J.N("id", Cfg.Id, "name", Cfg.Name, "ts", Util.Iso(DateTime.Now), "version", "1.25.2",
+            var d = J.N("id", Cfg.Id, "name", Cfg.Name, "ts", Util.Iso(DateTime.Now), "version", Ver.Version,
                 "mode", PoliceMode(Cfg.Id), "findings", _pFind.Cast<object>().ToArray(), "pending", pend, "log", log,
                 "unknown", Names.Unknown.ToDictionary(kv => kv.Key, kv => (object)kv.Value), "nproc", _pRows.Count, "seen", (_pSeen != null ? _pSeen.Count : 0),
                 "disabled", _pDisabled != null ? _pDisabled.Values.Cast<object>().ToArray() : new object[0],

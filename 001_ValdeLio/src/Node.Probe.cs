@@ -44,7 +44,7 @@ namespace ValdeLio
             if (best == null || Newer(J.S(feedR, "latest", null), J.S(best, "latest", null))) best = feedR;
         }
         // The error lists the failure of each feed, separated by "; ".
-        return best ?? J.N("ok", false, "current", "1.25.2", "error", errs);
+        return best ?? J.N("ok", false, "current", Ver.Version, "error", errs);
     }
   static System.Collections.Generic.Dictionary<string, object> ReadFeed(string feed)
     {
@@ -56,7 +56,7 @@ namespace ValdeLio
          {
           using (var wc = new System.Net.WebClient())
            {
-            wc.Headers["User-Agent"] = "ValdeLio/1.25.2 (Windows)";
+            wc.Headers["User-Agent"] = "ValdeLio/" + Ver.Version + " (Windows)";
             // The tick count makes each URL unique, so no cache between here and the feed can
             // return an old copy.
             string raw = wc.DownloadString(feed + "?t=" + DateTime.UtcNow.Ticks);
@@ -68,11 +68,11 @@ namespace ValdeLio
             // script runs it as SYSTEM.
             if (!Uri.TryCreate(url, UriKind.Absolute, out bin) || bin.Scheme != "https" || !string.Equals(bin.Host, "downloads.vendor.example", StringComparison.OrdinalIgnoreCase))
                 throw new Exception("its url is not on https://downloads.vendor.example");
-            return J.N("ok", true, "current", "1.25.2", "latest", latest, "url", url, "sha256", J.S(v, "sha256", null), "size", J.L(v, "size", 0), "newer", Newer(latest, "1.25.2"), "notes", J.S(v, "notes", null), "feed", feed);
+            return J.N("ok", true, "current", Ver.Version, "latest", latest, "url", url, "sha256", J.S(v, "sha256", null), "size", J.L(v, "size", 0), "newer", Newer(latest, Ver.Version), "notes", J.S(v, "notes", null), "feed", feed);
            }
          }
          catch (Exception e) { last = (last == null ? "" : last + "; ") + "could not read " + feed + ": " + e.Message; }
-        return J.N("ok", false, "current", "1.25.2", "error", last);
+        return J.N("ok", false, "current", Ver.Version, "error", last);
     }
   public static bool Newer(string a, string b)
     {
@@ -107,8 +107,8 @@ namespace ValdeLio
         // A null id, "self" or this node's own id all update this PC.
         if (id == null || id == "self" || id == Cfg.Id)
         {
-            if (!J.B(fresh, "newer", false)) return J.N("ok", true, "current", "1.25.2", "latest", latest, "newer", false, "msg", "already on the newest version (1.25.2)");
-            Log.W("UPDATE this PC 1.25.2 -> " + latest);
+            if (!J.B(fresh, "newer", false)) return J.N("ok", true, "current", Ver.Version, "latest", latest, "newer", false, "msg", "already on the newest version (" + Ver.Version + ")");
+            Log.W("UPDATE this PC " + Ver.Version + " -> " + latest);
             return Healer.RunScript(script, 120);
         }
         Peer p; if (!Peers.TryGetValue(id, out p)) return J.N("ok", false, "error", "no such device");
@@ -321,7 +321,7 @@ namespace ValdeLio
     {
         int bad = Heal.Checks.Count(c => J.S(c, "state", null) == "bad");
         int warn = Heal.Checks.Count(c => J.S(c, "state", null) == "warn");
-        var body = J.N("name", Cfg.Name, "version", "1.25.2", "addrs", Addrs.ToJ(),
+        var body = J.N("name", Cfg.Name, "version", Ver.Version, "addrs", Addrs.ToJ(),
                        "checksBad", bad, "checksWarn", warn,
                        "badList", Heal.Checks.Where(c => J.S(c, "state", null) != "ok").Select(c => J.S(c, "name", null) + ": " + J.S(c, "detail", null)).ToArray(),
                        "hw", Heal.Hw, "keeper", KeeperJ(), "relayUp", Relay != null && Relay.Connected, "hotspotActive", _hotspotActive,

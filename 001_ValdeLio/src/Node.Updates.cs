@@ -84,7 +84,7 @@ namespace ValdeLio {
       // A null phone matches only jobs whose Peer is null. The newest job for the phone wins.
       var job = _appJobs.Values.Where(j => j.Peer == (phone == null ? null : phone.Id))
                    .OrderByDescending(j => j.At).FirstOrDefault();
-      var pcs = new List<object> { J.N("id", Cfg.Id, "name", Cfg.Name, "version", "1.25.2", "hub", true) };
+      var pcs = new List<object> { J.N("id", Cfg.Id, "name", Cfg.Name, "version", Ver.Version, "hub", true) };
       pcs.AddRange(Pcs.OrderBy(p => p.Name).Select(p => (object)J.N("id", p.Id, "name", p.Name, "version", p.Remote == null ? null : J.S(p.Remote, "version"),
                                           "online", p.Best != null)));
       return J.N("ok", true,
@@ -143,7 +143,7 @@ namespace ValdeLio {
         var pc = CheckUpdate(); var latest = J.S(pc, "latest");
         var behind = Pcs.Where(p => p.Remote != null && J.S(p.Remote, "version") != null && Newer(latest, J.S(p.Remote, "version"))).ToList();
         var parts = behind.Select(p => p.Name + " " + J.S(p.Remote, "version") + " -> " + latest).ToList();
-        if (J.B(pc, "newer")) parts.Add(Cfg.Name + " 1.25.2 -> " + latest + " (last; the hub restarts)");
+        if (J.B(pc, "newer")) parts.Add(Cfg.Name + " " + Ver.Version + " -> " + latest + " (last; the hub restarts)");
         // Nothing is behind, so the timestamp is reset. Otherwise the next real update would be
         // blocked for 3 minutes.
         if (parts.Count == 0) { _pcUpdateAt = DateTime.MinValue; return J.N("ok", true, "msg", "every PC is already on " + latest); }

@@ -54,7 +54,7 @@ namespace ValdeLio {
         private volatile bool _looking;
         public string ClaudeProblem;
         internal Func<string, bool, int, string> ClaudeForTest;
-        public const int InputPort = 47781;
+        public const int InputPort = InSess.Port;
         public const string ApkDir = "D:\\Programing\\INSTALLS\\ValdeLio-Android";
         private Dictionary<string, object> _pcLatest;
         private Dictionary<string, object> _vault;

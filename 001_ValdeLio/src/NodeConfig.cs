@@ -21,7 +21,7 @@ namespace ValdeLio {
         public int Port { get; set; } = 47790;           // peers connect here
         public int PeerPort { get; set; }                // the peers' port, when not the same as ours
         public int BeaconPort { get; set; } = 47791;
-        public int ApiPort { get; set; } = 47780;        // the local API (127.0.0.1)
+        public int ApiPort { get; set; } = ApiC.DefaultPort; // the local API (127.0.0.1)
         public string LanSubnet { get; set; }
         public string CableIp { get; set; }
         public string CablePeerIp { get; set; }
