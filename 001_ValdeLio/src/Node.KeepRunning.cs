@@ -209,7 +209,7 @@ public partial class Node {
     // An age of -1 means the tray has never posted. KeeperRows treats anything under 0, or 300 s
     // and over, as stale.
     var tray = _keeperTray; long age = tray != null ? (long)(DateTime.Now - _keeperTrayAt).TotalSeconds : -1;
-    var local = J.N("ts", Util.Iso(DateTime.Now), "trayAgeSec", tray != null ? (object)age : null);
+    var local = J.N("ts", Util.Iso(DateTime.Now), "trayAgeSec", tray != null ? age : null);
     if (tray != null) { local["files"] = tray["files"]; local["claudeTray"] = tray["claude"]; local["paused"] = tray["paused"]; }
     foreach (string id in new[] { "claude-link", "sleep", "peers" }) {
       var c = Heal.Checks.FirstOrDefault(x => J.S(x, "id") == id);
@@ -254,7 +254,7 @@ public partial class Node {
   // One round trip, timed. Every address of the route is tried in turn, and
   // the time and the answer come from the same one.
   // Returns round trip ms; -1 and the last error when nothing reached.
-  async System.Threading.Tasks.Task<Tuple<double, string>> TryPath(Peer p, string kind) {
+  async Task<Tuple<double, string>> TryPath(Peer p, string kind) {
     var route = p.Paths[kind];
     // The relay has no addresses, so a single placeholder entry makes the loop run exactly once.
     var ips = kind == "relay" ? new List<string> { "relay" } : route.Ips.ToList();

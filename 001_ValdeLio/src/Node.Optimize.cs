@@ -324,7 +324,7 @@ public partial class Node {
             catch (Exception ex) { return J.N("error", ex.Message); }
         }
         // The classifier is asked for every row of the full list - last sweep's colours must not stick.
-        foreach (var k in _fullRep.Keys.ToList()) { Tuple<DateTime, Dictionary<string, object>> dump; _fullRep.TryRemove(k, out dump); }
+        foreach (var k in _fullRep.Keys.ToList()) _fullRep.TryRemove(k, out _);
         Log.W("OPTIMIZE: " + title + " marked " + (cls ?? "auto") + " by " + who);
         return J.N("ok", true, "msg", string.IsNullOrEmpty(cls) || cls == "auto"
             ? title + " goes back to ValdeLio's own colour"

@@ -155,9 +155,8 @@ public partial class Node {
                 else { snap["id"] = peer.Id; snap["name"] = peer.Name; Store(snap); }
             }
         } catch {}
-        Tuple<DateTime,Dictionary<string,object>> _tmp;
         // The cached full report is dropped so the next Watch view reflects the stopped programs.
-        _fullRep.TryRemove(job.Machine, out _tmp); // next Watch view shows the new state
+        _fullRep.TryRemove(job.Machine, out _); // next Watch view shows the new state
         job.State = "done"; job.Now = null;
         // A saving is only computed when both readings exist. For example, 8.0 GB before and 6.5
         // GB after gives 1.5 GB. A rise gives a negative value, which the message omits.
@@ -171,13 +170,13 @@ public partial class Node {
     public Dictionary<string,object> OptimizeStatus(string id) {
         OptJob j;
         if (id == null || !_optJobs.TryGetValue(id, out j)) return J.N("error", "no such Optimize run");
-        long? freed = j.After >= 0 && j.Before > 0 ? (long?)(j.Before - j.After) : null;
+        long? freed = j.After >= 0 && j.Before > 0 ? j.Before - j.After : null;
         // Lines are copied under the same lock that OptimizeRun appends with, so the array is a
         // consistent snapshot.
         string[] lines; lock (j.Lines) lines = j.Lines.ToArray();
         return J.N("ok", true, "id", j.Id, "name", j.Name, "state", j.State, "total", j.Total, "done", j.Done,
             "stopped", j.Stopped, "failed", j.Failed, "now", j.Now, "planMem", j.PlanMem,
-            "before", j.Before, "after", j.After >= 0 ? (object)j.After : null, "freed", freed,
+            "before", j.Before, "after", j.After >= 0 ? j.After : null, "freed", freed,
             "lines", lines.Cast<object>().ToArray());
     }
 

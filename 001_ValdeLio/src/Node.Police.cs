@@ -102,8 +102,8 @@ namespace ValdeLio
                 // a genuinely orphaned child keeps the title its dead parent was last seen with
                 r["parent"] = parentAlive ? (parent != null ? J.S(parent, "title") : null) : info.ParTitle;
                 r["goneMin"] = (!parentAlive && info.Known)
-                               ? (double?)Math.Round((now - info.GoneAt).TotalMinutes, 1)
-                               : (double?)null;
+                               ? Math.Round((now - info.GoneAt).TotalMinutes, 1)
+                               : null;
             }
             // forget pids that are no longer running
             foreach (int k in _pPar.Keys.Where(k => !byPid.ContainsKey(k)).ToList()) _pPar.Remove(k);
@@ -375,7 +375,7 @@ namespace ValdeLio
                     if (r != null) { p["pid"] = r["pid"]; p["startMs"] = Sm(r); p["running"] = true; } else { p["running"] = false; }
                     find.Add(J.N("kind", "stranger", "key", J.S(p, "key"), "title", J.S(p, "title"),
                                  "exe", J.S(p, "exe"), "path", J.S(p, "path"),
-                                 "pids", r == null ? (object)new object[0] : new object[] { r["pid"] },
+                                 "pids", r == null ? new object[0] : new object[] { r["pid"] },
                                  "reason", "first time seen " + (J.S(p, "first") ?? "").Replace("T", " ") + (r == null ? " (not running now)" : ""),
                                  "would", "ask (STOP / ALLOW ONCE / ALWAYS ALLOW / ALWAYS STOP)",
                                  "auto", false, "fid", "stranger:" + J.S(p, "key"),

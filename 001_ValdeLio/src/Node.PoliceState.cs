@@ -285,7 +285,7 @@ namespace ValdeLio {
                     "title", r != null ? J.S(r, "title", null) : null,
                     "exe", r != null ? J.S(r, "exe", null) : null,
                     "key", r != null ? J.S(r, "key", null) : null,
-                    "pid", r != null && r.ContainsKey("pid") ? (object)r["pid"] : null,
+                    "pid", r != null && r.ContainsKey("pid") ? r["pid"] : null,
                     "reason", reason, "who", who, "ok", ok, "msg", msg, "undo", undo);
                 _pLog.Add(e);
                 if (_pLog.Count > 500) _pLog.RemoveAt(0);

@@ -15,7 +15,7 @@ namespace ValdeLio
 {
  public partial class Node
  {
-  public System.Collections.Generic.Dictionary<string, object> Delete(string id)
+  public Dictionary<string, object> Delete(string id)
     {
         if (!Cfg.IsHub) return J.N("ok", false, "error", "only the hub can delete devices");
         var d = Cfg.Dev(id ?? "");
@@ -32,9 +32,9 @@ namespace ValdeLio
         Log.W("DELETED device " + d.Name + " (" + d.Id + ")" + (twin != null ? ", mappings moved to " + twin.Id : ""));
         return J.N("ok", true, "movedTo", twin == null ? null : twin.Id);
     }
-  public static System.Collections.Generic.Dictionary<string, object> CheckUpdate()
+  public static Dictionary<string, object> CheckUpdate()
     {
-        System.Collections.Generic.Dictionary<string, object> best = null; string errs = null;
+        Dictionary<string, object> best = null; string errs = null;
         foreach (var feed in new[] { "https://downloads.vendor.example/downloads/valdelio/latest.json", "https://downloads.vendor.example/downloads/valdelio/version.json" })
         {
             var feedR = ReadFeed(feed);
@@ -46,15 +46,15 @@ namespace ValdeLio
         // The error lists the failure of each feed, separated by "; ".
         return best ?? J.N("ok", false, "current", Ver.Version, "error", errs);
     }
-  static System.Collections.Generic.Dictionary<string, object> ReadFeed(string feed)
+  static Dictionary<string, object> ReadFeed(string feed)
     {
-        System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;    // .NET 4.5 defaults to SSL3/TLS1.0 only
+        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;    // .NET 4.5 defaults to SSL3/TLS1.0 only
         string last = null;
         // A single pass; last still collects messages so that more passes would each add to it.
         for (int attempt = 0; attempt < 1; attempt++)
          try
          {
-          using (var wc = new System.Net.WebClient())
+          using (var wc = new WebClient())
            {
             wc.Headers["User-Agent"] = "ValdeLio/" + Ver.Version + " (Windows)";
             // The tick count makes each URL unique, so no cache between here and the feed can
@@ -98,7 +98,7 @@ namespace ValdeLio
             "schtasks /run /tn $tn | Out-Null\r\n" +
             "'update started - ValdeLio restarts itself in about 20 s'";
     }
-  public async Task<System.Collections.Generic.Dictionary<string, object>> Update(string id)
+  public async Task<Dictionary<string, object>> Update(string id)
     {
         var fresh = CheckUpdate();
         if (!J.B(fresh, "ok", false)) return fresh;
@@ -132,7 +132,7 @@ namespace ValdeLio
         Log.W("unpaired: looking for a ValdeLio hub (LAN beacon / relay)" + (sysTag != null ? " of system " + ShowCode(Cfg.SystemCode) : "") + "...");
         while (!Ct.IsCancellationRequested && Cfg.Role == "unpaired")
         {
-            System.Collections.Generic.Dictionary<string, object> resp = null; string via = null;
+            Dictionary<string, object> resp = null; string via = null;
             // The code is read again on every pass, so one entered after the loop started is used
             // without a restart.
             string sysNow = NormCode(Cfg.SystemCode);     // it may be entered at install, after launch
@@ -317,7 +317,7 @@ namespace ValdeLio
         // Only the error of the last address tried is kept.
         ps.Ok = false; ps.Err = lastErr;
     }
-  public System.Collections.Generic.Dictionary<string, object> PingBody(Peer to = null)
+  public Dictionary<string, object> PingBody(Peer to = null)
     {
         int bad = Heal.Checks.Count(c => J.S(c, "state", null) == "bad");
         int warn = Heal.Checks.Count(c => J.S(c, "state", null) == "warn");
@@ -331,10 +331,10 @@ namespace ValdeLio
         if (Cfg.IsHub && Cfg.Hotspot != null && Heal.HotspotCapable)
             body["hotspot"] = J.N("ssid", Cfg.Hotspot.Ssid, "pass", Cfg.Hotspot.Pass);
         if (Cfg.IsHub)
-            body["phoneHotspot"] = Cfg.PhoneHotspot == null ? (object)false : J.N("ssid", Cfg.PhoneHotspot.Ssid, "pass", Cfg.PhoneHotspot.Pass);
+            body["phoneHotspot"] = Cfg.PhoneHotspot == null ? false : J.N("ssid", Cfg.PhoneHotspot.Ssid, "pass", Cfg.PhoneHotspot.Pass);
         return body;
     }
-  void LearnFromPing(Peer p, System.Collections.Generic.Dictionary<string, object> body)
+  void LearnFromPing(Peer p, Dictionary<string, object> body)
     {
         if (body == null) return;
         p.Remote = body;

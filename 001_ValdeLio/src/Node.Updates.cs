@@ -69,7 +69,7 @@ namespace ValdeLio {
         var i = J.Obj(File.ReadAllText(Path.Combine(ApkDir, "apk.json")));
         var p = Path.Combine(ApkDir, "ValdeLio-Android.apk");
         if (!File.Exists(p)) return null;
-        i["size"] = (long)new FileInfo(p).Length; i["path"] = p;
+        i["size"] = new FileInfo(p).Length; i["path"] = p;
         return i;
       } catch { return null; }
     }
@@ -301,7 +301,7 @@ namespace ValdeLio {
         lock (v) {
           // The row layout is: minute number, cpu %, ram %, gpu memory %, gpu util, lowest disk
           // free %. LoadHist and History rely on these 6 positions.
-          v.Add(new[] { (double)min, Math.Round(Dbl(s, "cpu"), 1), Math.Round(ramPct, 1), Math.Round(gmem, 1), gu, Math.Round(dfree, 1) });
+          v.Add(new[] { min, Math.Round(Dbl(s, "cpu"), 1), Math.Round(ramPct, 1), Math.Round(gmem, 1), gu, Math.Round(dfree, 1) });
           while (v.Count > 1440) v.RemoveAt(0);                      // 24 h at 1/min
         }
       }

@@ -84,7 +84,7 @@ namespace ValdeLio {
                 await SendRaw(J.N("op", "to", "to", p.Id, "rid", rid, "data", Crypto.Seal(p.Key, _n.MyId, p.Id, _n.NewInner(type, body)))).ConfigureAwait(false);
                 var env = await Util.WithTimeout(t.Task, ms, type + " to " + p.Name + " via relay").ConfigureAwait(false);
                 return _n.UnpackReply(p, env);
-            } finally { _wait.TryRemove(rid, out t); }
+            } finally { _wait.TryRemove(rid, out _); }
         }
 
         // the hub tells the relay which devices belong to its system
