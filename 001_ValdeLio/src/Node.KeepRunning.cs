@@ -117,8 +117,8 @@ public partial class Node {
         // The recorded user must match whoever is signed in to that session now. This stops the
         // program being relaunched into another person's desktop when the session id is reused. An
         // empty recorded user matches only an empty session.
-        string user = J.S(li, "user") ?? ""; string now_user = SessionUser((int)J.L(li, "sess"));
-        if (!string.Equals(user, now_user, StringComparison.OrdinalIgnoreCase))
+        string user = J.S(li, "user") ?? ""; string nowUser = SessionUser((int)J.L(li, "sess"));
+        if (!string.Equals(user, nowUser, StringComparison.OrdinalIgnoreCase))
           { st.State = "waiting"; st.Detail = "waiting for " + (user.Length > 0 ? user : "the same person") + " to sign in to Windows" ; continue; }
         try {
           int pid = AliveLaunchForTest != null ? AliveLaunchForTest((int)J.L(li, "sess"), path, J.S(li, "cmd")) : LaunchAs((int)J.L(li, "sess"), path, J.S(li, "cmd"), false);
@@ -130,14 +130,14 @@ public partial class Node {
           t["pid"] = pid;
           PLog("restarted", "alive", t, "on the keep-running list - it had stopped " + Math.Round(downS) + " s before", "police (keep running)", true, "started again (new pid " + pid + ", try " + st.Tries + " of 3)");
         } catch (Exception ex) {
-          string why0 = ex.GetBaseException().Message;
-          if (why0.StartsWith("nobody is signed in")) { st.State = "waiting"; st.Detail = "waiting for someone to sign in to Windows"; continue; }
+          string why = ex.GetBaseException().Message;
+          if (why.StartsWith("nobody is signed in")) { st.State = "waiting"; st.Detail = "waiting for someone to sign in to Windows"; continue; }
           // A failed launch still counts as a try, so after three failures the item gives up.
           // "nobody is signed in" is caught above and is not counted, because that launch was
           // never really attempted.
           st.Tries++; st.NextTry = now.AddMinutes(AliveWaitMin[Math.Min(st.Tries, AliveWaitMin.Length - 1)]);
-          st.State = "stopped"; st.Detail = "could not start it: " + why0;
-          PLog("restart failed", "alive", t, "on the keep-running list - it had stopped", "police (keep running)", false, why0);
+          st.State = "stopped"; st.Detail = "could not start it: " + why;
+          PLog("restart failed", "alive", t, "on the keep-running list - it had stopped", "police (keep running)", false, why);
         }
       }
       // The write is atomic, so a crash mid-write never leaves half a JSON file. Dirty stays set
@@ -258,7 +258,7 @@ public partial class Node {
     var route = p.Paths[kind];
     // The relay has no addresses, so a single placeholder entry makes the loop run exactly once.
     var ips = kind == "relay" ? new List<string> { "relay" } : route.Ips.ToList();
-    string first_error = "no address";
+    string lastError = "no address";
     foreach (var ip in ips) {
       // The timer restarts for each address, so the time returned covers only the address that
       // answered.
@@ -268,9 +268,9 @@ public partial class Node {
                                   : await Direct(ip, p, "ping", PingBody(p), 4000).ConfigureAwait(false);
         LearnFromPing(p, rsp);
         return Tuple.Create((DateTime.Now - t0).TotalMilliseconds, (string)null);
-      } catch (Exception ex) { first_error = ex.Message; }
+      } catch (Exception ex) { lastError = ex.Message; }
     }
-    return Tuple.Create(-1.0, first_error);
+    return Tuple.Create(-1.0, lastError);
   }
 
   public string MyId { get { return Cfg.Role == "unpaired" ? "unpaired:" + Cfg.InstallId : Cfg.Id; } }

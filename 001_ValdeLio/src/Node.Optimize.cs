@@ -270,13 +270,13 @@ public partial class Node {
             // one decimal place, for example 12.34 + 0.5 gives 12.8.
             return J.N("count", g.Count, "mem", g.Sum(x => J.L(x, "mem")), "cpu", Math.Round(g.Sum(x => Dbl(x, "cpu")), 1));
         };
-        Dictionary<string, object> snap0;
-        _snaps.TryGetValue(mid, out snap0);
+        Dictionary<string, object> snap;
+        _snaps.TryGetValue(mid, out snap);
         return J.N("ok", true, "id", mid, "name", MachineName(mid), "ts", Util.Iso(DateTime.Now),
             "count", list.Count, "procs", list.Cast<object>().ToArray(),
             "groups", J.N("essential", grp("essential"), "important", grp("important"), "optional", grp("optional")),
-            "ram", snap0 != null ? J.D(snap0, "ram") : null, "cpu", snap0 == null ? 0.0 : Dbl(snap0, "cpu"),
-            "gpus", snap0 != null ? J.A(snap0, "gpus") : null,
+            "ram", snap != null ? J.D(snap, "ram") : null, "cpu", snap == null ? 0.0 : Dbl(snap, "cpu"),
+            "gpus", snap != null ? J.A(snap, "gpus") : null,
             "autoClean", J.B(Policy, "autoClean"),
             "alive", AliveView(mid, rep, list),
             "aliveWorks", rep.ContainsKey("alive"));

@@ -105,9 +105,9 @@ public partial class Node {
             return J.N("ok", true, "dry", true, "name", MachineName(mid), "level", deep ? "deep" : "normal", "count", pick.Count, "mem", planMem,
                 "procs", pick.Select(r => J.N("title", J.S(r,"title",null),"exe", J.S(r,"exe",null),"mem", J.L(r,"mem",0),"cpu", r["cpu"],"why", J.S(r,"why",null),"cls", J.S(r,"cls",null))).ToArray());
         if (pick.Count == 0) return J.N("ok", true, "msg", "Nothing to stop on " + MachineName(mid) + " - everything left is " + (deep ? "essential." : "essential or important."));
-        Dictionary<string,object> snap2; _snaps.TryGetValue(mid, out snap2);
+        Dictionary<string,object> snap; _snaps.TryGetValue(mid, out snap);
         var job = new OptJob { Id = Guid.NewGuid().ToString("N").Substring(0,10), Machine = mid, Name = MachineName(mid), Who = who,
-            Level = deep ? "deep" : "normal", Total = pick.Count, PlanMem = planMem, Before = snap2 != null && J.D(snap2, "ram") != null ? J.L(J.D(snap2, "ram"), "used", 0) : 0 };
+            Level = deep ? "deep" : "normal", Total = pick.Count, PlanMem = planMem, Before = snap != null && J.D(snap, "ram") != null ? J.L(J.D(snap, "ram"), "used", 0) : 0 };
         // Checked again with the job stored under one lock, so two requests that both passed the
         // check above while the report was fetched do not start two jobs.
         lock (_optJobs) {

@@ -47,16 +47,16 @@ namespace ValdeLio
                 grew = 0;
                 foreach (Dictionary<string, object> r in rows)
                 {
-                    int p2 = (int)r["pid"]; int pp2 = System.Convert.ToInt32(r["ppid"]);
-                    if (prot.Contains(p2) || pp2 == 0 || !prot.Contains(pp2)) continue;
+                    int pid = (int)r["pid"]; int ppid = Convert.ToInt32(r["ppid"]);
+                    if (prot.Contains(pid) || ppid == 0 || !prot.Contains(ppid)) continue;
                     Dictionary<string, object> pr;
                     // A child inherits protection only if its parent started no later than one
                     // second after it, so a re-used parent pid does not pass protection to a
                     // stranger; an unknown (0) start time on either side passes. Each pass adds
                     // one tree level; at most 8 passes, and the loop ends early once a pass adds
                     // nothing.
-                    if (byPid.TryGetValue(pp2, out pr) && 
-                        (Sm(pr) == 0 || Sm(r) == 0 || Sm(pr) <= Sm(r) + 1000)) { prot.Add(p2); grew++; }
+                    if (byPid.TryGetValue(ppid, out pr) && 
+                        (Sm(pr) == 0 || Sm(r) == 0 || Sm(pr) <= Sm(r) + 1000)) { prot.Add(pid); grew++; }
                 }
             }
             // System protection is added after the downward spread, so system processes are never
@@ -66,7 +66,7 @@ namespace ValdeLio
 
             foreach (Dictionary<string, object> r in rows)
             {
-                int pid = (int)r["pid"]; int ppid = System.Convert.ToInt32(r["ppid"]);
+                int pid = (int)r["pid"]; int ppid = Convert.ToInt32(r["ppid"]);
                 long start = Sm(r);
 
                 Dictionary<string, object> parent = null;
@@ -154,7 +154,7 @@ namespace ValdeLio
             {
                 // Only pids still present this tick are kept; fewer than two means the double
                 // already resolved itself.
-                List<int> ok = J.A(d, "pids").Select(x => System.Convert.ToInt32(x)).Where(x => byPid.ContainsKey(x)).ToList();
+                List<int> ok = J.A(d, "pids").Select(x => Convert.ToInt32(x)).Where(x => byPid.ContainsKey(x)).ToList();
                 if (ok.Count < 2) continue;                  // the state changed - no verdict
                 foreach (int p in ok) dupPids.Add(p);
 
@@ -190,7 +190,7 @@ namespace ValdeLio
                 // Copies whose parent is another copy of the same key are children of that
                 // program, not separate runs; only the rest count. For example, a parent plus two
                 // of its own children leaves one lost copy, and no double.
-                List<Dictionary<string, object>> lost = grp.Where(m => !settled.Contains(System.Convert.ToInt32(m["ppid"]))).ToList();
+                List<Dictionary<string, object>> lost = grp.Where(m => !settled.Contains(Convert.ToInt32(m["ppid"]))).ToList();
                 if (lost.Count < 2) continue;
                 bool isOnce = once.Contains(g.Key);
                 // For programs not marked ONLY ONE, a double is suggested only when at least two

@@ -78,7 +78,7 @@ namespace ValdeLio
                 return J.N("ok", true,
                     "msg", "disabled " + J.S(e, "kindName") + " " + J.S(e, "name") + " (undo: ENABLE in the POLICE log)");
             }
-            catch (Exception e2) { return J.N("error", e2.GetBaseException().Message); }
+            catch (Exception ex) { return J.N("error", ex.GetBaseException().Message); }
         }
 
         // put an entry back the way it was

@@ -282,7 +282,7 @@ namespace ValdeLio
         if (p.Best != null) { p.LastOk = DateTime.Now; p.DownSince = DateTime.MinValue; }
         else if (p.DownSince == DateTime.MinValue) p.DownSince = DateTime.Now;
         if (oldBest != p.Best) Log.W("peer " + p.Name + ": traffic path " + (oldBest ?? "NONE") + " -> " + (p.Best ?? "NONE") + "   [" + p.PathLine() + "]");
-        if (Cfg.IsHub && p.Best != null) { var r3 = Cfg.Dev(p.Id); if (r3 != null) r3.LastSeen = Util.NowMs; }
+        if (Cfg.IsHub && p.Best != null) { var dev = Cfg.Dev(p.Id); if (dev != null) dev.LastSeen = Util.NowMs; }
     }
   async Task ProbeOne(Peer p, string kind, PathSt ps)
     {

@@ -113,14 +113,14 @@ namespace ValdeLio {
         public static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> Unknown = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
         public static long SharedVer;
         static Dictionary<string, object> _names;
-        static string File_ { get { return Path.Combine(Paths.Data, "names.json"); } }
+        static string NamesFile { get { return Path.Combine(Paths.Data, "names.json"); } }
 
         public static void Load() {
             if (_names != null) return;
-            try { var d = J.Obj(File.ReadAllText(File_)); _names = J.D(d, "names"); SharedVer = J.L(d, "ver"); } catch { }
+            try { var d = J.Obj(File.ReadAllText(NamesFile)); _names = J.D(d, "names"); SharedVer = J.L(d, "ver"); } catch { }
             if (_names == null) _names = J.N();
         }
-        static void Save() { try { Util.AtomicWrite(File_, J.Str(J.N("ver", SharedVer, "names", _names))); } catch (Exception e) { Log.W("names: " + e.Message); } }
+        static void Save() { try { Util.AtomicWrite(NamesFile, J.Str(J.N("ver", SharedVer, "names", _names))); } catch (Exception e) { Log.W("names: " + e.Message); } }
         public static string Title(string exe) { Load(); lock (_names) return J.S(_names, (exe ?? "").ToLowerInvariant()); }
         public static Dictionary<string, object> Snapshot() { Load(); lock (_names) return new Dictionary<string, object>(_names); }
         public static void Set(string exe, string name) { Load(); lock (_names) { _names[exe.ToLowerInvariant()] = name; SharedVer = Util.NowMs; } Save(); }
