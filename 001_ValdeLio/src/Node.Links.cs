@@ -134,7 +134,7 @@ namespace ValdeLio
                             {
                                 // The joined address is stored as the hotspot path's only IP so
                                 // that TryPath(p, "hotspot") targets it.
-                                p.Paths["hotspot"].SetIps(new string[] { ip });
+                                p.Paths["hotspot"].SetIps(ip);
                                 double best = -1d;
                                 int got = 0;
                                 string err = null;
@@ -235,7 +235,6 @@ namespace ValdeLio
         public string Device { get; set; }
         public string Share { get; set; }
         public string User { get; set; }
-        public MapRec() { }
     }
 
     public class DeviceRec
@@ -259,14 +258,12 @@ namespace ValdeLio
         /// New records default to the "pc" kind.
         /// </summary>
         public string Kind { get; set; } = "pc";
-        public DeviceRec() { }
     }
 
     public class HotspotCfg
     {
         public string Ssid { get; set; }
         public string Pass { get; set; }
-        public HotspotCfg() { }
     }
 
     public class AlertCfg
@@ -285,7 +282,6 @@ namespace ValdeLio
         public string MailFrom { get; set; }
         public int DownMinutes { get; set; } = 10;
         public int RepeatMinutes { get; set; } = 60;
-        public AlertCfg() { }
     }
 
     public static class RelayName

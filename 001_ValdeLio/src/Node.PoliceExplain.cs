@@ -13,7 +13,7 @@ using System.Security.Principal;
 
 namespace ValdeLio {
     public partial class Node {
-        // ---------- Tab 2 - the program police ----------
+        // ---------- the program police ----------
 
         // One police action, described once per process identity: in report-only mode it is only logged as what would
         // happen; in enforce mode it is carried out and logged with its result and what it takes to restart the program.
@@ -77,7 +77,7 @@ namespace ValdeLio {
             return "stopped (pid "+pid+(n>1?" + "+(n-1)+" child process(es)":"")+")";
         }
 
-        // ---------- Tab 2 - the program police: detection ----------
+        // ---------- the program police: detection ----------
 
         // A finding row in the shape PoliceReport sends.
         static Dictionary<string,object> PF(string kind, Dictionary<string,object> r, string reason,
