@@ -113,11 +113,9 @@ public partial class Node {
   // The peers are copied to a list first, so changes to the peer list while probing cannot break
   // the loop.
   foreach (Peer p in Pcs.ToList()) {
-   // Each delegate captures its own peer.
-   Peer pp = p;
    row("valdelio-" + p.Id, "ValdeLio", p.Name, delegate () {
-    if (pp.Best == null) { return Tuple.Create("red", "unreachable since " + ((pp.DownSince == DateTime.MinValue) ? "?" : pp.DownSince.ToString("MM-dd HH:mm"))); }
-    return Tuple.Create((pp.Up >= pp.ExpectedCount) ? "green" : "yellow", "v" + (((pp.Remote != null) ? J.S(pp.Remote, "version", null) : null) ?? "?") + ", " + pp.Up + "/" + pp.ExpectedCount + " paths");
+    if (p.Best == null) { return Tuple.Create("red", "unreachable since " + ((p.DownSince == DateTime.MinValue) ? "?" : p.DownSince.ToString("MM-dd HH:mm"))); }
+    return Tuple.Create((p.Up >= p.ExpectedCount) ? "green" : "yellow", "v" + (((p.Remote != null) ? J.S(p.Remote, "version", null) : null) ?? "?") + ", " + p.Up + "/" + p.ExpectedCount + " paths");
    });
   }
   KeeperRows(row);

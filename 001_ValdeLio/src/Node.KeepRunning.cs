@@ -237,7 +237,7 @@ public partial class Node {
         // no peers yet, which shows as grey.
         string st = k == null || !fresh ? "yellow" : "grey";
         add("keeper-files-" + KSlug(id), "Connection Keeper", KFlag(st) + name + " file access", () => Tuple.Create(st, why));
-      } else foreach (var f in files) { var ff = f; string st = KState(J.S(ff, "state")); add("keeper-files-" + KSlug(id) + "-" + KSlug(J.S(ff, "peer")), "Connection Keeper", KFlag(st) + name + " → " + J.S(ff, "peer") + " files", () => Tuple.Create(st, (J.S(ff, "route") != null && J.S(ff, "route").Length > 0 ? J.S(ff, "route") + ": " : "") + J.S(ff, "detail"))); }
+      } else foreach (var f in files) { string st = KState(J.S(f, "state")); add("keeper-files-" + KSlug(id) + "-" + KSlug(J.S(f, "peer")), "Connection Keeper", KFlag(st) + name + " → " + J.S(f, "peer") + " files", () => Tuple.Create(st, (J.S(f, "route") != null && J.S(f, "route").Length > 0 ? J.S(f, "route") + ": " : "") + J.S(f, "detail"))); }
       var claude = k == null ? null : J.D(k, "claude-link"); var ct = k == null ? null : J.D(k, "claudeTray");
       { string st = claude == null ? "grey" : KMap(J.S(claude, "state")); string det = claude == null ? "not reported yet" : J.S(claude, "detail");
         if (ct != null && !string.IsNullOrEmpty(J.S(ct, "relaunched"))) det += "  (tray relaunched Claude " + J.S(ct, "relaunched") + ")";
