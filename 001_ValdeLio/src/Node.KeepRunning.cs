@@ -124,7 +124,7 @@ public partial class Node {
           int pid = AliveLaunchForTest != null ? AliveLaunchForTest((int)J.L(li, "sess"), path, J.S(li, "cmd")) : LaunchAs((int)J.L(li, "sess"), path, J.S(li, "cmd"), false);
           st.Tries++; st.Restarts++; st.LastRestart = now; st.Recent.Add(now);
           // The wait before the next try is looked up by try count and capped at the last entry of
-          // AliveWaitMin. With a 3-entry table, try 5 uses index 2.
+          // AliveWaitMin. With the 4-entry table, try 5 uses index 3.
           st.NextTry = now.AddMinutes(AliveWaitMin[Math.Min(st.Tries, AliveWaitMin.Length - 1)]);
           st.State = "restarted"; st.Detail = "started again " + now.ToString("HH:mm") + " (try " + st.Tries + " of 3)";
           t["pid"] = pid;

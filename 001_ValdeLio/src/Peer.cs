@@ -20,7 +20,7 @@ namespace ValdeLio
     // A pairing that is waiting for the user to confirm.
     public class PendingPair
     {
-        public string Iid;           // net interface id
+        public string Iid;           // its install id
         public string Name, Machine, Os;
         public string Kind;          // requester_kind: pc | android | ulanzi | ...
         public string Via;           // net used to reach it (lan/bt/wifi)
