@@ -44,7 +44,7 @@ public partial class Node {
         string key = J.S(it, "key"); if (key == null) continue;
         AliveSt st; if (!_alive.TryGetValue(key, out st)) _alive[key] = st = new AliveSt();
         var proc = rows.Where(r => string.Equals(J.S(r, "key"), key, StringComparison.OrdinalIgnoreCase))
-                       .OrderByDescending(r => Convert.ToInt32(r["sess"] ?? 0) > 0).ThenBy(r => Sm(r)).FirstOrDefault();
+                       .OrderByDescending(r => Convert.ToInt32(r["sess"] ?? 0) > 0).ThenBy(r => StartMs(r)).FirstOrDefault();
         if (proc != null) {
           if (st.RunSince == DateTime.MinValue) st.RunSince = now;
           if (st.GaveUp || st.Tries > 0) {

@@ -56,7 +56,7 @@ namespace ValdeLio
                     // one tree level; at most 8 passes, and the loop ends early once a pass adds
                     // nothing.
                     if (byPid.TryGetValue(ppid, out pr) && 
-                        (Sm(pr) == 0 || Sm(r) == 0 || Sm(pr) <= Sm(r) + 1000)) { prot.Add(pid); grew++; }
+                        (StartMs(pr) == 0 || StartMs(r) == 0 || StartMs(pr) <= StartMs(r) + 1000)) { prot.Add(pid); grew++; }
                 }
             }
             // System protection is added after the downward spread, so system processes are never
@@ -67,7 +67,7 @@ namespace ValdeLio
             foreach (Dictionary<string, object> r in rows)
             {
                 int pid = (int)r["pid"]; int ppid = Convert.ToInt32(r["ppid"]);
-                long start = Sm(r);
+                long start = StartMs(r);
 
                 Dictionary<string, object> parent = null;
                 // The parent counts as alive only if it started no more than one second after the
@@ -76,7 +76,7 @@ namespace ValdeLio
                 // benefit of the doubt.
                 bool parentAlive = ppid == 0 ||
                     (byPid.TryGetValue(ppid, out parent) &&
-                        (Sm(parent) == 0 || start == 0 || !(Sm(parent) > start + 1000)));
+                        (StartMs(parent) == 0 || start == 0 || !(StartMs(parent) > start + 1000)));
 
                 PInfo info;
                 // A pid alone is not an identity: the stored start time must match too, so a
@@ -125,7 +125,7 @@ namespace ValdeLio
 
                 bool guarded = (bool)r["prot"];
                 int pid = (int)r["pid"];
-                find.Add(PF("never", r,
+                find.Add(Finding("never", r,
                     guarded
                       ? "on the never-run list, but protected - not touched"
                       : "on the never-run list" + (J.S(nv, "by") != null ? " (" + J.S(nv, "by") + ")" : ""),
@@ -165,7 +165,7 @@ namespace ValdeLio
                 // If every copy but the kept one is protected, nothing is stopped and the entry
                 // points to STOP EXTRA instead.
                 bool allProt = extras.All(prot.Contains);
-                find.Add(PF("double", keepRow,
+                find.Add(Finding("double", keepRow,
                     J.S(d, "group") + (string.IsNullOrEmpty(J.S(d, "key")) ? "" : " :" + J.S(d, "key")) +
                     " should run once - " + ok.Count + " copies",
                     allProt ? "nothing (crew program - use STOP EXTRA)"
@@ -210,7 +210,7 @@ namespace ValdeLio
                 // Action is only taken for ONLY ONE programs, and only if at least one extra copy
                 // is not protected.
                 bool act = isOnce && ok.Where(x => x != keepPid).Any(x => !prot.Contains(x));
-                find.Add(PF(isOnce?"double":"double?", keepRow,
+                find.Add(Finding(isOnce?"double":"double?", keepRow,
                     isOnce ? "marked ONLY ONE - " + ok.Count + " copies" : ok.Count + " copies with the same command line",
                     isOnce ? "keep pid " + keepPid + ", stop " + (ok.Count - 1) : "ask (ONLY ONE / MANY OK)",
                     act, ok.ToArray()));
@@ -255,7 +255,7 @@ namespace ValdeLio
                 // Stopped automatically only when it matches the worker pattern, has been orphaned
                 // at least 5 minutes and listens on no port; everything else is asked about.
                 bool autoStop = worker && gmin >= 5 && !Listening((int)r["pid"]);
-                var lo = PF("leftover", r, "its parent " + (pi.ParTitle ?? "?") + " (" + pi.ParExe + ") closed " + Math.Round(gmin) + " min ago",
+                var lo = Finding("leftover", r, "its parent " + (pi.ParTitle ?? "?") + " (" + pi.ParExe + ") closed " + Math.Round(gmin) + " min ago",
                             autoStop ? "stop" : (worker ? "ask (it listens on a port)" : "ask (STOP / KEEP)"), autoStop, new[] { (int)r["pid"] });
                 // the exact title of the closed parent, for leftover entries only
                 lo["parentTitle"] = pi.ParTitle;
@@ -315,7 +315,7 @@ namespace ValdeLio
                         _pPending[key] = J.N(
                             "id", Cfg.Id + "|" + key, "machine", Cfg.Id, "key", key,
                             "title", J.S(r, "title"), "exe", J.S(r, "exe"), "path", J.S(r, "path"),
-                            "company", J.S(r, "company"), "pid", r["pid"], "startMs", Sm(r),
+                            "company", J.S(r, "company"), "pid", r["pid"], "startMs", StartMs(r),
                             "cmd", J.S(r, "cmd"), "parent", J.S(r, "parent"),
                             "first", Util.Iso(now),
                             "signer", J.S(r, "path") == null ? null : Signer(J.S(r, "path")));
@@ -372,7 +372,7 @@ namespace ValdeLio
                     // Only the first running copy supplies pid and start time, so each stranger is
                     // one entry however many copies run.
                     Dictionary<string, object> r = rows.FirstOrDefault(x => string.Equals(J.S(x, "key"), J.S(p, "key"), StringComparison.OrdinalIgnoreCase));
-                    if (r != null) { p["pid"] = r["pid"]; p["startMs"] = Sm(r); p["running"] = true; } else { p["running"] = false; }
+                    if (r != null) { p["pid"] = r["pid"]; p["startMs"] = StartMs(r); p["running"] = true; } else { p["running"] = false; }
                     find.Add(J.N("kind", "stranger", "key", J.S(p, "key"), "title", J.S(p, "title"),
                                  "exe", J.S(p, "exe"), "path", J.S(p, "path"),
                                  "pids", r == null ? new object[0] : new object[] { r["pid"] },

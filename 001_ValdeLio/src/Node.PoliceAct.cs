@@ -230,7 +230,7 @@ public partial class Node
     // ================= startup / logon entries =================
     static string DisabledDir { get { return Path.Combine(Paths.Data, "police", "startup-disabled"); } }
 
-    static Dictionary<string, object> SE(string kind, string where, string name, string cmd, string state = null)
+    static Dictionary<string, object> StartupEntry(string kind, string where, string name, string cmd, string state = null)
     {
         string exe = ExeOf(cmd);
         // The id has the form kind|where|name, with where and name lowercased, for example
@@ -299,7 +299,7 @@ public partial class Node
                         // The unnamed default value is shown as "(default)". The raw string is
                         // read unexpanded so %variables% stay as written in the registry.
                         foreach (string n in k.GetValueNames())
-                            res.Add(SE("run", rootName + "\\" + s, n == "" ? "(default)" : n, Convert.ToString(k.GetValue(n, "", RegistryValueOptions.DoNotExpandEnvironmentNames))));
+                            res.Add(StartupEntry("run", rootName + "\\" + s, n == "" ? "(default)" : n, Convert.ToString(k.GetValue(n, "", RegistryValueOptions.DoNotExpandEnvironmentNames))));
                     }
                 }
                 catch { }
@@ -318,7 +318,7 @@ public partial class Node
             try
             {
                 foreach (string f in Directory.GetFiles(folder).Where(x => !Path.GetFileName(x).Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)))
-                    res.Add(SE("folder", folder, Path.GetFileName(f), LnkTarget(f)));
+                    res.Add(StartupEntry("folder", folder, Path.GetFileName(f), LnkTarget(f)));
             }
             catch { }
         }
@@ -336,7 +336,7 @@ public partial class Node
                 if (task.StartsWith(@"\Microsoft\", StringComparison.OrdinalIgnoreCase)) continue;
                 // Each task name is added once, even if schtasks prints it on several rows.
                 if (!seen.Add(task)) continue;
-                res.Add(SE("task", "Task Scheduler", task, p[8], p[11]));
+                res.Add(StartupEntry("task", "Task Scheduler", task, p[8], p[11]));
             }
         }
         catch { }

@@ -20,7 +20,7 @@ namespace ValdeLio {
         void PAuto(bool enforce, string kind, Dictionary<string,object> r, string reason, Func<string> act) {
             // The signature includes the start time and the mode, so a recycled PID or a switch
             // from report-only to enforce is treated as a new action.
-            string sig = kind + "|" + J.S(r, "key") + "|" + r["pid"] + "|" + Sm(r) + "|" + enforce;
+            string sig = kind + "|" + J.S(r, "key") + "|" + r["pid"] + "|" + StartMs(r) + "|" + enforce;
             if (!_pWould.Add(sig)) return;                     // already described what it would do
             // The set is cleared once it passes 5000 signatures so it cannot grow without bound;
             // after a clear, actions still pending may be described again once.
@@ -51,7 +51,7 @@ namespace ValdeLio {
             if (Cpu(byPid[sig]) >= 0.5) return sig;
             // A start time of 0 is unknown and sorts last, so a process with a known, earliest
             // start wins.
-            return pids.OrderBy(x => Sm(byPid[x]) == 0 ? long.MaxValue : Sm(byPid[x])).First();
+            return pids.OrderBy(x => StartMs(byPid[x]) == 0 ? long.MaxValue : StartMs(byPid[x])).First();
         }
         bool Listening(int pid) {
             // netstat is run once and the listener set is cached in _pListen. If netstat fails, an
@@ -70,7 +70,7 @@ namespace ValdeLio {
             // A start time more than 5 s away from the recorded one means the PID was reused, so
             // nothing is stopped. If either time is unknown (0), the check is skipped and the kill
             // goes ahead.
-            try { using (Process p = Process.GetProcessById(pid)) { long lv = 0; try { lv = UnixMs(p.StartTime); } catch {} if (Sm(r) > 0 && lv > 0 && Math.Abs(lv - Sm(r)) > 5000) return "pid " + pid + " is a different process now - nothing stopped"; } } catch { return "already gone"; }
+            try { using (Process p = Process.GetProcessById(pid)) { long lv = 0; try { lv = UnixMs(p.StartTime); } catch {} if (StartMs(r) > 0 && lv > 0 && Math.Abs(lv - StartMs(r)) > 5000) return "pid " + pid + " is a different process now - nothing stopped"; } } catch { return "already gone"; }
             // The whole tree is killed. The count includes the process itself, so n-1 is the
             // number of children.
             int n = KillTree(pid);
@@ -80,12 +80,12 @@ namespace ValdeLio {
         // ---------- the program police: detection ----------
 
         // A finding row in the shape PoliceReport sends.
-        static Dictionary<string,object> PF(string kind, Dictionary<string,object> r, string reason,
+        static Dictionary<string,object> Finding(string kind, Dictionary<string,object> r, string reason,
                                             string would, bool auto, int[] pids) {
             // fid is made from kind, key and pid, so the same program under a new PID is a new
             // finding.
             return J.N("kind", kind, "key", J.S(r, "key"), "title", J.S(r, "title"), "exe", J.S(r, "exe"),
-                       "path", J.S(r, "path"), "pid", r["pid"], "startMs", Sm(r),
+                       "path", J.S(r, "path"), "pid", r["pid"], "startMs", StartMs(r),
                        "pids", pids.Cast<object>().ToArray(),
                        "reason", reason, "would", would, "auto", auto,
                        "fid", kind + ":" + J.S(r, "key") + ":" + r["pid"]);

@@ -209,7 +209,7 @@ namespace ValdeLio
                     // owner saw differs from the current one by more than 5 s, the PID is treated
                     // as a different process. Example: 1000 against 9000 ms is refused; 1000
                     // against 4000 ms goes ahead.
-                    if (J.L(b, "startMs", 0) > 0 && Sm(tgt) > 0 && Math.Abs(Sm(tgt) - J.L(b, "startMs", 0)) > 5000)
+                    if (J.L(b, "startMs", 0) > 0 && StartMs(tgt) > 0 && Math.Abs(StartMs(tgt) - J.L(b, "startMs", 0)) > 5000)
                         return J.N("error", "pid " + J.L(b, "pid", 0) + " is a different process now - refresh and try again");
                     // protected processes are never stopped
                     if (tgt.ContainsKey("prot") && (bool)tgt["prot"])

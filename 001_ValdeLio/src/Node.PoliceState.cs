@@ -205,7 +205,7 @@ namespace ValdeLio {
         static string PStateFile { get { return Path.Combine(Paths.Data, "police-state.json"); } }
         static string PLogFile { get { return Path.Combine(Paths.Logs, "police.log"); } }
 
-        static Dictionary<string, Dictionary<string, object>> DD(Dictionary<string, object> d) {
+        static Dictionary<string, Dictionary<string, object>> Dicts(Dictionary<string, object> d) {
             return (d ?? new Dictionary<string, object>()).Where(
                 kv => kv.Value is Dictionary<string, object>).ToDictionary(
                     kv => kv.Key, kv => (Dictionary<string, object>)kv.Value,
@@ -217,10 +217,10 @@ namespace ValdeLio {
             Dictionary<string, object> d = null;
             try { if (File.Exists(PStateFile)) d = J.Obj(File.ReadAllText(PStateFile)); }
             catch (Exception e) { Log.W("police: state file: " + e.Message); }
-            _pSeen = DD(d != null ? J.D(d, "seen") : null);
-            _pPending = DD(d != null ? J.D(d, "pending") : null);
-            _pStartup = DD(d != null ? J.D(d, "startup") : null);
-            _pDisabled = DD(d != null ? J.D(d, "disabled") : null);
+            _pSeen = Dicts(d != null ? J.D(d, "seen") : null);
+            _pPending = Dicts(d != null ? J.D(d, "pending") : null);
+            _pStartup = Dicts(d != null ? J.D(d, "startup") : null);
+            _pDisabled = Dicts(d != null ? J.D(d, "disabled") : null);
             _pBaselined = d != null && J.B(d, "baselined", false);
             _pStartupBaselined = d != null && J.B(d, "startupBaselined", false);
             _pLogSeq = d != null ? J.L(d, "logSeq", 0) : 0;
@@ -325,7 +325,7 @@ namespace ValdeLio {
             return Regex.Replace(Regex.Replace(path.ToLowerInvariant(),
                 @"^c:\\users\\[^\\]+\\", @"%user%\"), @"\d+", "#");   // _2, _3: the same UPDATE.EXE
         }
-        static long Sm(Dictionary<string, object> r) {
+        static long StartMs(Dictionary<string, object> r) {
             object v; return r != null && r.TryGetValue("startMs", out v) && v != null ? Convert.ToInt64(v) : 0;
         }
         static long Age(Dictionary<string, object> r) {
