@@ -35,7 +35,7 @@ public partial class Node {
    }
    // State is kept per id across calls. This is what lets Since and LastOk survive between
    // refreshes.
-   var st = _crewState.GetOrAdd(id, delegate(string _) { return new Node.CrewState(); });
+   var st = _crewState.GetOrAdd(id, delegate(string _) { return new CrewState(); });
    // Since resets only when the colour changes. A new detail text with the same colour keeps the
    // old since-time.
    if (r.Item1 != st.State) { st.Since = DateTime.Now; }
