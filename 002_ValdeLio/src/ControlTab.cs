@@ -53,7 +53,7 @@ namespace ValdeLio {
                 }
                 // The Problem column is drawn amber only when it has text; the other columns keep
                 // the default colour.
-                if (col != 0) return col == 6 && it.SubItems[6].Text.Length > 0 ? Th.Amber : (Color?)null;
+                if (col != 0) return col == 6 && it.SubItems[6].Text.Length > 0 ? Th.Amber : null;
                 var md = it.Tag as Dictionary<string, object>;
                 return ClsColor(md == null ? null : J.S(md, "cls"));
             };
@@ -105,9 +105,9 @@ namespace ValdeLio {
             }
             var dash = new FlowLayoutPanel { Dock = DockStyle.Top, BackColor = Th.Bg, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
             foreach (var u in new[] {
-                Tuple.Create("Stop", Th.Red, (Action)Stop), Tuple.Create("Keep running", Th.Green, (Action)KeepRunning),
-                Tuple.Create("Always stop", Th.Red, (Action)(() => Rule("always-stop"))),
-                Tuple.Create("What is this? (web)", Th.Magenta, (Action)Explain)
+                Tuple.Create("Stop", Th.Red, Stop), Tuple.Create("Keep running", Th.Green, KeepRunning),
+                Tuple.Create("Always stop", Th.Red, () => Rule("always-stop")),
+                Tuple.Create("What is this? (web)", Th.Magenta, Explain)
             }) {
                 var b = new NeonButton(u.Item1, u.Item2);
                 Action act = u.Item3; b.Click += (s, e) => act();
@@ -366,7 +366,7 @@ namespace ValdeLio {
                     if (g == null) return "";
                     // The summary shows memory only for the green group. For example, "Can go 12
                     // (1 GB, 3% CPU)", but "Essential 40 (12% CPU)".
-                    return ClsWord(c) + " " + J.L(g, "count") + " (" + (c == "optional" ? Gb(J.L(g, "mem")) + ", " : "") + Math.Round(Convert.ToDouble(g["cpu"] ?? (object)0)) + "% CPU)";
+                    return ClsWord(c) + " " + J.L(g, "count") + " (" + (c == "optional" ? Gb(J.L(g, "mem")) + ", " : "") + Math.Round(Convert.ToDouble(g["cpu"] ?? 0)) + "% CPU)";
                 };
                 _sum.Text = name + ": " + J.L(_procs, "count") + " running   |   " + grp("essential") + "   |   " + grp("important") + "   |   " + grp("optional");
                 var kept = J.A(_procs, "alive").OfType<Dictionary<string, object>>().ToList();

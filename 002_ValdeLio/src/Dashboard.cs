@@ -142,7 +142,7 @@ namespace ValdeLio {
             Size = new Size(Th.Px(860), Th.Px(380)); StartPosition = FormStartPosition.CenterScreen;
             _claude.Height = Th.Px(28); _claude.Padding = new Padding(Th.Px(8), Th.Px(6), 0, 0);
             foreach (var c in new[] { "PC", "Files", "Detail", "SSH", "Sync", "Reached at" }) _l.Columns.Add(c, Th.Px(c == "Detail" ? 280 : 110));
-            _l.CellColor = (it, col) => col == 1 || col == 3 || col == 4 ? (Color?)Th.StateColor(((string[])it.SubItems[0].Tag)[col]) : null;
+            _l.CellColor = (it, col) => col == 1 || col == 3 || col == 4 ? Th.StateColor(((string[])it.SubItems[0].Tag)[col]) : null;
             var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, BackColor = Th.Bg };
             var check = new NeonButton("Check now", Th.Cyan); check.Click += delegate { Keeper.RunAsync(true); };
             var login = new NeonButton("Sign in...", Th.Green); login.Click += delegate { if (_l.SelectedItems.Count > 0) Keeper.SignIn((KPeer)_l.SelectedItems[0].Tag); };

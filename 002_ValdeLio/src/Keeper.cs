@@ -143,7 +143,7 @@ namespace ValdeLio
             try { Report(); } catch { }
             // BeginInvoke moves the panel refresh to the UI thread, since this runs on a worker
             // thread.
-            try { var p = _panel; if (p != null && !p.IsDisposed) p.BeginInvoke((Action)p.Refresh2); } catch { }
+            try { var p = _panel; if (p != null && !p.IsDisposed) p.BeginInvoke(p.Refresh2); } catch { }
         }
 
         static void Report()

@@ -51,7 +51,7 @@ namespace ValdeLio
             };
             System.Action<string, DialogResult, bool> add = (t, r, main) =>
             {
-                var k = new NeonButton(t, main ? (Color?)Th.Cyan : Th.Muted);
+                var k = new NeonButton(t, main ? Th.Cyan : Th.Muted);
                 if (main) k.Primary();
                 k.Click += (s, e) => { f.DialogResult = r; f.Close(); };
                 bar.Controls.Add(k);

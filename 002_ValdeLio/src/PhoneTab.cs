@@ -326,7 +326,7 @@ namespace ValdeLio
             _apps.Columns.Add("State", 90);
             _apps.Columns.Add("Note", 300);
             foreach (ColumnHeader c in _apps.Columns) c.Width = Th.Px(c.Width);
-            _apps.CellColor = (it, col) => col == 0 ? (Color?)Th.Cyan : col == 3 && it.SubItems[3].Text == "disabled" ? (Color?)Th.Amber : col == 4 && it.SubItems[4].Text.Length > 0 ? (Color?)Th.Magenta : null;
+            _apps.CellColor = (it, col) => col == 0 ? Th.Cyan : col == 3 && it.SubItems[3].Text == "disabled" ? Th.Amber : col == 4 && it.SubItems[4].Text.Length > 0 ? Th.Magenta : null;
             _apps.AllowDrop = true;
             _apps.DragEnter += (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
             _apps.DragDrop += (s, e) =>
@@ -808,7 +808,7 @@ namespace ValdeLio
             _files.Columns.Add("Modified", 160);
             _files.Columns.Add("Type", 80);
             foreach (ColumnHeader c in _files.Columns) c.Width = Th.Px(c.Width);
-            _files.CellColor = (it, col) => col == 0 && it.SubItems[3].Text != "file" ? (Color?)Th.Cyan : null;
+            _files.CellColor = (it, col) => col == 0 && it.SubItems[3].Text != "file" ? Th.Cyan : null;
             _files.DoubleClick += (s, e) =>
             {
                 var it = _files.SelectedItems.Count > 0 ? _files.SelectedItems[0] : null;

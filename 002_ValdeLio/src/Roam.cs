@@ -82,7 +82,7 @@ namespace ValdeLio {
                     } catch { }
                     foreach (var a in Adb.Devices) want.Add(new Dev { Id = a.Serial, Name = a.Name ?? a.Model ?? a.Serial, Kind = "phone" });
                     lock (_lk) {
-                        foreach (var w in want) if (!_devs.Any(d => d.Id == w.Id)) { Place(w); w.T = w.Kind == "pc" ? (Tgt)new PcLink(w) : new DroidLink(w); _devs.Add(w); }
+                        foreach (var w in want) if (!_devs.Any(d => d.Id == w.Id)) { Place(w); w.T = w.Kind == "pc" ? new PcLink(w) : new DroidLink(w); _devs.Add(w); }
                     }
                     foreach (var d in Devs.Where(x => x.T != null)) {
                         if (!_enabled) { if (d.Up) d.T.Down("roam is off"); continue; }

@@ -308,7 +308,7 @@ namespace ValdeLio
                 // The comparison ignores case because Windows treats UNC paths case-insensitively.
                 if (reachable && string.Equals(current, unc, StringComparison.OrdinalIgnoreCase))
                 {
-                    string junk; _needLogin.TryRemove(letter, out junk);
+                    _needLogin.TryRemove(letter, out _);
                     continue; // already exactly as wanted - leave it alone
                 }
                 // A mapping that works but points elsewhere is moved only when verbose is true,
@@ -319,7 +319,7 @@ namespace ValdeLio
                 Cmd("net.exe", "use " + letter + " /delete /y");
                 var r = Cmd("net.exe", "use " + letter + " " + unc + " /persistent:yes");
                 // Exit code 0 means mapped; any old login request for the letter is dropped.
-                if (r.Item1 == 0) { string junk; _needLogin.TryRemove(letter, out junk); continue; }
+                if (r.Item1 == 0) { _needLogin.TryRemove(letter, out _); continue; }
                 if (r.Item2 != null && (r.Item2.Contains("1326") || r.Item2.Contains(" 86")
                     || r.Item2.Contains("password") || r.Item2.Contains("1219") || r.Item2.Contains(" 5 ")))
                     _needLogin[letter] = unc + "|" + J.S(mp, "user");

@@ -33,8 +33,8 @@ namespace ValdeLio
             foreach (var l in new NeonList[] { _m, _p, _c }) foreach (ColumnHeader h2 in l.Columns) h2.Width = Th.Px(h2.Width);
             // Column 7 is red only when the duplicates text is non-empty; column 1 takes its color
             // from the state word.
-            _m.CellColor = delegate(ListViewItem it, int col) { return col == 1 ? Th.StateColor(it.SubItems[1].Text) : (col == 7 && it.SubItems[7].Text.Length > 0 ? Th.Red : (col == 0 ? Th.Cyan : (Color?)null)); };
-            _c.CellColor = delegate(ListViewItem it, int col) { return col == 1 ? Th.StateColor(it.SubItems[1].Text) : (Color?)null; };
+            _m.CellColor = delegate(ListViewItem it, int col) { return col == 1 ? Th.StateColor(it.SubItems[1].Text) : (col == 7 && it.SubItems[7].Text.Length > 0 ? Th.Red : (col == 0 ? Th.Cyan : null)); };
+            _c.CellColor = delegate(ListViewItem it, int col) { return col == 1 ? Th.StateColor(it.SubItems[1].Text) : null; };
             _p.Small = delegate(ListViewItem it, int col) { var pr = it.Tag as Dictionary<string, object>; return col == 0 && pr != null ? J.S(pr, "exe") : null; };
             _m.SelectedIndexChanged += delegate { FillProcs(); };
             var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Th.Border, SplitterDistance = Th.Px(120) };
@@ -43,9 +43,9 @@ namespace ValdeLio
             sp2.Panel1.Controls.Add(_p); sp2.Panel2.Controls.Add(_c);
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, BackColor = Th.Bg, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(0, Th.Px(4), 0, 0) };
             foreach (var act in new[] {
-                Tuple.Create("STOP PROCESS", Th.Red, (Action)StopProcess),
-                Tuple.Create("STOP DUPLICATES", Th.Red, (Action)StopDups),
-                Tuple.Create("CREW ACTION", Th.Amber, (Action)CrewAction) })
+                Tuple.Create("STOP PROCESS", Th.Red, StopProcess),
+                Tuple.Create("STOP DUPLICATES", Th.Red, StopDups),
+                Tuple.Create("CREW ACTION", Th.Amber, CrewAction) })
             {
                 var b = new NeonButton(act.Item1, act.Item2);
                 var fn = act.Item3;
