@@ -27,7 +27,7 @@ namespace ValdeLio
         static TrayApp _app;
         static System.Windows.Forms.Timer _t;
         static int _busy;
-        static System.Threading.SynchronizationContext _ui;
+        static SynchronizationContext _ui;
         public static bool Mine;                  // the next balloon is ours, not map events
 
         static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeLio"); } }
@@ -101,7 +101,7 @@ namespace ValdeLio
             After(20000, delegate { if (_ui == null) _ui = SynchronizationContext.Current; RunAsync(false); });
             try
             {
-                Microsoft.Win32.SystemEvents.SessionSwitch += delegate(object s, Microsoft.Win32.SessionSwitchEventArgs e)
+                SystemEvents.SessionSwitch += delegate(object s, SessionSwitchEventArgs e)
                 {
                     if (e.Reason == Microsoft.Win32.SessionSwitchReason.SessionUnlock
                         || e.Reason == Microsoft.Win32.SessionSwitchReason.SessionLogon
@@ -109,7 +109,7 @@ namespace ValdeLio
                         || e.Reason == Microsoft.Win32.SessionSwitchReason.RemoteConnect)
                         After(6000, delegate { RunAsync(true); });
                 };
-                Microsoft.Win32.SystemEvents.PowerModeChanged += delegate(object s, Microsoft.Win32.PowerModeChangedEventArgs e)
+                SystemEvents.PowerModeChanged += delegate(object s, PowerModeChangedEventArgs e)
                 {
                     if (e.Mode == Microsoft.Win32.PowerModes.Resume) After(10000, delegate { RunAsync(true); });
                 };

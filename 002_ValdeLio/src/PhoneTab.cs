@@ -987,7 +987,7 @@ namespace ValdeLio
                 B("DEVICES", Th.Cyan, () => Bg(() => Adb.Run("devices -l", 10000).ToString(), r => Msg(r)))));
         }
 
-        readonly System.Windows.Forms.Panel _host = new Panel { Dock = DockStyle.Fill, BackColor = Th.Bg };
+        readonly Panel _host = new Panel { Dock = DockStyle.Fill, BackColor = Th.Bg };
         readonly Label _status = new Label { Dock = DockStyle.Top, Padding = new Padding(4, 6, 0, 0) };
         readonly Label _note = new Label { Dock = DockStyle.Bottom, Padding = new Padding(4, 6, 0, 0), ForeColor = Th.Amber };
         readonly Dictionary<string, Panel> _sub = new Dictionary<string, Panel>();
@@ -1000,9 +1000,9 @@ namespace ValdeLio
         string _cur;
         int _busy;
         // _dev picks the device this tab works on, _mdev the device the mouse hand-off goes to.
-        readonly System.Windows.Forms.ComboBox _dev = Combo();
-        readonly System.Windows.Forms.ComboBox _mdev = Combo();
-        readonly System.Windows.Forms.Label _mstat = new Label { AutoSize = true, Padding = new Padding(6, 7, 0, 0), ForeColor = Th.Muted };
+        readonly ComboBox _dev = Combo();
+        readonly ComboBox _mdev = Combo();
+        readonly Label _mstat = new Label { AutoSize = true, Padding = new Padding(6, 7, 0, 0), ForeColor = Th.Muted };
         string _devSig;
 
         // ---- apps ----
