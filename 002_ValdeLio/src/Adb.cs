@@ -86,7 +86,7 @@ namespace ValdeLio
         /// Result of one adb run. Code 0 is success, -1 means adb is missing or failed to start, -2
         /// is a timeout and -3 means no reachable target. Out holds stdout followed by stderr.
         /// </summary>
-        public class R
+        public class Result
         {
             public int Code;
             public string Out = "";
@@ -94,9 +94,9 @@ namespace ValdeLio
             public override string ToString() { return Out.Trim(); }
         }
 
-        public static R Run(string args, int timeoutMs = 30000)
+        public static Result Run(string args, int timeoutMs = 30000)
         {
-            if (Exe == null) return new R { Code = -1, Out = "adb not found" };
+            if (Exe == null) return new Result { Code = -1, Out = "adb not found" };
             try
             {
                 ProcessStartInfo si = new ProcessStartInfo(Exe, args);
@@ -115,7 +115,7 @@ namespace ValdeLio
                     if (!p.WaitForExit(timeoutMs))
                     {
                         try { p.Kill(); } catch { }
-                        return new R { Code = -2, Out = "adb timed out after " + (timeoutMs / 1000) + " s" };
+                        return new Result { Code = -2, Out = "adb timed out after " + (timeoutMs / 1000) + " s" };
                     }
                     // The parameterless wait after a successful timed wait also lets the
                     // redirected output finish flushing before ExitCode and the read tasks are
@@ -125,36 +125,36 @@ namespace ValdeLio
                     // process can hold the stdout pipe open and block forever, so the reads get
                     // the same time limit and what has not ended by then is left out
                     Task.WaitAll(new Task[] { so, se }, timeoutMs);
-                    return new R { Code = p.ExitCode, Out = (so.IsCompleted ? so.Result : "") + (se.IsCompleted ? se.Result : "") };
+                    return new Result { Code = p.ExitCode, Out = (so.IsCompleted ? so.Result : "") + (se.IsCompleted ? se.Result : "") };
                 }
             }
-            catch (Exception e) { return new R { Code = -1, Out = e.Message }; }
+            catch (Exception e) { return new Result { Code = -1, Out = e.Message }; }
         }
 
         static string On(string serial) { return "-s " + Q(serial) + " "; }
 
         // --- per-device helpers (no selection) ---
-        public static R ShOn(ADev d, string cmd, int timeoutMs = 30000)
+        public static Result ShOn(ADev d, string cmd, int timeoutMs = 30000)
         {
             // A device with no reachable target fails fast with code -3 and a human-readable
             // reason, without starting adb.
             string stalk = d == null ? null : d.Target;
-            if (stalk == null) return new R { Code = -3, Out = NotConnected(d) };
+            if (stalk == null) return new Result { Code = -3, Out = NotConnected(d) };
             return Run(On(stalk) + "shell " + Q(cmd), timeoutMs);
         }
-        public static R CmdOn(ADev d, string args, int timeoutMs = 30000)
+        public static Result CmdOn(ADev d, string args, int timeoutMs = 30000)
         {
             string stalk = d == null ? null : d.Target;
-            if (stalk == null) return new R { Code = -3, Out = NotConnected(d) };
+            if (stalk == null) return new Result { Code = -3, Out = NotConnected(d) };
             return Run(On(stalk) + args, timeoutMs);
         }
 
         // --- on the selected device ---
-        public static R Sh(string cmd, int timeoutMs = 30000)
+        public static Result Sh(string cmd, int timeoutMs = 30000)
         {
             return ShOn(Current, cmd, timeoutMs);
         }
-        public static R Cmd(string args, int timeoutMs = 30000)
+        public static Result Cmd(string args, int timeoutMs = 30000)
         {
             return CmdOn(Current, args, timeoutMs);
         }
@@ -382,7 +382,7 @@ namespace ValdeLio
         /// <summary>Parse "adb devices -l" and refresh the registry: new wireless peers are resolved to a USB serial via ro.serialno.</summary>
         public static void Refresh()
         {
-            R d = Run("devices -l", 10000);
+            Result d = Run("devices -l", 10000);
             if (!d.Ok) return;
             Dictionary<string, string[]> usbState = new Dictionary<string, string[]>();    // serial -> state, model
             Dictionary<string, string> wifiState = new Dictionary<string, string>();        // ip:port -> state
@@ -494,7 +494,7 @@ namespace ValdeLio
                 {
                     d.LastTcpip = DateTime.Now;
                     Log(who + ": wireless adb down, on USB -> adb -s " + d.Serial + " tcpip 5555");
-                    R t = Run(On(d.Serial) + "tcpip 5555", 15000);   // this restarts adbd && drops the USB session
+                    Result t = Run(On(d.Serial) + "tcpip 5555", 15000);   // this restarts adbd && drops the USB session
                     Log("  " + (t.Out.Trim().Length > 0 ? t.Out.Trim() : "rc " + t.Code));
                     Thread.Sleep(4000);
                 }
@@ -504,7 +504,7 @@ namespace ValdeLio
             // fresh.
             if (d.WifiState == "offline" || d.WifiState == "unauthorized") Run("disconnect " + d.Wireless, 8000);
             d.LastConnect = DateTime.Now;
-            R c = Run("connect " + d.Wireless, 15000);
+            Result c = Run("connect " + d.Wireless, 15000);
             // Refresh runs again so WifiState shows the result of connect. Connect's exit code
             // alone is not used.
             Refresh();

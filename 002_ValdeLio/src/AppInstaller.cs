@@ -46,7 +46,7 @@ namespace ValdeLio
                     Adb.Log("app update: adb -s " + d.Target + " install -r " + apk);
                     // preserve the foreground: relaunch only if it was foreground
                     bool was = Adb.ShOn(d, "dumpsys activity activities | grep -m1 mResumedActivity", 10000).Out.Contains("com.norlafen.valdelio");
-                    Adb.R r = Adb.CmdOn(d, "install -r " + Adb.Q(apk), 300000);
+                    Adb.Result r = Adb.CmdOn(d, "install -r " + Adb.Q(apk), 300000);
                     // Success is judged by the "Success" text in the output, not the exit code.
                     if (r.Out.Contains("Success"))
                     {

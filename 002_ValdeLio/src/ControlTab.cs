@@ -572,8 +572,8 @@ namespace ValdeLio {
                         + (deep ? ". Deep also stops Important (yellow) ones - unsaved work in them is lost." : "; Important (yellow) ones stay.");
                     if (LinkMsg.Show(FindForm(), q, "ValdeLio Control - confirm", MessageBoxButtons.YesNo, deep ? MessageBoxIcon.Warning : MessageBoxIcon.Question) != DialogResult.Yes) return;
                     Task.Run(() => { try { return ApiC.Post("/api/optimize", J.N("machine", id, "level", lv, "confirm", true), 60000); } catch (Exception ex) { return J.N("error", ex.Message); } })
-                        .ContinueWith(t2 => {
-                            var r = t2.Result;
+                        .ContinueWith(t => {
+                            var r = t.Result;
                             if (J.S(r, "id") == null) { Say(J.S(r, "msg") ?? J.S(r, "error") ?? "Optimize did not start."); return; }
                             _optId = J.S(r, "id");
                             // Both optimize buttons stay off until PollOptimize sees "done" or an

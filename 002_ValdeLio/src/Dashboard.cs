@@ -150,7 +150,7 @@ namespace ValdeLio {
             Controls.Add(_l); Controls.Add(bar); Controls.Add(_claude);
             HandleCreated += delegate { Th.DarkTitle(this); };
         }
-        public void Refresh2() {
+        public void RefreshView() {
             _claude.Text = "Claude app: " + Keeper.ClaudeState + " - " + Keeper.ClaudeDetail + (Keeper.ClaudeRelaunched.Length > 0 ? "  (relaunched " + Keeper.ClaudeRelaunched + ")" : "");
             _claude.ForeColor = Th.StateColor(Keeper.ClaudeState);
             _l.BeginUpdate(); _l.Items.Clear();

@@ -143,7 +143,7 @@ namespace ValdeLio
             try { Report(); } catch { }
             // BeginInvoke moves the panel refresh to the UI thread, since this runs on a worker
             // thread.
-            try { var p = _panel; if (p != null && !p.IsDisposed) p.BeginInvoke(p.Refresh2); } catch { }
+            try { var p = _panel; if (p != null && !p.IsDisposed) p.BeginInvoke(p.RefreshView); } catch { }
         }
 
         static void Report()
@@ -824,7 +824,7 @@ namespace ValdeLio
         {
             if (_panel == null || _panel.IsDisposed) _panel = new KeeperPanel();
             _panel.Show(); if (_panel.WindowState == FormWindowState.Minimized) _panel.WindowState = FormWindowState.Normal;
-            _panel.Activate(); _panel.Refresh2();
+            _panel.Activate(); _panel.RefreshView();
             RunAsync(true);
         }
 

@@ -38,7 +38,7 @@ namespace ValdeLio {
         }
         public delegate IntPtr LowLevelProc(int code, IntPtr w, IntPtr l);
         public delegate bool MonitorEnumProc(IntPtr h, IntPtr dc, ref RECT r, IntPtr d);
-        public delegate bool MonitorEnumProc2(IntPtr h, IntPtr dc, IntPtr r, IntPtr d);
+        public delegate bool MonitorEnumPtrProc(IntPtr h, IntPtr dc, IntPtr r, IntPtr d);
         public delegate bool EnumWindowsProc(IntPtr h, IntPtr l);
 
         [DllImport("user32.dll", SetLastError = true)] public static extern IntPtr SetWindowsHookEx(int id, LowLevelProc fn, IntPtr mod, uint tid);
@@ -54,7 +54,7 @@ namespace ValdeLio {
         [DllImport("user32.dll")] public static extern bool SetCursorPos(int x, int y);
         [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vk);
         [DllImport("user32.dll")] public static extern bool EnumDisplayMonitors(IntPtr dc, IntPtr clip, MonitorEnumProc fn, IntPtr d);
-        [DllImport("user32.dll")] public static extern bool EnumDisplayMonitors(IntPtr dc, IntPtr clip, MonitorEnumProc2 fn, IntPtr d);
+        [DllImport("user32.dll")] public static extern bool EnumDisplayMonitors(IntPtr dc, IntPtr clip, MonitorEnumPtrProc fn, IntPtr d);
         [DllImport("user32.dll", CharSet = CharSet.Auto)] public static extern bool GetMonitorInfo(IntPtr h, ref MONITORINFOEX mi);
         [DllImport("user32.dll", CharSet = CharSet.Auto)] public static extern bool EnumDisplayDevices(string dev, int i, ref DISPLAY_DEVICE dd, int flags);
         [DllImport("user32.dll", CharSet = CharSet.Auto)] public static extern bool EnumDisplaySettings(string dev, int mode, ref DEVMODE dm);

@@ -331,7 +331,7 @@ public static class PhoneMouse {
         }
         var found = default(NativeMethods.RECT);
         bool ok = false;
-        NativeMethods.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, new NativeMethods.MonitorEnumProc2((h, dc, r, d) => {
+        NativeMethods.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, new NativeMethods.MonitorEnumPtrProc((h, dc, r, d) => {
             var mi = new NativeMethods.MONITORINFOEX { cb = Marshal.SizeOf(typeof(NativeMethods.MONITORINFOEX)) };
             if (NativeMethods.GetMonitorInfo(h, ref mi) && string.Equals(mi.dev, dev, StringComparison.OrdinalIgnoreCase)) {
                 found = mi.mon;

@@ -215,7 +215,7 @@ namespace ValdeLio
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        static string Res(Adb.R r, string okText)
+        static string Res(Adb.Result r, string okText)
         {
             // adb can exit with success while the shell command printed an error, so the output is
             // also scanned; Multiline makes ^Error match at the start of any line.
@@ -276,7 +276,7 @@ namespace ValdeLio
                 PhoneMouse.Status = PhoneMouse.Edge == "off" ? "off" : "connecting...";
                 PhoneMouse.ApplyMode();
             };
-            var lab2 = new Label { Text = "edge speed", AutoSize = true, ForeColor = Th.Muted, Padding = new Padding(6, 7, 2, 0) };
+            var speedLab = new Label { Text = "edge speed", AutoSize = true, ForeColor = Th.Muted, Padding = new Padding(6, 7, 2, 0) };
             var spd = Combo("1", "2", "3", "4", "5", "6");
             spd.Width = Th.Px(50);
             // Speed is stored as 1..6 and the combo index is 0..5; out-of-range saved values are
@@ -308,7 +308,7 @@ namespace ValdeLio
                 PhoneMouse.ApplyMode();
             };
             var tolab = new Label { Text = "to", AutoSize = true, ForeColor = Th.Muted, Padding = new Padding(0, 7, 2, 0) };
-            var row1 = Bar(lab, edge, tolab, _mdev, jump, install, dset, lab2, spd);
+            var row1 = Bar(lab, edge, tolab, _mdev, jump, install, dset, speedLab, spd);
             var row2 = Bar(chk("rotate the phone monitor with the phone", PhoneMouse.AutoRotate, v => PhoneMouse.AutoRotate = v),
                 chk("keep windows off the phone monitor", PhoneMouse.KeepWindowsOff, v => PhoneMouse.KeepWindowsOff = v),
                 chk("show the phone's picture on it (mirror)", PhoneMouse.Mirror, v => PhoneMouse.Mirror = v),
@@ -368,7 +368,7 @@ namespace ValdeLio
                 // columns empty.
                 var u = Adb.Sh("pm list packages -3", 30000);
                 if (!u.Ok) throw new Exception(u.ToString());
-                Adb.R s = sys ? Adb.Sh("pm list packages -s", 30000) : null;
+                Adb.Result s = sys ? Adb.Sh("pm list packages -s", 30000) : null;
                 var dis = Adb.Sh("pm list packages -d", 30000);
                 var vs = Adb.Sh("dumpsys package packages | grep -E '^  Package \\[|versionName='", 60000);
                 var ver = new Dictionary<string, string>();
@@ -385,7 +385,7 @@ namespace ValdeLio
                 }
                 // Keeps lines of the form "package:com.x" and strips the 8-character prefix; a
                 // null result, meaning system apps were not asked for, gives an empty list.
-                Func<Adb.R, IEnumerable<string>> list = r => r == null ? new string[0] : r.Out.Split('\n').Select(x => x.Trim()).Where(x => x.StartsWith("package:")).Select(x => x.Substring(8));
+                Func<Adb.Result, IEnumerable<string>> list = r => r == null ? new string[0] : r.Out.Split('\n').Select(x => x.Trim()).Where(x => x.StartsWith("package:")).Select(x => x.Substring(8));
                 var disabled = new HashSet<string>(list(dis));
                 return list(u).Select(p => new[] { p, "user" })
                     .Concat(list(s).Select(p => new[] { p, "system" }))
@@ -519,13 +519,13 @@ namespace ValdeLio
             foreach (var stream in new[] { Tuple.Create(3, "Media volume"), Tuple.Create(2, "Ring volume"), Tuple.Create(5, "Notification volume"), Tuple.Create(4, "Alarm volume") })
             {
                 var tb = Track(15);
-                int stream0 = stream.Item1;
+                int streamId = stream.Item1;
                 string nm = stream.Item2;
-                _vol[stream0] = tb;
-                MouseEventHandler set = (s, e) => SetVol(stream0, nm);
+                _vol[streamId] = tb;
+                MouseEventHandler set = (s, e) => SetVol(streamId, nm);
                 tb.MouseUp += set;
-                tb.KeyUp += (s, e) => SetVol(stream0, nm);
-                row.Invoke("vol" + stream0, nm, new Control[] { tb });
+                tb.KeyUp += (s, e) => SetVol(streamId, nm);
+                row.Invoke("vol" + streamId, nm, new Control[] { tb });
             }
             // TmoMs[i] must match the i-th _tmo entry; "never" is written as int.MaxValue
             // milliseconds.
@@ -691,7 +691,7 @@ namespace ValdeLio
         {
             Func<string> run = () =>
             {
-                Adb.R res = Adb.Sh("am broadcast -n com.norlafen.valdelio/.CtlReceiver -a com.norlafen.valdelio.CTL --es cmd dnd --es mode " + mode, 20000);
+                Adb.Result res = Adb.Sh("am broadcast -n com.norlafen.valdelio/.CtlReceiver -a com.norlafen.valdelio.CTL --es cmd dnd --es mode " + mode, 20000);
                 Match m = Regex.Match(res.Out, "data=\"([^\"]*)\"");
                 // The receiver's reply is the quoted data="..." of the broadcast result; with no
                 // data the last output line is returned, prefixed "error".
@@ -921,7 +921,7 @@ namespace ValdeLio
                 {
                     // Each item is pulled by its own adb call with a 1 hour limit, so large
                     // folders do not time out, and one failure does not stop the rest.
-                    Adb.R r = Adb.Cmd("pull " + Adb.Q(dir + n) + " " + Adb.Q(PcFolder), 3600000);
+                    Adb.Result r = Adb.Cmd("pull " + Adb.Q(dir + n) + " " + Adb.Q(PcFolder), 3600000);
                     res.Add(n + ": " + (r.Ok ? "ok" : "FAILED " + r.ToString().Split('\n').Last()));
                 }
                 return res;
@@ -945,7 +945,7 @@ namespace ValdeLio
             Note("Uploading " + paths.Length + " item(s) to " + dir + "...");
             Bg(() => paths.Select(p =>
             {
-                Adb.R r = Adb.Cmd("push " + Adb.Q(p) + " " + Adb.Q(dir), 3600000);
+                Adb.Result r = Adb.Cmd("push " + Adb.Q(p) + " " + Adb.Q(dir), 3600000);
                 return Path.GetFileName(p) + ": " + (r.Ok ? "ok" : "FAILED " + r.ToString().Split('\n').Last());
             }).ToList(), res => { Note("Uploaded to " + dir + ":  " + string.Join("  |  ", res)); LoadDir(dir); });
         }

@@ -30,7 +30,7 @@ namespace ValdeLio
             _p.Columns.Add("Program", 300); _p.Columns.Add("RAM", 80); _p.Columns.Add("CPU", 55); _p.Columns.Add("VRAM", 70); _p.Columns.Add("Running", 80); _p.Columns.Add("PID", 60); _p.Columns.Add("Command", 520);
             _c.Columns.Add("Crew", 210); _c.Columns.Add("State", 70); _c.Columns.Add("Detail", 560); _c.Columns.Add("Since", 140);
             // Widths above are logical pixels and are scaled here once to the display.
-            foreach (var l in new NeonList[] { _m, _p, _c }) foreach (ColumnHeader h2 in l.Columns) h2.Width = Th.Px(h2.Width);
+            foreach (var l in new NeonList[] { _m, _p, _c }) foreach (ColumnHeader h in l.Columns) h.Width = Th.Px(h.Width);
             // Column 7 is red only when the duplicates text is non-empty; column 1 takes its color
             // from the state word.
             _m.CellColor = delegate(ListViewItem it, int col) { return col == 1 ? Th.StateColor(it.SubItems[1].Text) : (col == 7 && it.SubItems[7].Text.Length > 0 ? Th.Red : (col == 0 ? Th.Cyan : null)); };
@@ -38,9 +38,9 @@ namespace ValdeLio
             _p.Small = delegate(ListViewItem it, int col) { var pr = it.Tag as Dictionary<string, object>; return col == 0 && pr != null ? J.S(pr, "exe") : null; };
             _m.SelectedIndexChanged += delegate { FillProcs(); };
             var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Th.Border, SplitterDistance = Th.Px(120) };
-            var sp2 = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Th.Border };
-            split.Panel1.Controls.Add(_m); split.Panel2.Controls.Add(sp2);
-            sp2.Panel1.Controls.Add(_p); sp2.Panel2.Controls.Add(_c);
+            var inner = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Th.Border };
+            split.Panel1.Controls.Add(_m); split.Panel2.Controls.Add(inner);
+            inner.Panel1.Controls.Add(_p); inner.Panel2.Controls.Add(_c);
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, BackColor = Th.Bg, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(0, Th.Px(4), 0, 0) };
             foreach (var act in new[] {
                 Tuple.Create("STOP PROCESS", Th.Red, StopProcess),
