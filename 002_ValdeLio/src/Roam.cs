@@ -226,11 +226,11 @@ namespace ValdeLio {
                 var scr = Screen.AllScreens;
                 var p = new List<byte> { (byte)scr.Length };
                 foreach (var x in scr) p.AddRange(InSess.I32(x.Bounds.Left, x.Bounds.Top, x.Bounds.Right, x.Bounds.Bottom));
-                s.Send(20, p.ToArray());
+                s.Send(IM.Hello, p.ToArray());
                 string sent = null;
                 for (;;) {
                     byte t = s.Recv(out var b);
-                    try { Play(t, b, s, ref sent); } catch (Exception e) when (!(e is IOException)) { if (t == 4) LastKey += " (not played here: " + e.Message + ")"; }
+                    try { Play(t, b, s, ref sent); } catch (Exception e) when (!(e is IOException)) { if (t == IM.Key) LastKey += " (not played here: " + e.Message + ")"; }
                 }
             } catch (Exception e) { Log.W("input agent: " + (s == null ? "refused " : "closed ") + e.GetBaseException().Message); }
             finally { if (s != null) s.Dispose(); else c.Close(); }
@@ -238,13 +238,13 @@ namespace ValdeLio {
 
         static void Play(byte t, byte[] b, InSess s, ref string sent) {
             switch (t) {
-                case 1: NativeMethods.SetCursorPos(InSess.GI(b, 0), InSess.GI(b, 4)); break;
-                case 2: { int i = b[0] - 1; if (i < 3) mouse_event((uint)((b[1] == 1 ? 2 : 4) << (2 * i)), 0, 0, 0, IntPtr.Zero); break; }
-                case 3: mouse_event(b[2] == 1 ? 0x1000u : 0x800u, 0, 0, (short)(b[0] << 8 | b[1]), IntPtr.Zero); break;
-                case 4: LastKey = (b[0] << 8 | b[1]) + ((b[4] & 1) == 0 ? " down" : " up"); keybd_event(b[1], b[3], (uint)((b[4] & 1) * 2 | (b[4] & 2) / 2), IntPtr.Zero); break;
-                case 5: sent = Encoding.UTF8.GetString(b); Clip.Set(sent); Log.W("input agent: clipboard received (" + sent.Length + " chars)"); break;
-                case 7: { string now = Clip.Get(); if (now != null && now != sent) s.Send(21, Encoding.UTF8.GetBytes(now)); break; }
-                case 8: s.Send(22, null); break;
+                case IM.Move: NativeMethods.SetCursorPos(InSess.GI(b, 0), InSess.GI(b, 4)); break;
+                case IM.Button: { int i = b[0] - 1; if (i < 3) mouse_event((uint)((b[1] == 1 ? 2 : 4) << (2 * i)), 0, 0, 0, IntPtr.Zero); break; }
+                case IM.Wheel: mouse_event(b[2] == 1 ? 0x1000u : 0x800u, 0, 0, (short)(b[0] << 8 | b[1]), IntPtr.Zero); break;
+                case IM.Key: LastKey = (b[0] << 8 | b[1]) + ((b[4] & 1) == 0 ? " down" : " up"); keybd_event(b[1], b[3], (uint)((b[4] & 1) * 2 | (b[4] & 2) / 2), IntPtr.Zero); break;
+                case IM.Clip: sent = Encoding.UTF8.GetString(b); Clip.Set(sent); Log.W("input agent: clipboard received (" + sent.Length + " chars)"); break;
+                case IM.Leave: { string now = Clip.Get(); if (now != null && now != sent) s.Send(IM.ClipBack, Encoding.UTF8.GetBytes(now)); break; }
+                case IM.Ping: s.Send(IM.Pong, null); break;
             }
         }
     }

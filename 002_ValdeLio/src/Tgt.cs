@@ -151,14 +151,14 @@ public abstract class Tgt {
                     // Type 20 is a count byte followed by that many 16-byte rectangles (left, top,
                     // right, bottom as big-endian ints). Type 21 is remote clipboard text in
                     // UTF-8. Type 22 is a pong.
-                    if (t == 20) {
+                    if (t == IM.Hello) {
                         int n = p[0];
                         var rs = new List<NativeMethods.RECT>();
                         for (int i = 0; i < n; i++) rs.Add(new NativeMethods.RECT { left = InSess.GI(p, 1 + i * 16), top = InSess.GI(p, 5 + i * 16), right = InSess.GI(p, 9 + i * 16), bottom = InSess.GI(p, 13 + i * 16) });
                         D.SetNative(rs);
                         _pong = Environment.TickCount; D.Up = true;
-                    } else if (t == 21) Roam.FromRemoteClip(Encoding.UTF8.GetString(p), this);
-                    else if (t == 22) _pong = Environment.TickCount;
+                    } else if (t == IM.ClipBack) Roam.FromRemoteClip(Encoding.UTF8.GetString(p), this);
+                    else if (t == IM.Pong) _pong = Environment.TickCount;
                 }
             } catch (Exception e) { if (ReferenceEquals(_s, s)) Down(e.GetBaseException().Message); }
         }
@@ -169,7 +169,7 @@ public abstract class Tgt {
             // If nothing has come back from the agent for 8 s, the link is declared dead. The ping
             // below goes through the send queue, so it follows ordinary input.
             if (Environment.TickCount - _pong > 8000) { Down("no answer for 8 s"); return; }
-            Post(() => { var is_ = s; is_.Send(8, InSess.I32(++_pn)); });
+            Post(() => s.Send(IM.Ping, InSess.I32(++_pn)));
         }
 
         public override void Drop() {
@@ -178,19 +178,19 @@ public abstract class Tgt {
         }
 
         InSess S => _s ?? throw new IOException("not linked");
-        protected override void DoMove(int x, int y) => S.Send(1, InSess.I32(x, y));
+        protected override void DoMove(int x, int y) => S.Send(IM.Move, InSess.I32(x, y));
         protected override void DoEnter(int x, int y) {
-            { var s = ClipToPush(); if (s != null) S.Send(5, Encoding.UTF8.GetBytes(s)); }
-            S.Send(6, null);
-            S.Send(1, InSess.I32(x, y));
+            { var s = ClipToPush(); if (s != null) S.Send(IM.Clip, Encoding.UTF8.GetBytes(s)); }
+            S.Send(IM.Enter, null);
+            S.Send(IM.Move, InSess.I32(x, y));
         }
-        protected override void DoLeave() { S.Send(7, null); }
-        protected override void DoButton(int b, bool down) => S.Send(2, new[] { (byte)b, (byte)(down ? 1 : 0) });
-        protected override void DoWheel(short delta, bool h) => S.Send(3, new[] { (byte)(delta >> 8), (byte)delta, (byte)(h ? 1 : 0) });
+        protected override void DoLeave() { S.Send(IM.Leave, null); }
+        protected override void DoButton(int b, bool down) => S.Send(IM.Button, new[] { (byte)b, (byte)(down ? 1 : 0) });
+        protected override void DoWheel(short delta, bool h) => S.Send(IM.Wheel, new[] { (byte)(delta >> 8), (byte)delta, (byte)(h ? 1 : 0) });
         /// <summary>
         /// Key flags: bit 0 is set on key up, bit 1 on extended keys.
         /// </summary>
-        protected override void DoKey(int vk, int sc, bool ext, bool down) => S.Send(4, new[] { (byte)(vk >> 8), (byte)vk, (byte)(sc >> 8), (byte)sc, (byte)((down ? 0 : 1) | (ext ? 2 : 0)) });
+        protected override void DoKey(int vk, int sc, bool ext, bool down) => S.Send(IM.Key, new[] { (byte)(vk >> 8), (byte)vk, (byte)(sc >> 8), (byte)sc, (byte)((down ? 0 : 1) | (ext ? 2 : 0)) });
     }
 
     /// <summary>
