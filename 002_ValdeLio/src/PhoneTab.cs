@@ -644,12 +644,12 @@ namespace ValdeLio
                     _val["stay"].Text = g("stay") == "0" ? "off" : "on (" + g("stay") + ")";
                     string bat = g("bat");
                     Func<string, string> bv = k => Regex.Match(bat, k + @": (\S+)").Groups[1].Value;
-                    int tmp;
+                    int temperature;
                     // Battery temperature is in tenths of a degree: 312 shows as "31.2 C". A
                     // failed parse leaves 0, which shows as "0.0 C".
-                    int.TryParse(bv("temperature"), out tmp);
+                    int.TryParse(bv("temperature"), out temperature);
                     _val["bat"].Text = bv("level") + "%  " + (bv("status") == "2" ? "charging" : bv("status") == "5" ? "full" : bv("status") == "3" ? "discharging" : "status " + bv("status"))
-                        + "  " + (tmp / 10.0).ToString("0.0") + " C" + (bv("AC powered") == "true" ? "  AC" : bv("USB powered") == "true" ? "  USB" : "");
+                        + "  " + (temperature / 10.0).ToString("0.0") + " C" + (bv("AC powered") == "true" ? "  AC" : bv("USB powered") == "true" ? "  USB" : "");
                     _val["dev"].Text = g("model") + "  Android " + g("rel") + "  " + g("awake").Replace("mWakefulness=", "screen ");
                     string[] df = g("df").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     // Fields of the last "df -h" line: size at index 1, available at 3, use% at 4.

@@ -49,10 +49,10 @@ namespace ValdeLio {
         public static Dev[] Devs { get { lock (_lk) return _devs.ToArray(); } }
         public static Dev Current { get { return _cur; } }
         public static bool Enabled { get { return _enabled; } set { _enabled = value; if (!value) Leave(); SaveSoon(); } }
-        static string File_ { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeLio", "roam.json"); } }
+        static string RoamFile { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeLio", "roam.json"); } }
 
         public static void Start() {
-            try { _saved = J.Obj(File.ReadAllText(File_)); } catch { }
+            try { _saved = J.Obj(File.ReadAllText(RoamFile)); } catch { }
             _enabled = J.B(_saved, "enabled");
             var self = new Dev { Id = "self", Name = Environment.MachineName, Kind = "self", Up = true, Auto = false };
             self.SetNative(Screen.AllScreens.Select(s => new NativeMethods.RECT { left = s.Bounds.Left, top = s.Bounds.Top, right = s.Bounds.Right, bottom = s.Bounds.Bottom }).ToList());
@@ -65,7 +65,7 @@ namespace ValdeLio {
             if (_save == null) _save = new System.Threading.Timer(delegate {
                 var pos = J.N();
                 foreach (var d in Devs.Where(x => !x.Auto)) pos[d.Id] = J.N("x", d.X, "y", d.Y);
-                try { Util.AtomicWrite(File_, J.Str(J.N("enabled", _enabled, "pos", pos))); } catch (Exception e) { Adb.Log("roam: save " + e.Message); }
+                try { Util.AtomicWrite(RoamFile, J.Str(J.N("enabled", _enabled, "pos", pos))); } catch (Exception e) { Adb.Log("roam: save " + e.Message); }
             });
             _save.Change(1000, Timeout.Infinite);
         }
