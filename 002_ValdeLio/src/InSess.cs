@@ -33,14 +33,14 @@ namespace ValdeLio {
         /// HMAC-SHA256 over the concatenation of parts. There is no length prefix, so callers keep
         /// part sizes fixed (labels, 16-byte nonces, IV plus ciphertext).
         /// </summary>
-        static byte[] H(byte[] k, params byte[][] parts) {
+        static byte[] Hmac(byte[] k, params byte[][] parts) {
             using (var h = new HMACSHA256(k)) {
                 var ms = new MemoryStream();
                 foreach (var p in parts) ms.Write(p, 0, p.Length);
                 return h.ComputeHash(ms.ToArray());
             }
         }
-        static byte[] T(string s) { return Encoding.ASCII.GetBytes(s); }
+        static byte[] Ascii(string s) { return Encoding.ASCII.GetBytes(s); }
         static byte[] Rand(int n) { var b = new byte[n]; using (var r = RandomNumberGenerator.Create()) r.GetBytes(b); return b; }
 
         /// <summary>
@@ -66,10 +66,10 @@ namespace ValdeLio {
         /// own keys.
         /// </summary>
         void Keys(byte[] K, byte[] sn, byte[] cn, bool server) {
-            byte[] cs1 = H(K, T("enc-cs"), sn, cn), ms1 = H(K, T("mac-cs"), sn, cn);
-            byte[] sc1 = H(K, T("enc-sc"), sn, cn), mc1 = H(K, T("mac-sc"), sn, cn);
-            if (server) { _ek = sc1; _mk = mc1; _dk = cs1; _vk = ms1; }
-            else { _ek = cs1; _mk = ms1; _dk = sc1; _vk = mc1; }
+            byte[] encCs = Hmac(K, Ascii("enc-cs"), sn, cn), macCs = Hmac(K, Ascii("mac-cs"), sn, cn);
+            byte[] encSc = Hmac(K, Ascii("enc-sc"), sn, cn), macSc = Hmac(K, Ascii("mac-sc"), sn, cn);
+            if (server) { _ek = encSc; _mk = macSc; _dk = encCs; _vk = macCs; }
+            else { _ek = encCs; _mk = macCs; _dk = encSc; _vk = macSc; }
         }
 
         /// <summary>
@@ -81,15 +81,15 @@ namespace ValdeLio {
             var s = new InSess(c);
             s._s.ReadTimeout = 5000;
             byte[] sn = Rand(16);
-            byte[] hello = T("MLI1").Concat(sn).ToArray();
+            byte[] hello = Ascii("MLI1").Concat(sn).ToArray();
             s._s.Write(hello, 0, hello.Length);
             var resp = new byte[48];
             s.ReadFull(resp, 48);
             byte[] cn = resp.Take(16).ToArray();
-            if (!Eq(resp, 16, H(key, T("C"), sn, cn), 0, 32)) throw new IOException("wrong key");
+            if (!Eq(resp, 16, Hmac(key, Ascii("C"), sn, cn), 0, 32)) throw new IOException("wrong key");
             // The server proof hashes the nonces in the reverse order (cn, sn), so it cannot equal
             // the client's proof.
-            byte[] proof = H(key, T("S"), cn, sn);
+            byte[] proof = Hmac(key, Ascii("S"), cn, sn);
             s._s.Write(proof, 0, 32);
             s.Keys(key, sn, cn, true);
             // After the handshake the read timeout rises to 15 s. The peer must send something
@@ -110,11 +110,11 @@ namespace ValdeLio {
             if (Encoding.ASCII.GetString(hello, 0, 4) != "MLI1") throw new IOException("not a ValdeLio input agent");
             byte[] sn = hello.Skip(4).ToArray();
             byte[] cn = Rand(16);
-            byte[] resp = cn.Concat(H(key, T("C"), sn, cn)).ToArray();
+            byte[] resp = cn.Concat(Hmac(key, Ascii("C"), sn, cn)).ToArray();
             s._s.Write(resp, 0, resp.Length);
             var proof = new byte[32];
             s.ReadFull(proof, 32);
-            if (!Eq(proof, 0, H(key, T("S"), cn, sn), 0, 32)) throw new IOException("agent has a different key");
+            if (!Eq(proof, 0, Hmac(key, Ascii("S"), cn, sn), 0, 32)) throw new IOException("agent has a different key");
             s.Keys(key, sn, cn, false);
             // -1 is an infinite timeout. The client's reader blocks until a frame arrives, and
             // liveness is checked elsewhere by the pong timer.
@@ -144,7 +144,7 @@ namespace ValdeLio {
                     iv = aes.IV;
                     using (var enc = aes.CreateEncryptor()) ct = enc.TransformFinalBlock(plain, 0, plain.Length);
                 }
-                byte[] tag = H(_mk, iv, ct);
+                byte[] tag = Hmac(_mk, iv, ct);
                 int len = 16 + ct.Length + 16;
                 var frame = new byte[4 + len];
                 frame[0] = (byte)(len >> 24); frame[1] = (byte)(len >> 16); frame[2] = (byte)(len >> 8); frame[3] = (byte)len;
@@ -171,7 +171,7 @@ namespace ValdeLio {
             Buffer.BlockCopy(body, 16, ct, 0, ct.Length);
             // The tag is checked before decrypting, so altered ciphertext never reaches the
             // decryptor.
-            if (!Eq(H(_vk, iv, ct), 0, body, len - 16, 16)) throw new IOException("bad tag");
+            if (!Eq(Hmac(_vk, iv, ct), 0, body, len - 16, 16)) throw new IOException("bad tag");
             byte[] plain;
             using (var aes = Aes.Create()) {
                 aes.Key = _dk;
